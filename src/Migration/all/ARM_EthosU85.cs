@@ -548,8 +548,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                                 result = unchecked(shiftLeftInput << shiftCount);
                                 result = ifmByteLength switch
                                 {
-                                    1 => (byte)result,
-                                    2 => (ushort)result,
+                                    1 => ifmSigned ? (long)(sbyte)result : (byte)result,
+                                    2 => ifmSigned ? (long)(short)result : (ushort)result,
                                     _ => (int)result,
                                 };
                                 rescale = RescaleMode.None;

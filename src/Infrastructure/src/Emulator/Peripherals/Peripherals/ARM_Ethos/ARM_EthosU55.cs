@@ -1784,11 +1784,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 .WithValueField(0, 4, FieldMode.Read, valueProviderCallback: a => (uint)(macsPerCycle == 128 ? 0x7 : 0x8), name: "macs_per_cc")
             ;
             Registers.Lock.Define(this)
-                .WithValueField(0, 32, out lockValue, FieldMode.Read | FieldMode.Write, writeCallback: (value, _) =>
+                .WithValueField(0, 32, out lockValue, FieldMode.Read | FieldMode.Write, writeCallback: (oldValue, value) =>
                 {
-                    if(value == 0 || lockValue.Value == 0)
+                    if(value != 0 && oldValue != 0)
                     {
-                        lockValue.Value = value;
+                        lockValue.Value = oldValue;
                     }
                 }, name: "LOCK")
             ;
