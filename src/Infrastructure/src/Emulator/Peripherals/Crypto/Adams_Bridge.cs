@@ -379,15 +379,15 @@ namespace Pelvito.Renode.Peripherals.Crypto
             var signer = new MLDsaSigner(MLDsaParameters.ml_dsa_87, deterministic);
 
             ICipherParameters paramsToUse = key;
-            var context = ToBytes(mldsaContext).Take((int)contextSize.Value).ToArray();
-            if (contextSize.Value > 0)
-            {
-                paramsToUse = new ParametersWithContext(key, context);
-            }
-
             if (!deterministic)
             {
                 paramsToUse = new ParametersWithRandom(paramsToUse, new FixedSecureRandom(rnd));
+            }
+
+            var context = ToBytes(mldsaContext).Take((int)contextSize.Value).ToArray();
+            if (contextSize.Value > 0)
+            {
+                paramsToUse = new ParametersWithContext(paramsToUse, context);
             }
 
             signer.Init(true, paramsToUse);
