@@ -16,13 +16,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             var registersMap = new Dictionary<long, DoubleWordRegister>
             {
-                {(long)Registers.G_3, new DoubleWordRegister(this, 8).WithFlag(0, out g_3_field_1, name: "REG_G_3_FIELD_1").WithFlag(1, out g_3_field_2, name: "REG_G_3_FIELD_2").WithFlag(2, out g_3_field_3, name: "REG_G_3_FIELD_3").WithFlag(3, mode : FieldMode.Read, valueProviderCallback : (_) => r_modsense_disable_256qam_masking(), name: "REG_G_3_FIELD_4").WithFlag(4, out g_3_field_5, name: "REG_G_3_FIELD_5").WithFlag(5, name: "REG_G_3_FIELD_6").WithFlag(6, name: "REG_G_3_FIELD_7").WithFlag(7, name: "REG_G_3_FIELD_8").WithFlag(8, name: "REG_G_3_FIELD_9").WithFlag(9, out g_3_field_10, name: "REG_G_3_FIELD_10").WithFlag(10, out g_3_field_11, name: "REG_G_3_FIELD_11").WithFlag(11, out g_3_field_12, name: "REG_G_3_FIELD_12").WithFlag(12, name: "REG_G_3_FIELD_13").WithFlag(13, out g_3_field_14, name: "REG_G_3_FIELD_14").WithFlag(14, name: "REG_G_3_FIELD_15").WithFlag(15, name: "REG_G_3_FIELD_16").WithFlag(16, out g_3_field_17, name: "REG_G_3_FIELD_17").WithFlag(17, name: "REG_G_3_FIELD_18").WithFlag(18, name: "REG_G_3_FIELD_19").WithFlag(19, name: "REG_G_3_FIELD_20").WithFlag(20, name: "REG_G_3_FIELD_21").WithFlag(21, name: "REG_G_3_FIELD_22").WithFlag(22, name: "REG_G_3_FIELD_23").WithFlag(23, name: "REG_G_3_FIELD_24").WithFlag(24, name: "REG_G_3_FIELD_25").WithFlag(25, name: "REG_G_3_FIELD_26").WithFlag(26, name: "REG_G_3_FIELD_27").WithFlag(27, name: "REG_G_3_FIELD_28").WithFlag(28, name: "REG_G_3_FIELD_29").WithFlag(29, name: "REG_G_3_FIELD_30").WithFlag(30, name: "REG_G_3_FIELD_31").WithFlag(31, name: "REG_G_3_FIELD_32").WithChangeCallback((_, __) => RefreshCb2Cb3()) },
-                {(long)Registers.G_4, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_3, new DoubleWordRegister(this, 8).WithFlag(0, out g_3_field_1, name: "REG_G_3_FIELD_1").WithFlag(1, out g_3_field_2, name: "REG_G_3_FIELD_2").WithFlag(2, out g_3_field_3, name: "REG_G_3_FIELD_3").WithFlag(3, mode : FieldMode.Read, valueProviderCallback : (_) => r_modsense_disable_256qam_masking(), name: "REG_G_3_FIELD_4").WithFlag(4, out g_3_field_5, name: "REG_G_3_FIELD_5").WithFlag(5, name: "REG_G_3_FIELD_6").WithFlag(6, name: "REG_G_3_FIELD_7").WithFlag(7, name: "REG_G_3_FIELD_8").WithFlag(8, name: "REG_G_3_FIELD_9").WithFlag(9, out g_3_field_10, name: "REG_G_3_FIELD_10").WithFlag(10, out g_3_field_11, name: "REG_G_3_FIELD_11").WithFlag(11, out g_3_field_12, name: "REG_G_3_FIELD_12").WithFlag(12, name: "REG_G_3_FIELD_13").WithFlag(13, out g_3_field_14, name: "REG_G_3_FIELD_14").WithFlag(14, name: "REG_G_3_FIELD_15").WithFlag(15, name: "REG_G_3_FIELD_16").WithFlag(16, out g_3_field_17, name: "REG_G_3_FIELD_17").WithFlag(17, name: "REG_G_3_FIELD_18").WithFlag(18, name: "REG_G_3_FIELD_19").WithFlag(19, name: "REG_G_3_FIELD_20").WithFlag(20, name: "REG_G_3_FIELD_21").WithFlag(21, name: "REG_G_3_FIELD_22").WithFlag(22, name: "REG_G_3_FIELD_23").WithFlag(23, name: "REG_G_3_FIELD_24").WithFlag(24, name: "REG_G_3_FIELD_25").WithFlag(25, name: "REG_G_3_FIELD_26").WithFlag(26, name: "REG_G_3_FIELD_27").WithFlag(27, name: "REG_G_3_FIELD_28").WithFlag(28, name: "REG_G_3_FIELD_29").WithFlag(29, name: "REG_G_3_FIELD_30").WithFlag(30, name: "REG_G_3_FIELD_31").WithFlag(31, name: "REG_G_3_FIELD_32").WithChangeCallback((_, __) => RefreshCb2Cb3()) },
+                {(long)Registers_G.RegG_4, new DoubleWordRegister(this, 0)
                     .WithFlag(0, name: "REG_G_4_FIELD_1")
                     .WithReservedBits(1, 31)
                     .WithChangeCallback((_, __) => RefreshCb2Cb3())
                 },
-                {(long)Registers.G_5, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_5, new DoubleWordRegister(this, 0U)
                     .WithFlag(0, out g_5_field_1, name: "REG_G_5_FIELD_1")
                     .WithFlag(1, out g_5_field_2, name: "REG_G_5_FIELD_2")
                     .WithFlag(2, out g_5_field_3, name: "REG_G_5_FIELD_3")
@@ -57,12 +57,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(31, name: "REG_G_5_FIELD_32")
                     .WithChangeCallback((_, __) => RefreshCb2Cb3())
                 },
-                {(long)Registers.G_6, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_6, new DoubleWordRegister(this, 0)
                     .WithFlag(0, name: "REG_G_6_FIELD_1")
                     .WithReservedBits(1, 31)
                     .WithChangeCallback((_, __) => RefreshCb2Cb3())
                 },
-                {(long)Registers.G_7, new DoubleWordRegister(this, 8U)
+                {(long)Registers_G.RegG_7, new DoubleWordRegister(this, 8U)
                     .WithFlag(0, out g_7_field_1, name: "REG_G_7_FIELD_1")
                     .WithFlag(1, out g_7_field_2, name: "REG_G_7_FIELD_2")
                     .WithFlag(2, out g_7_field_3, name: "REG_G_7_FIELD_3")
@@ -97,12 +97,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(31, name: "REG_G_7_FIELD_32")
                     .WithChangeCallback((_, __) => RefreshCb2Cb3())
                 },
-                {(long)Registers.G_8, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_8, new DoubleWordRegister(this, 0)
                     .WithFlag(0, name: "REG_G_8_FIELD_1")
                     .WithReservedBits(1, 31)
                     .WithChangeCallback((_, __) => RefreshCb2Cb3())
                 },
-                {(long)Registers.G_9, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_9, new DoubleWordRegister(this, 0U)
                     .WithFlag(0, out g_9_field_1, name: "REG_G_9_FIELD_1")
                     .WithFlag(1, out g_9_field_2, name: "REG_G_9_FIELD_2")
                     .WithFlag(2, out g_9_field_3, name: "REG_G_9_FIELD_3")
@@ -137,12 +137,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(31, name: "REG_G_9_FIELD_32")
                     .WithChangeCallback((_, __) => RefreshCb2Cb3())
                 },
-                {(long)Registers.G_10, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_10, new DoubleWordRegister(this, 0)
                     .WithFlag(0, name: "REG_G_10_FIELD_1")
                     .WithReservedBits(1, 31)
                     .WithChangeCallback((_, __) => RefreshCb2Cb3())
                 },
-                {(long)Registers.G_24, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_24, new DoubleWordRegister(this, 0)
                     .WithFlag(0, name: "REG_G_24_FIELD_1")
                     .WithValueField(1, 3, FieldMode.Read | FieldMode.Write, name: "REG_G_24_FIELD_2")
                     .WithEnumField<DoubleWordRegister, Enumeration_O>(4, 2, out g_24_field_3, name: "REG_G_24_FIELD_3")
@@ -158,7 +158,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithValueField(27, 3, name: "REG_G_24_FIELD_13")
                     .WithValueField(30, 2, name: "REG_G_24_FIELD_14")
                 },
-                {(long)Registers.G_25, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_25, new DoubleWordRegister(this, 0U)
                     .WithValueField(0, 5, out g_25_field_1, FieldMode.Read | FieldMode.Write, name: "REG_G_25_FIELD_1")
                     .WithValueField(5, 4, name: "REG_G_25_FIELD_2")
                     .WithReservedBits(9, 1)
@@ -172,11 +172,11 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithValueField(22, 3, name: "REG_G_25_FIELD_9")
                     .WithValueField(25, 7, name: "REG_G_25_FIELD_10")
                 },
-                {(long)Registers.G_31, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_31, new DoubleWordRegister(this, 0)
                     .WithValueField(0, 16, out g_31_field_1, FieldMode.Read | FieldMode.Write, name: "REG_G_31_FIELD_1")
                     .WithReservedBits(16, 16)
                 },
-                {(long)Registers.G_34, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_34, new DoubleWordRegister(this, 0U)
                     .WithValueField(16, 16, out g_34_field_1, name: "REG_G_34_FIELD_1")
                     .WithValueField(14, 2, name: "REG_G_34_FIELD_2")
                     .WithFlag(13, name: "REG_G_34_FIELD_3")
@@ -187,19 +187,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithValueField(4, 2, out g_34_field_8, name: "REG_G_34_FIELD_8")
                     .WithValueField(0, 4, name: "REG_G_34_FIELD_9")
                 },
-                {(long)Registers.G_213, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_213, new DoubleWordRegister(this, 0)
                     .WithValueField(0, 32, out g_213_field_1, FieldMode.Read | FieldMode.Write, name: "REG_G_213_FIELD_1")
                 },
-                {(long)Registers.G_214, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_214, new DoubleWordRegister(this, 0U)
                     .WithValueField(0, 32, out g_214_field_1, FieldMode.Read | FieldMode.Write, name: "REG_G_214_FIELD_1")
                 },
-                {(long)Registers.G_215, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_215, new DoubleWordRegister(this, 0)
                     .WithValueField(0, 32, out g_215_field_1, FieldMode.Read | FieldMode.Write, name: "REG_G_215_FIELD_1")
                 },
-                {(long)Registers.G_216, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_216, new DoubleWordRegister(this, 0U)
                     .WithValueField(0, 32, out g_216_field_1, FieldMode.Read | FieldMode.Write, name: "REG_G_216_FIELD_1")
                 },
-                {(long)Registers.G_217, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_217, new DoubleWordRegister(this, 0U)
                     .WithValueField(0, 5, FieldMode.Read | FieldMode.Write, name: "REG_G_217_FIELD_1")
                     .WithReservedBits(5, 3)
                     .WithValueField(8, 3, FieldMode.Read | FieldMode.Write, name: "REG_G_217_FIELD_2")
@@ -213,7 +213,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(30, out g_217_field_8, name: "REG_G_217_FIELD_8")
                     .WithFlag(31, out g_217_field_9, name: "REG_G_217_FIELD_9")
                 },
-                {(long)Registers.G_218, new DoubleWordRegister(this, 24)
+                {(long)Registers_G.RegG_218, new DoubleWordRegister(this, 24)
                     .WithFlag(0, out g_218_field_1, name: "REG_G_218_FIELD_1")
                     .WithFlag(1, out g_218_field_2, name: "REG_G_218_FIELD_2")
                     .WithFlag(2, name: "REG_G_218_FIELD_3")
@@ -225,7 +225,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(30, name: "REG_G_218_FIELD_8")
                     .WithFlag(31, name: "REG_G_218_FIELD_9")
                 },
-                {(long)Registers.G_222, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_222, new DoubleWordRegister(this, 0U)
                     .WithFlag(0, out g_222_field_1, name: "REG_G_222_FIELD_1")
                     .WithFlag(1, name: "REG_G_222_FIELD_2")
                     .WithValueField(2, 7, name: "REG_G_222_FIELD_3")
@@ -235,7 +235,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithValueField(24, 4, name: "REG_G_222_FIELD_7")
                     .WithValueField(28, 4, name: "REG_G_222_FIELD_8")
                 },
-                {(long)Registers.G_11, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_11, new DoubleWordRegister(this, 0)
                     .WithEnumField<DoubleWordRegister, MODEM_DemodulatorState>(0, 3, out g_11_field_1, FieldMode.Read, name: "REG_G_11_FIELD_1")
                     .WithFlag(3, name: "REG_G_11_FIELD_2")
                     .WithValueField(4, 2, out g_11_field_3, FieldMode.Read, name: "REG_G_11_FIELD_3")
@@ -250,7 +250,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithValueField(16, 8, name: "REG_G_11_FIELD_12")
                     .WithValueField(24, 8, name: "REG_G_11_FIELD_13")
                 },
-                {(long)Registers.G_12, new DoubleWordRegister(this, 0)
+                {(long)Registers_G.RegG_12, new DoubleWordRegister(this, 0)
                     .WithValueField(0, 8, FieldMode.Read, name: "REG_G_12_FIELD_1")
                     .WithValueField(8, 4, FieldMode.Read, name: "REG_G_12_FIELD_2")
                     .WithValueField(12, 2, FieldMode.Read, valueProviderCallback : (_) => r_cca_detected_dbm(), name: "REG_G_12_FIELD_3")
@@ -259,10 +259,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithReservedBits(16, 2)
                     .WithValueField(18, 14, FieldMode.Read, name: "REG_G_12_FIELD_6")
                 },
-                {(long)Registers.G_69, new DoubleWordRegister(this)
+                {(long)Registers_G.RegG_69, new DoubleWordRegister(this)
                     .WithValueField(0, 32, FieldMode.Read | FieldMode.Write, name: "REG_G_69_FIELD_1")
                 },
-                {(long)Registers.G_56, new DoubleWordRegister(this, 1365U)
+                {(long)Registers_G.RegG_56, new DoubleWordRegister(this, 1365U)
                     .WithValueField(0, 4, out g_56_field_1, name: "REG_G_56_FIELD_1")
                     .WithValueField(4, 4, out g_56_field_2, name: "REG_G_56_FIELD_2")
                     .WithValueField(8, 4, out g_56_field_3, name: "REG_G_56_FIELD_3")
@@ -273,13 +273,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithEnumField<DoubleWordRegister, Enumeration_N>(24, 1, out g_56_field_7, name: "REG_G_56_FIELD_7")
                     .WithReservedBits(25, 7)
                 },
-                {(long)Registers.G_57, new DoubleWordRegister(this, 10461087U)
+                {(long)Registers_G.RegG_57, new DoubleWordRegister(this, 10461087U)
                     .WithValueField(0, 8, out g_57_field_1, name: "REG_G_57_FIELD_1")
                     .WithValueField(8, 8, out g_57_field_2, name: "REG_G_57_FIELD_2")
                     .WithValueField(16, 8, out g_57_field_3, name: "REG_G_57_FIELD_3")
                     .WithValueField(24, 8, out g_57_field_4, name: "REG_G_57_FIELD_4")
                 },
-                {(long)Registers.G_81, new DoubleWordRegister(this, 0U)
+                {(long)Registers_G.RegG_81, new DoubleWordRegister(this, 0U)
                     .WithFlag(0, name: "REG_G_81_FIELD_1")
                     .WithFlag(1, name: "REG_G_81_FIELD_2")
                     .WithReservedBits(2, 1)

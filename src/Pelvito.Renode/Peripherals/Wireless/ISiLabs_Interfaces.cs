@@ -1,0 +1,10 @@
+namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
+{
+    public interface ISiLabs_ProtocolTimer
+    {
+    }
+
+    public interface ISiLabs_PacketTraceSniffer
+    {
+    }
+}

@@ -1,0 +1,205 @@
+using System;
+using Pelvito.Renode.Core;
+using Pelvito.Renode.Core.Structure.Registers;
+using Pelvito.Renode.Logging;
+using Pelvito.Renode.Peripherals.Bus;
+
+namespace Pelvito.Renode.Peripherals.Wireless
+{
+    public partial class SiLabs_xG301_LPW : IDoubleWordPeripheral, IKnownSize
+    {
+        public SiLabs_xG301_LPW(Machine machine, ulong protimerClockFrequency = 38_400_000)
+        {
+            this.machine = machine;
+            this.protimerClockFrequency = protimerClockFrequency;
+
+            ProtocolTimerIRQ = new GPIO();
+            ProtocolTimerSeqIRQ = new GPIO();
+            RadioControllerIRQ = new GPIO();
+            RadioControllerSeqIRQ = new GPIO();
+            SynthesizerIRQ = new GPIO();
+            SynthesizerSeqIRQ = new GPIO();
+            FrameControllerIRQ = new GPIO();
+            FrameControllerSeqIRQ = new GPIO();
+            ModemIRQ = new GPIO();
+            ModemSeqIRQ = new GPIO();
+            AutomaticGainControlIRQ = new GPIO();
+            AutomaticGainControlSeqIRQ = new GPIO();
+            HostPortalIRQ = new GPIO();
+            Lpw0PortalIRQ = new GPIO();
+            RfMailboxIRQ = new GPIO();
+            FswMailboxIRQ = new GPIO();
+
+            InitializeProtimer();
+            InitializeRac();
+
+            // indexed by RadioBlock
+            registersCollections = new DoubleWordRegisterCollection[]
+            {
+                BuildProtocolTimerRegistersCollection(),
+                BuildRadioControllerRegistersCollection(),
+                BuildSynthesizerRegistersCollection(),
+                BuildCyclicRedundancyCheckRegistersCollection(),
+                BuildFrameControllerRegistersCollection(),
+                BuildModulatorAndDemodulatorRegistersCollection(),
+                BuildAutomaticGainControlRegistersCollection(),
+                BuildHostPortalRegistersCollection(),
+                BuildLpw0PortalRegistersCollection(),
+                BuildRfMailboxRegistersCollection(),
+                BuildFswMailboxRegistersCollection(),
+            };
+
+            Reset();
+        }
+
+        public void Reset()
+        {
+            foreach(var collection in registersCollections)
+            {
+                collection.Reset();
+            }
+            SYNTH_state = Enumeration_AF.EnumerationAFValue0;
+            HOSTPORTAL_PowerUpRequest = false;
+            LPW0PORTAL_PowerUpRequest = false;
+
+            ResetProtimer();
+            ResetRac();
+            ResetFrc();
+            ResetModem();
+            ResetAgc();
+
+            field_311.Value = true;
+            UpdateInterrupts();
+        }
+
+        public uint ReadDoubleWord(long offset)
+        {
+            if(offset < 0 || offset >= Size)
+            {
+                this.Log(LogLevel.Warning, "Read from offset 0x{0:X} outside the radio window, returning 0", offset);
+                return 0;
+            }
+            return registersCollections[offset / BlockSize].Read(offset & 0xFFF);
+        }
+
+        public void WriteDoubleWord(long offset, uint value)
+        {
+            if(offset < 0 || offset >= Size)
+            {
+                this.Log(LogLevel.Warning, "Write of 0x{0:X} to offset 0x{1:X} outside the radio window, ignored", value, offset);
+                return;
+            }
+            var collection = registersCollections[offset / BlockSize];
+            var register = offset & 0xFFF;
+            var bank = (offset >> 12) & 3;
+            if(bank != 0 && collection.TryPeek(register, out var current))
+            {
+                // SET / CLR / TGL aliases
+                value = bank == 1 ? current | value : bank == 2 ? current & ~value : current ^ value;
+            }
+            collection.Write(register, value);
+            UpdateInterrupts();
+        }
+
+        public uint ReadRegister(RadioBlock block, long offset)
+        {
+            return ReadDoubleWord((long)block * BlockSize + offset);
+        }
+
+        public void WriteRegister(RadioBlock block, long offset, uint value)
+        {
+            WriteDoubleWord((long)block * BlockSize + offset, value);
+        }
+
+        public long Size => 11 * BlockSize;
+
+        public int Channel { get; set; }
+
+        public event Action<IRadio, byte[]> FrameSent;
+
+        // dBm reported for frames given to ReceiveFrame and measured on the channel by AGC RSSISTART
+        public int RxFrameRssi { get; set; } = -40;
+        public int ChannelRssi { get; set; } = -100;
+
+        public GPIO ProtocolTimerIRQ { get; }
+        public GPIO ProtocolTimerSeqIRQ { get; }
+        public GPIO RadioControllerIRQ { get; }
+        public GPIO RadioControllerSeqIRQ { get; }
+        public GPIO SynthesizerIRQ { get; }
+        public GPIO SynthesizerSeqIRQ { get; }
+        public GPIO FrameControllerIRQ { get; }
+        public GPIO FrameControllerSeqIRQ { get; }
+        public GPIO ModemIRQ { get; }
+        public GPIO ModemSeqIRQ { get; }
+        public GPIO AutomaticGainControlIRQ { get; }
+        public GPIO AutomaticGainControlSeqIRQ { get; }
+        public GPIO HostPortalIRQ { get; }
+        public GPIO Lpw0PortalIRQ { get; }
+        public GPIO RfMailboxIRQ { get; }
+        public GPIO FswMailboxIRQ { get; }
+
+        public const long BlockSize = 0x4000;
+
+        public enum RadioBlock
+        {
+            Protimer = 0,
+            Rac = 1,
+            Synth = 2,
+            Crc = 3,
+            Frc = 4,
+            Modem = 5,
+            Agc = 6,
+            HostPortal = 7,
+            Lpw0Portal = 8,
+            RfMailbox = 9,
+            FswMailbox = 10,
+        }
+
+        private void UpdateInterrupts()
+        {
+            ProtocolTimerIRQ.Set(IsPending(RadioBlock.Protimer, 0x74, 0x78) || IsPending(RadioBlock.Protimer, 0x7C, 0x80));
+            ProtocolTimerSeqIRQ.Set(IsPending(RadioBlock.Protimer, 0xA0, 0xA4) || IsPending(RadioBlock.Protimer, 0xA8, 0xAC));
+            RadioControllerIRQ.Set(IsPending(RadioBlock.Rac, 0x1C, 0x20));
+            RadioControllerSeqIRQ.Set(IsPending(RadioBlock.Rac, 0x28, 0x2C) || IsPending(RadioBlock.Rac, 0x44, 0x48));
+            SynthesizerIRQ.Set(IsPending(RadioBlock.Synth, 0x08, 0x0C));
+            SynthesizerSeqIRQ.Set(IsPending(RadioBlock.Synth, 0x10, 0x14));
+            FrameControllerIRQ.Set(IsPending(RadioBlock.Frc, 0x68, 0x6C));
+            FrameControllerSeqIRQ.Set(IsPending(RadioBlock.Frc, 0xB4, 0xB8));
+            ModemIRQ.Set(IsPending(RadioBlock.Modem, 0x08, 0x10) || IsPending(RadioBlock.Modem, 0x0C, 0x14));
+            ModemSeqIRQ.Set(IsPending(RadioBlock.Modem, 0x18, 0x20) || IsPending(RadioBlock.Modem, 0x1C, 0x24));
+            AutomaticGainControlIRQ.Set(IsPending(RadioBlock.Agc, 0x48, 0x4C));
+            AutomaticGainControlSeqIRQ.Set(IsPending(RadioBlock.Agc, 0xC0, 0xC4));
+            HostPortalIRQ.Set(IsPending(RadioBlock.HostPortal, 0x0C, 0x10));
+            Lpw0PortalIRQ.Set(IsPending(RadioBlock.Lpw0Portal, (long)LPW0PORTAL_Registers.Mode0PortalF4, (long)LPW0PORTAL_Registers.Mode0PortalF5));
+            RfMailboxIRQ.Set(IsPending(RadioBlock.RfMailbox, (long)RfMailboxRegisters.RFREME_REG_J_5, (long)RfMailboxRegisters.RFREME_REG_J_6));
+            FswMailboxIRQ.Set(IsPending(RadioBlock.FswMailbox, (long)FsmMailboxRegisters.REG_J_5, (long)FsmMailboxRegisters.REG_J_6));
+        }
+
+        private bool IsPending(RadioBlock block, long flagsOffset, long enablesOffset)
+        {
+            var collection = registersCollections[(int)block];
+            return collection.TryPeek(flagsOffset, out var flags) && collection.TryPeek(enablesOffset, out var enables) && (flags & enables) != 0;
+        }
+
+        // Implemented by the block files; an unimplemented one is a no-op
+        partial void InitializeProtimer();
+        partial void InitializeRac();
+        partial void ResetProtimer();
+        partial void ResetRac();
+        partial void ResetFrc();
+        partial void ResetModem();
+        partial void ResetAgc();
+        partial void PROTIMER_OnRadioEvent(PROTIMER_Event ev);
+        partial void RAC_RequestTx();
+        partial void RAC_UpdateRx();
+        partial void MODEM_OnStateChanged(bool rxState);
+        partial void MODEM_OnTxStart();
+        partial void MODEM_OnTxDone();
+        partial void MODEM_OnFrameReceived();
+        partial void AGC_OnFrameReceived();
+
+        private readonly Machine machine;
+        private readonly ulong protimerClockFrequency;
+        private readonly DoubleWordRegisterCollection[] registersCollections;
+    }
+}
