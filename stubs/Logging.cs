@@ -50,11 +50,6 @@ namespace Pelvito.Renode.Logging
             Log(element, LogLevel.Debug, message, args);
         }
 
-        public static void InfoLog(this IEmulationElement element, string message, params object[] args)
-        {
-            Log(element, LogLevel.Info, message, args);
-        }
-
         public static void WarningLog(this IEmulationElement element, string message, params object[] args)
         {
             Log(element, LogLevel.Warning, message, args);

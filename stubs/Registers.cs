@@ -300,11 +300,6 @@ namespace Pelvito.Renode.Core.Structure.Registers
             return false;
         }
 
-        public bool TryGetRegister(long offset, out DoubleWordRegister register)
-        {
-            return registers.TryGetValue(offset, out register);
-        }
-
         public void AddRegister(long offset, DoubleWordRegister register)
         {
             if(registers.ContainsKey(offset))
