@@ -27,8 +27,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private void SYNTH_CalibrationStart()
         {
             // calibration completes at once: IF and SEQIF b2
-            field_383.Value = true;
-            field_387.Value = true;
+            SetFlags(field_383, field_387);
             UpdateInterrupts();
         }
 

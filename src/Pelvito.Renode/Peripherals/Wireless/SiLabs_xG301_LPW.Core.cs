@@ -1,7 +1,6 @@
 using System;
 using Pelvito.Renode.Core;
 using Pelvito.Renode.Core.Structure.Registers;
-using Pelvito.Renode.Logging;
 using Pelvito.Renode.Peripherals.Bus;
 
 namespace Pelvito.Renode.Peripherals.Wireless
@@ -65,7 +64,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
             ResetProtimer();
             ResetRac();
             ResetFrc();
-            ResetModem();
             ResetAgc();
 
             field_311.Value = true;
@@ -74,21 +72,11 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         public uint ReadDoubleWord(long offset)
         {
-            if(offset < 0 || offset >= Size)
-            {
-                this.Log(LogLevel.Warning, "Read from offset 0x{0:X} outside the radio window, returning 0", offset);
-                return 0;
-            }
             return registersCollections[offset / BlockSize].Read(offset & 0xFFF);
         }
 
         public void WriteDoubleWord(long offset, uint value)
         {
-            if(offset < 0 || offset >= Size)
-            {
-                this.Log(LogLevel.Warning, "Write of 0x{0:X} to offset 0x{1:X} outside the radio window, ignored", value, offset);
-                return;
-            }
             var collection = registersCollections[offset / BlockSize];
             var register = offset & 0xFFF;
             var bank = (offset >> 12) & 3;
@@ -181,22 +169,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
             return collection.TryPeek(flagsOffset, out var flags) && collection.TryPeek(enablesOffset, out var enables) && (flags & enables) != 0;
         }
 
-        // Implemented by the block files; an unimplemented one is a no-op
-        partial void InitializeProtimer();
-        partial void InitializeRac();
-        partial void ResetProtimer();
-        partial void ResetRac();
-        partial void ResetFrc();
-        partial void ResetModem();
-        partial void ResetAgc();
-        partial void PROTIMER_OnRadioEvent(PROTIMER_Event ev);
-        partial void RAC_RequestTx();
-        partial void RAC_UpdateRx();
-        partial void MODEM_OnStateChanged(bool rxState);
-        partial void MODEM_OnTxStart();
-        partial void MODEM_OnTxDone();
-        partial void MODEM_OnFrameReceived();
-        partial void AGC_OnFrameReceived();
+        // "Set IF x": the flag and its SEQIF twin (the caller refreshes the IRQ lines)
+        private static void SetFlags(IFlagRegisterField flag, IFlagRegisterField seqFlag)
+        {
+            flag.Value = true;
+            seqFlag.Value = true;
+        }
 
         private readonly Machine machine;
         private readonly ulong protimerClockFrequency;

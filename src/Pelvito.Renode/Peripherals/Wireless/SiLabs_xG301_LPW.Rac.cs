@@ -11,17 +11,16 @@ namespace Pelvito.Renode.Peripherals.Wireless
     {
         public void ReceiveFrame(byte[] frame, IRadio sender)
         {
-            if(frame == null || racState != Enumeration_AB.RxSearch)
+            if(racState != Enumeration_AB.RxSearch)
             {
-                this.Log(LogLevel.Debug, "Frame of {0} bytes dropped: the receiver is not searching (state {1})", frame?.Length ?? 0, racState);
+                this.Log(LogLevel.Debug, "Frame of {0} bytes dropped: the receiver is not searching (state {1})", frame.Length, racState);
                 return;
             }
             RAC_ChangeState(Enumeration_AB.RxFrame);
             MODEM_OnFrameReceived();
             FRC_StoreRxFrame(frame);
             AGC_OnFrameReceived();
-            regC27Field5.Value = true;
-            regC42Field5.Value = true;
+            SetFlags(regC27Field5, regC42Field5);
             PROTIMER_OnRadioEvent(PROTIMER_Event.RxDone);
             PROTIMER_OnRadioEvent(PROTIMER_Event.TxOrRxDone);
             FRC_EndRxFrame();
@@ -41,23 +40,22 @@ namespace Pelvito.Renode.Peripherals.Wireless
             UpdateInterrupts();
         }
 
-        partial void InitializeRac()
+        private void InitializeRac()
         {
             racTimer = new LimitTimer(machine.ClockSource, 1000000, this, "rac", 1, Direction.Ascending, false, WorkMode.OneShot, true, true);
             racTimer.LimitReached += RAC_OnTimer;
         }
 
-        partial void ResetRac()
+        private void ResetRac()
         {
             RAC_Cancel();
             racTimer.Reset();
             racState = racPreviousState1 = racPreviousState2 = racPreviousState3 = Enumeration_AB.Off;
             txEnable = false;
             rxCal = false;
-            protimerRxRequest = false;
         }
 
-        partial void RAC_RequestTx()
+        private void RAC_RequestTx()
         {
             if(field_306.Value || RAC_TxInProgress)
             {
@@ -70,7 +68,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             RAC_Schedule(RAC_WarmUpMicroseconds, RAC_StartTx);
         }
 
-        partial void RAC_UpdateRx()
+        private void RAC_UpdateRx()
         {
             if(field_306.Value || RAC_TxInProgress || racState == Enumeration_AB.RxFrame)
             {
@@ -100,7 +98,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 return;
             }
             MODEM_OnTxStart();
-            UpdateInterrupts();
             FrameSent?.Invoke(this, frame);
             RAC_Schedule(MODEM_AirTimeMicroseconds(frame.Length), () => RAC_FinishTx(true));
         }
@@ -109,10 +106,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             if(sent)
             {
-                regC27Field1.Value = true;
-                regC42Field1.Value = true;
-                regC27Field2.Value = true;
-                regC42Field2.Value = true;
+                SetFlags(regC27Field1, regC42Field1);
+                SetFlags(regC27Field2, regC42Field2);
                 MODEM_OnTxDone();
             }
             RAC_EndTx();
@@ -139,13 +134,14 @@ namespace Pelvito.Renode.Peripherals.Wireless
             RAC_ChangeState(Enumeration_AB.Off);
         }
 
-        private void RAC_GoOff()
+        // Cancels pending actions and TX, then moves to `state` unless already there
+        private void RAC_ForceState(Enumeration_AB state)
         {
             RAC_Cancel();
             txEnable = false;
-            if(racState != Enumeration_AB.Off)
+            if(racState != state)
             {
-                RAC_ChangeState(Enumeration_AB.Off);
+                RAC_ChangeState(state);
             }
         }
 
@@ -155,8 +151,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             racPreviousState2 = racPreviousState1;
             racPreviousState1 = racState;
             racState = state;
-            field_312.Value = true;
-            field_320.Value = true;
+            SetFlags(field_312, field_320);
             FRC_OnRacStateChanged(state);
             MODEM_OnStateChanged(RAC_IsRxState(state));
             UpdateInterrupts();
@@ -188,7 +183,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             if(field_306.Value)
             {
-                RAC_GoOff();
+                RAC_ForceState(Enumeration_AB.Off);
             }
             else
             {
@@ -354,33 +349,20 @@ namespace Pelvito.Renode.Peripherals.Wireless
             field_307.Value = true;
             switch(newValue)
             {
-                case Enumeration_AB.Off:
-                    RAC_GoOff();
-                    break;
                 case Enumeration_AB.RxWarm:
                 case Enumeration_AB.RxSearch:
                 case Enumeration_AB.RxFrame:
                 case Enumeration_AB.RxPowerDown:
                 case Enumeration_AB.Rx2Rx:
                 case Enumeration_AB.RxOverflow:
-                    RAC_Cancel();
-                    txEnable = false;
-                    if(racState != Enumeration_AB.RxSearch)
-                    {
-                        RAC_ChangeState(Enumeration_AB.RxSearch);
-                    }
+                    RAC_ForceState(Enumeration_AB.RxSearch);
                     break;
                 case Enumeration_AB.TxWarm:
                 case Enumeration_AB.Tx:
                     RAC_RequestTx();
                     break;
                 default:
-                    RAC_Cancel();
-                    txEnable = false;
-                    if(racState != newValue)
-                    {
-                        RAC_ChangeState(newValue);
-                    }
+                    RAC_ForceState(newValue);
                     break;
             }
             field_307.Value = false;
@@ -485,7 +467,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private readonly IValueRegisterField[] field_315 = new IValueRegisterField[8];
         private readonly IValueRegisterField[] field_360 = new IValueRegisterField[4];
 
-        private bool protimerRxRequest;
         private bool rxCal;
         private bool txEnable;
         private Enumeration_AB racState, racPreviousState1, racPreviousState2, racPreviousState3;

@@ -4,13 +4,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW
     {
-        partial void AGC_OnFrameReceived()
+        private void AGC_OnFrameReceived()
         {
             AGC_frameRssi = AGC_rssi = RxFrameRssi;
             AGC_frameRssiValid = AGC_rssiValid = true;
         }
 
-        partial void ResetAgc()
+        private void ResetAgc()
         {
             AGC_rssiValid = false;
             AGC_frameRssiValid = false;
@@ -26,23 +26,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
             AGC_rssi = ChannelRssi;
             AGC_rssiValid = true;
-            regA18Field1.Value = true;
-            regA44Field1.Value = true;
-            regA18Field5.Value = true;
-            regA44Field5.Value = true;
+            SetFlags(regA18Field1, regA44Field1);
+            SetFlags(regA18Field5, regA44Field5);
 
             // the channel is busy when the measured energy reaches the CCA threshold (signed dBm)
             var busy = AGC_rssi >= (sbyte)regA9Field1.Value;
             regA3Field6.Value = busy;
             if(busy)
             {
-                regA18Field2.Value = true;
-                regA44Field2.Value = true;
+                SetFlags(regA18Field2, regA44Field2);
             }
             else
             {
-                regA18Field11.Value = true;
-                regA44Field11.Value = true;
+                SetFlags(regA18Field11, regA44Field11);
             }
             UpdateInterrupts();
         }

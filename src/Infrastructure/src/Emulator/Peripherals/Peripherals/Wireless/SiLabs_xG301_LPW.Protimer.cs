@@ -6,14 +6,14 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW
     {
-        partial void InitializeProtimer()
+        private void InitializeProtimer()
         {
             // counts nanoseconds from the last reference point (exact, so no fraction of a cycle is lost) and fires at the next due event
             protimerTimer = new LimitTimer(machine.ClockSource, ProtimerNanosecondsPerSecond, this, "protimer", ulong.MaxValue, Direction.Ascending, false, WorkMode.OneShot, true);
             protimerTimer.LimitReached += ProtimerTimerElapsed;
         }
 
-        partial void ResetProtimer()
+        private void ResetProtimer()
         {
             protimerTimer.Reset();
             protimerCounting = false;
@@ -29,7 +29,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             ProtimerReschedule();
         }
 
-        partial void PROTIMER_OnRadioEvent(PROTIMER_Event ev)
+        private void PROTIMER_OnRadioEvent(PROTIMER_Event ev)
         {
             ProtimerSync();
             var pre = (ulong)(protimerPhase / ProtimerCycle);
@@ -42,13 +42,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 }
                 if(channel.Field_51.Value)
                 {
-                    SetProtimerFlags(channel.Field_233, channel.Field_393);
+                    SetFlags(channel.Field_233, channel.Field_393);
                 }
                 channel.Field_304.Value = pre;
                 channel.Field_44.Value = protimerBase;
                 channel.Field_407.Value = protimerWrap;
                 channel.Field_51.Value = true;
-                SetProtimerFlags(channel.Field_155, channel.Field_390);
+                SetFlags(channel.Field_155, channel.Field_390);
                 ProtimerMatrixEvent(PROTIMER_Event.CaptureCompare0 + i);
             }
             ProtimerMatrixEvent(ev);
@@ -86,7 +86,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             if(newValue)
             {
                 ProtimerStart();
-                SetProtimerFlags(field_270, field_289);
+                SetFlags(field_270, field_289);
             }
         }
 
@@ -171,7 +171,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             if(newValue)
             {
-                SetProtimerFlags(field_257, field_283);
+                SetFlags(field_257, field_283);
                 ProtimerMatrixEvent(PROTIMER_Event.LbtSuccess);
                 ProtimerReschedule();
             }
@@ -646,14 +646,14 @@ namespace Pelvito.Renode.Peripherals.Wireless
             {
                 wrapOverflow = ProtimerCount(ref protimerWrap, protimerWrapTop, 1) != 0;
             }
-            SetProtimerFlags(field_262, field_287);
+            SetFlags(field_262, field_287);
             if(baseOverflow)
             {
-                SetProtimerFlags(field_236, field_277);
+                SetFlags(field_236, field_277);
             }
             if(wrapOverflow)
             {
-                SetProtimerFlags(field_295, field_291);
+                SetFlags(field_295, field_291);
             }
             for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
             {
@@ -663,7 +663,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     && (!channel.Field_43.Value || channel.Field_44.Value == protimerBase)
                     && (!channel.Field_406.Value || channel.Field_407.Value == protimerWrap))
                 {
-                    SetProtimerFlags(channel.Field_155, channel.Field_390);
+                    SetFlags(channel.Field_155, channel.Field_390);
                     ProtimerMatrixEvent(PROTIMER_Event.CaptureCompare0 + i);
                 }
             }
@@ -719,7 +719,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 }
                 else
                 {
-                    SetProtimerFlags(timeout.Field_401, timeout.Field_395);
+                    SetFlags(timeout.Field_401, timeout.Field_395);
                     ProtimerMatrixEvent(PROTIMER_Event.Timeout0Underflow + index);
                     if(timeout.Field_232.Value == Enumeration_V.OneShot)
                     {
@@ -731,7 +731,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
             if(timeout.Field_52.Value == timeout.Field_53.Value && timeout.Field_300.Value == timeout.Field_301.Value)
             {
-                SetProtimerFlags(timeout.Field_230, timeout.Field_391);
+                SetFlags(timeout.Field_230, timeout.Field_391);
                 ProtimerMatrixEvent(PROTIMER_Event.Timeout0Match + index);
             }
         }
@@ -985,12 +985,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
             return ticks;
         }
 
-        private void SetProtimerFlags(IFlagRegisterField flag, IFlagRegisterField seqFlag)
-        {
-            flag.Value = true;
-            seqFlag.Value = true;
-        }
-
         // Time inside a precounter period is kept exactly in units of 1/(65536 * 10^9) PROTIMER clock cycles
         private UInt128 ProtimerRate => (UInt128)protimerClockFrequency * 65536;   // units per nanosecond
         private static UInt128 ProtimerCycle => (UInt128)65536 * ProtimerNanosecondsPerSecond;
@@ -1010,6 +1004,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private bool protimerTxArmed;
         private bool protimerRxArmed;
         private bool protimerRxClearArmed;
+        private bool protimerRxRequest;
         private ushort protimerRandom;
 
         private const ulong ProtimerNanosecondsPerSecond = 1_000_000_000;

@@ -11,33 +11,28 @@ namespace Pelvito.Renode.Peripherals.Wireless
             return bits * 1_000_000.0 / MODEM_BitRate;
         }
 
-        partial void MODEM_OnStateChanged(bool rxState)
+        private void MODEM_OnStateChanged(bool rxState)
         {
             g_11_field_1.Value = rxState ? MODEM_DemodulatorState.FrameSearch : MODEM_DemodulatorState.Off;
         }
 
-        partial void MODEM_OnTxStart()
+        private void MODEM_OnTxStart()
         {
-            g_3_field_3.Value = true;
-            g_7_field_3.Value = true;
-            g_3_field_2.Value = true;
-            g_7_field_2.Value = true;
+            SetFlags(g_3_field_3, g_7_field_3);
+            SetFlags(g_3_field_2, g_7_field_2);
             UpdateInterrupts();
         }
 
-        partial void MODEM_OnTxDone()
+        private void MODEM_OnTxDone()
         {
-            g_3_field_1.Value = true;
-            g_7_field_1.Value = true;
+            SetFlags(g_3_field_1, g_7_field_1);
             UpdateInterrupts();
         }
 
-        partial void MODEM_OnFrameReceived()
+        private void MODEM_OnFrameReceived()
         {
-            g_3_field_10.Value = true;
-            g_7_field_10.Value = true;
-            g_3_field_11.Value = true;
-            g_7_field_11.Value = true;
+            SetFlags(g_3_field_10, g_7_field_10);
+            SetFlags(g_3_field_11, g_7_field_11);
             g_11_field_1.Value = MODEM_DemodulatorState.RxFrame;
             UpdateInterrupts();
         }

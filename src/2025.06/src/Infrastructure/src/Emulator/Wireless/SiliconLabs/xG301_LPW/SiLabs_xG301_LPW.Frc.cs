@@ -7,7 +7,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
     // FRC (frame controller): packet buffer, TX frame assembly with CRC, RX storage (radio.md §4.4, §4.5)
     public partial class SiLabs_xG301_LPW
     {
-        partial void ResetFrc()
+        private void ResetFrc()
         {
             Array.Clear(packetBuffer);
             Array.Clear(WCnt);
@@ -66,8 +66,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             if(dataLength < 1 || dataLength > packetBuffer.Length)
             {
                 this.Log(LogLevel.Warning, "TX underflow: frame of {0} data bytes does not fit the packet buffer", dataLength);
-                regC27Field4.Value = true;
-                regC42Field4.Value = true;
+                SetFlags(regC27Field4, regC42Field4);
                 UpdateInterrupts();
                 return null;
             }
@@ -96,8 +95,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 Array.Clear(packetBuffer);
                 Array.Copy(frame, start, packetBuffer, 0, count);
                 regC50Field1.Value = (ulong)count;
-                regC27Field21.Value = true;
-                regC42Field21.Value = true;
+                SetFlags(regC27Field21, regC42Field21);
                 FRC_CheckPacketBufferThreshold();
             }
             FrameLength = frame.Length;
@@ -114,8 +112,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             if(regC49Field3.Value && regC50Field1.Value >= regC49Field2.Value)
             {
-                regC27Field22.Value = true;
-                regC42Field22.Value = true;
+                SetFlags(regC27Field22, regC42Field22);
                 UpdateInterrupts();
             }
         }
@@ -180,8 +177,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void CleanupAndResetModem()
         {
-            regC3Field3.Value = false;
-            WCnt[(int)Mode.RX] = 0;
+            FRC_EndRxFrame();
             MODEM_OnStateChanged(RAC_IsRxState(racState));
         }
 
