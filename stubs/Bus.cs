@@ -33,14 +33,6 @@ namespace Pelvito.Renode.Peripherals.Bus
     {
         public void Register(IBusPeripheral peripheral, ulong address, ulong size)
         {
-            if(peripheral == null)
-            {
-                throw new ArgumentNullException(nameof(peripheral));
-            }
-            if(size == 0 || address + size - 1 < address)
-            {
-                throw new ArgumentException($"Invalid range 0x{address:X} size 0x{size:X}");
-            }
             foreach(var m in mappings)
             {
                 if(address < m.Address + m.Size && m.Address < address + size)

@@ -71,14 +71,6 @@ namespace Pelvito.Renode.Logging
             }
         }
 
-        public static void ClearEntries()
-        {
-            lock(sync)
-            {
-                entries.Clear();
-            }
-        }
-
         private static readonly object sync = new object();
         private static readonly List<LogEntry> entries = new List<LogEntry>();
     }

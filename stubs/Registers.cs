@@ -38,14 +38,12 @@ namespace Pelvito.Renode.Core.Structure.Registers
     {
         private protected PeripheralRegister(IPeripheral parent, ulong resetValue, bool softResettable, int width)
         {
-            Parent = parent;
             this.width = width;
             registerMask = width >= 64 ? ulong.MaxValue : (1UL << width) - 1;
             ResetValue = resetValue & registerMask;
             SoftResettable = softResettable;
         }
 
-        public IPeripheral Parent { get; }
         public ulong ResetValue { get; }
         public bool SoftResettable { get; }
 
@@ -228,8 +226,6 @@ namespace Pelvito.Renode.Core.Structure.Registers
             WriteBits(value);
         }
 
-        public uint Value => (uint)StoredBits;
-
         public void Reset()
         {
             ResetFields();
@@ -302,11 +298,7 @@ namespace Pelvito.Renode.Core.Structure.Registers
 
         public void AddRegister(long offset, DoubleWordRegister register)
         {
-            if(registers.ContainsKey(offset))
-            {
-                throw new ArgumentException($"A register is already defined at offset 0x{offset:X}");
-            }
-            registers.Add(offset, register ?? throw new ArgumentNullException(nameof(register)));
+            registers.Add(offset, register); // a duplicate offset throws ArgumentException
         }
 
         public DoubleWordRegister DefineRegister(long offset, ulong resetValue = 0, bool softResettable = true)
@@ -333,19 +325,17 @@ namespace Pelvito.Renode.Core.Structure.Registers
 
     internal abstract class RegisterField
     {
-        protected RegisterField(int position, int width, FieldMode mode, string name)
+        protected RegisterField(int position, int width, FieldMode mode)
         {
             Position = position;
             Width = width;
             Mode = mode;
-            Name = name;
             Mask = width >= 64 ? ulong.MaxValue : (width <= 0 ? 0UL : (1UL << width) - 1);
         }
 
         public int Position { get; }
         public int Width { get; }
         public FieldMode Mode { get; }
-        public string Name { get; }
         public ulong Mask { get; }
         public ulong Stored { get; set; }
 
@@ -361,8 +351,8 @@ namespace Pelvito.Renode.Core.Structure.Registers
     internal abstract class RegisterField<T> : RegisterField, IRegisterField<T>
     {
         protected RegisterField(int position, int width, FieldMode mode, Action<T, T> readCallback, Action<T, T> writeCallback,
-            Action<T, T> changeCallback, Func<T, T> valueProviderCallback, string name)
-            : base(position, width, mode, name)
+            Action<T, T> changeCallback, Func<T, T> valueProviderCallback)
+            : base(position, width, mode)
         {
             this.readCallback = readCallback;
             this.writeCallback = writeCallback;
@@ -411,8 +401,8 @@ namespace Pelvito.Renode.Core.Structure.Registers
     internal sealed class FlagField : RegisterField<bool>, IFlagRegisterField
     {
         public FlagField(int position, FieldMode mode, Action<bool, bool> readCallback, Action<bool, bool> writeCallback,
-            Action<bool, bool> changeCallback, Func<bool, bool> valueProviderCallback, string name)
-            : base(position, 1, mode, readCallback, writeCallback, changeCallback, valueProviderCallback, name)
+            Action<bool, bool> changeCallback, Func<bool, bool> valueProviderCallback)
+            : base(position, 1, mode, readCallback, writeCallback, changeCallback, valueProviderCallback)
         {
         }
 
@@ -423,8 +413,8 @@ namespace Pelvito.Renode.Core.Structure.Registers
     internal sealed class ValueField : RegisterField<ulong>, IValueRegisterField
     {
         public ValueField(int position, int width, FieldMode mode, Action<ulong, ulong> readCallback, Action<ulong, ulong> writeCallback,
-            Action<ulong, ulong> changeCallback, Func<ulong, ulong> valueProviderCallback, string name)
-            : base(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback, name)
+            Action<ulong, ulong> changeCallback, Func<ulong, ulong> valueProviderCallback)
+            : base(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback)
         {
         }
 
@@ -436,13 +426,9 @@ namespace Pelvito.Renode.Core.Structure.Registers
     internal sealed class EnumField<TEnum> : RegisterField<TEnum>, IEnumRegisterField<TEnum> where TEnum : struct, IConvertible
     {
         public EnumField(int position, int width, FieldMode mode, Action<TEnum, TEnum> readCallback, Action<TEnum, TEnum> writeCallback,
-            Action<TEnum, TEnum> changeCallback, Func<TEnum, TEnum> valueProviderCallback, string name)
-            : base(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback, name)
+            Action<TEnum, TEnum> changeCallback, Func<TEnum, TEnum> valueProviderCallback)
+            : base(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback)
         {
-            if(Unsafe.SizeOf<TEnum>() > 8)
-            {
-                throw new ArgumentException($"{typeof(TEnum)} is wider than 64 bits");
-            }
         }
 
         protected override TEnum FromBits(ulong bits)
@@ -474,7 +460,7 @@ namespace Pelvito.Renode.Core.Structure.Registers
             Action<bool, bool> changeCallback = null, Func<bool, bool> valueProviderCallback = null,
             string name = null) where T : PeripheralRegister
         {
-            var field = new FlagField(position, mode, readCallback, writeCallback, changeCallback, valueProviderCallback, name);
+            var field = new FlagField(position, mode, readCallback, writeCallback, changeCallback, valueProviderCallback);
             register.AddField(field);
             flagField = field;
             return register;
@@ -495,7 +481,7 @@ namespace Pelvito.Renode.Core.Structure.Registers
             Action<ulong, ulong> changeCallback = null, Func<ulong, ulong> valueProviderCallback = null,
             string name = null) where T : PeripheralRegister
         {
-            var field = new ValueField(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback, name);
+            var field = new ValueField(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback);
             register.AddField(field);
             valueField = field;
             return register;
@@ -516,7 +502,7 @@ namespace Pelvito.Renode.Core.Structure.Registers
             Action<TEnum, TEnum> changeCallback = null, Func<TEnum, TEnum> valueProviderCallback = null,
             string name = null) where T : PeripheralRegister where TEnum : struct, IConvertible
         {
-            var field = new EnumField<TEnum>(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback, name);
+            var field = new EnumField<TEnum>(position, width, mode, readCallback, writeCallback, changeCallback, valueProviderCallback);
             register.AddField(field);
             enumField = field;
             return register;

@@ -77,8 +77,6 @@ namespace Pelvito.Renode.Time
             WorkMode workMode = WorkMode.Periodic, bool eventEnabled = false, bool autoUpdate = false, uint divider = 1)
         {
             clock = clockSource as VirtualClock ?? throw new ArgumentException("The clock source must be the machine's ClockSource", nameof(clockSource));
-            this.owner = owner;
-            this.localName = localName;
             this.direction = direction;
             this.workMode = workMode;
             this.eventEnabled = eventEnabled;
@@ -155,40 +153,43 @@ namespace Pelvito.Renode.Time
             }
         }
 
-        public override string ToString()
-        {
-            return $"{owner}.{localName}";
-        }
-
         // Takes `value` as the count at the current time and, if enabled, schedules the next limit event.
         private void Restart(ulong value)
         {
             Cancel();
             startValue = value;
             referenceTime = clock.NowNanoseconds;
+            baseTicks = 0;
+            ScheduleLimit();
+        }
+
+        // Schedules the limit event at the tick, counted from the reference time, where the count reaches its end (rounded up).
+        private void ScheduleLimit()
+        {
             if(!enabled || frequency == 0)
             {
                 return;
             }
-            ulong ticks;
-            if(direction == Direction.Ascending)
-            {
-                ticks = limit > value ? limit - value : 0;
-            }
-            else
-            {
-                ticks = value;
-            }
+            var ticks = TicksToLimit();
             if(ticks == 0 && workMode == WorkMode.Periodic && limit == 0)
             {
                 return; // a periodic timer with limit 0 would fire forever at the same instant
             }
-            var nanoseconds = ((UInt128)ticks * divider * NanosecondsPerSecond + frequency - 1) / frequency;
+            var nanoseconds = ((baseTicks + ticks) * divider * NanosecondsPerSecond + frequency - 1) / frequency;
             if(nanoseconds > (UInt128)(long.MaxValue - referenceTime))
             {
                 return; // beyond the end of virtual time
             }
             pending = clock.Schedule(referenceTime + (long)nanoseconds, OnLimit);
+        }
+
+        private ulong TicksToLimit()
+        {
+            if(direction == Direction.Ascending)
+            {
+                return limit > startValue ? limit - startValue : 0;
+            }
+            return startValue;
         }
 
         private ulong CurrentValue()
@@ -198,7 +199,7 @@ namespace Pelvito.Renode.Time
                 return startValue;
             }
             var elapsed = (ulong)(clock.NowNanoseconds - referenceTime);
-            var ticks128 = (UInt128)elapsed * frequency / ((UInt128)divider * NanosecondsPerSecond);
+            var ticks128 = (UInt128)elapsed * frequency / ((UInt128)divider * NanosecondsPerSecond) - baseTicks;
             if(direction == Direction.Ascending)
             {
                 if(startValue >= limit)
@@ -214,20 +215,17 @@ namespace Pelvito.Renode.Time
         private void OnLimit()
         {
             pending = null;
-            if(!enabled)
-            {
-                return;
-            }
-            var reached = direction == Direction.Ascending ? limit : 0UL;
             if(workMode == WorkMode.OneShot)
             {
-                startValue = reached;
-                referenceTime = clock.NowNanoseconds;
+                startValue = direction == Direction.Ascending ? limit : 0UL;
                 enabled = false;
             }
             else
             {
-                Restart(direction == Direction.Ascending ? 0UL : limit);
+                // wraps without moving the reference point, so the periods do not drift
+                baseTicks += TicksToLimit();
+                startValue = direction == Direction.Ascending ? 0UL : limit;
+                ScheduleLimit();
             }
             if(eventEnabled)
             {
@@ -249,11 +247,10 @@ namespace Pelvito.Renode.Time
         private ulong limit;
         private ulong startValue;
         private long referenceTime;
+        private UInt128 baseTicks; // ticks from referenceTime to the point where the count was startValue
         private VirtualClock.ScheduledEvent pending;
 
         private readonly VirtualClock clock;
-        private readonly IPeripheral owner;
-        private readonly string localName;
         private readonly Direction direction;
         private readonly WorkMode workMode;
         private readonly bool eventEnabled;
