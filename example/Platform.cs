@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Pelvito.Renode.Core;
+using Pelvito.Renode.Logging;
 using Pelvito.Renode.Peripherals.Bus;
 
 namespace Pelvito.Example
@@ -17,6 +18,16 @@ namespace Pelvito.Example
             Output = output ?? TextWriter.Null;
             Machine = new Machine();
             Machine.ResetRequested += () => Print("machine reset requested");
+            if(output != null)
+            {
+                Logger.EntryLogged += (element, level, message) =>
+                {
+                    if(element is IBusPeripheral peripheral && names.TryGetValue(peripheral, out var name))
+                    {
+                        Print($"{name}: {message}");
+                    }
+                };
+            }
 
             AddCommand("write", "write <name> <offset> <value>", args => Write(args[0], (long)ParseNumber(args[1]), (uint)ParseNumber(args[2])));
             AddCommand("read", "read <name> <offset>", args =>
@@ -59,6 +70,7 @@ namespace Pelvito.Example
             var size = peripheral is IKnownSize known ? (ulong)known.Size : 0x4000UL;
             Machine.SystemBus.Register(peripheral, address, size);
             AddAlias(name, address);
+            names[peripheral] = name;
             foreach(var property in peripheral.GetType().GetProperties().Where(p => p.PropertyType == typeof(GPIO)))
             {
                 var gpio = (GPIO)property.GetValue(peripheral);
@@ -166,6 +178,7 @@ namespace Pelvito.Example
         partial void AddRadio();
 
         private readonly Dictionary<string, ulong> addresses = new Dictionary<string, ulong>();
+        private readonly Dictionary<IBusPeripheral, string> names = new Dictionary<IBusPeripheral, string>();
         private readonly Dictionary<string, GPIO> gpios = new Dictionary<string, GPIO>();
         private readonly Dictionary<string, (string Usage, Action<string[]> Handler)> commands = new Dictionary<string, (string, Action<string[]>)>();
     }

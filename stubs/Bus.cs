@@ -245,10 +245,7 @@ namespace Pelvito.Renode.Peripherals.DMA
 
     public enum TransferType
     {
-        Byte = 1,
-        Word = 2,
-        DoubleWord = 4,
-        QuadWord = 8
+        DoubleWord = 4
     }
 
     public struct Place

@@ -33,8 +33,6 @@ namespace Pelvito.Renode.Core
 
         public SystemBus SystemBus { get; }
 
-        public int ResetRequestCount { get; private set; }
-
         public event Action ResetRequested;
 
         public IBusController GetSystemBus(IPeripheral peripheral)
@@ -44,7 +42,6 @@ namespace Pelvito.Renode.Core
 
         public void RequestReset()
         {
-            ResetRequestCount++;
             ResetRequested?.Invoke();
         }
 

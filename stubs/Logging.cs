@@ -1,6 +1,5 @@
 // Stand-in of the emulator framework (host), written from the callers in src/ — not the real framework.
 using System;
-using System.Collections.Generic;
 using Pelvito.Renode.Core;
 
 namespace Pelvito.Renode.Logging
@@ -14,13 +13,17 @@ namespace Pelvito.Renode.Logging
         Error = 3
     }
 
-    public readonly record struct LogEntry(IEmulationElement Source, LogLevel Level, string Message);
-
-    // In-memory log sink; entries record the emitting element.
+    // Hands each entry at Info level and above, with the element that logged it, to the host through EntryLogged.
     public static class Logger
     {
+        public static event Action<IEmulationElement, LogLevel, string> EntryLogged;
+
         public static void Log(this IEmulationElement element, LogLevel type, string message, params object[] args)
         {
+            if(type < LogLevel.Info)
+            {
+                return;
+            }
             string text;
             try
             {
@@ -34,10 +37,7 @@ namespace Pelvito.Renode.Logging
             {
                 text = message;
             }
-            lock(sync)
-            {
-                entries.Add(new LogEntry(element, type, text ?? string.Empty));
-            }
+            EntryLogged?.Invoke(element, type, text ?? string.Empty);
         }
 
         public static void NoisyLog(this IEmulationElement element, string message, params object[] args)
@@ -59,19 +59,5 @@ namespace Pelvito.Renode.Logging
         {
             Log(element, LogLevel.Error, message, args);
         }
-
-        public static IReadOnlyList<LogEntry> Entries
-        {
-            get
-            {
-                lock(sync)
-                {
-                    return entries.ToArray();
-                }
-            }
-        }
-
-        private static readonly object sync = new object();
-        private static readonly List<LogEntry> entries = new List<LogEntry>();
     }
 }

@@ -13,7 +13,6 @@ namespace Pelvito.Renode.Core.Structure.Registers
         Read = 1,
         Write = 2,
         Set = 4,
-        Toggle = 8,
         WriteOneToClear = 16
     }
 
@@ -128,10 +127,6 @@ namespace Pelvito.Renode.Core.Structure.Registers
                 else if((field.Mode & FieldMode.Set) != 0)
                 {
                     field.Stored = old | w;
-                }
-                else if((field.Mode & FieldMode.Toggle) != 0)
-                {
-                    field.Stored = (old ^ w) & field.Mask;
                 }
                 else if((field.Mode & FieldMode.Write) != 0)
                 {

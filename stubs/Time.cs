@@ -8,13 +8,11 @@ namespace Pelvito.Renode.Time
 {
     public enum Direction
     {
-        Ascending,
-        Descending
+        Ascending
     }
 
     public enum WorkMode
     {
-        Periodic,
         OneShot
     }
 
@@ -70,20 +68,17 @@ namespace Pelvito.Renode.Time
         }
     }
 
+    // Counts up from Value towards Limit at Frequency while enabled; at the limit it stops there and raises
+    // LimitReached. That is the one mode the models create: ascending, one-shot, limit event on, divider 1, created disabled.
     public class LimitTimer
     {
         public LimitTimer(IClockSource clockSource, ulong frequency, IPeripheral owner, string localName,
-            ulong limit = ulong.MaxValue, Direction direction = Direction.Descending, bool enabled = false,
-            WorkMode workMode = WorkMode.Periodic, bool eventEnabled = false, bool autoUpdate = false, uint divider = 1)
+            ulong limit, Direction direction, bool enabled, WorkMode workMode, bool eventEnabled,
+            bool autoUpdate = false, uint divider = 1)
         {
             clock = clockSource as VirtualClock ?? throw new ArgumentException("The clock source must be the machine's ClockSource", nameof(clockSource));
-            this.direction = direction;
-            this.workMode = workMode;
-            this.eventEnabled = eventEnabled;
-            this.divider = divider == 0 ? 1 : divider;
             initialFrequency = frequency;
             initialLimit = limit;
-            initialEnabled = enabled;
             Reset();
         }
 
@@ -94,10 +89,6 @@ namespace Pelvito.Renode.Time
             frequency = initialFrequency;
             limit = initialLimit;
             startValue = 0;
-            if(initialEnabled)
-            {
-                Enabled = true;
-            }
         }
 
         public event Action LimitReached;
@@ -153,29 +144,18 @@ namespace Pelvito.Renode.Time
             }
         }
 
-        // Takes `value` as the count at the current time and, if enabled, schedules the next limit event.
+        // Takes `value` as the count at the current time and, if enabled, schedules the limit event.
         private void Restart(ulong value)
         {
             Cancel();
             startValue = value;
             referenceTime = clock.NowNanoseconds;
-            baseTicks = 0;
-            ScheduleLimit();
-        }
-
-        // Schedules the limit event at the tick, counted from the reference time, where the count reaches its end (rounded up).
-        private void ScheduleLimit()
-        {
             if(!enabled || frequency == 0)
             {
                 return;
             }
-            var ticks = TicksToLimit();
-            if(ticks == 0 && workMode == WorkMode.Periodic && limit == 0)
-            {
-                return; // a periodic timer with limit 0 would fire forever at the same instant
-            }
-            var nanoseconds = ((baseTicks + ticks) * divider * NanosecondsPerSecond + frequency - 1) / frequency;
+            var ticks = limit > startValue ? limit - startValue : 0;
+            var nanoseconds = ((UInt128)ticks * NanosecondsPerSecond + frequency - 1) / frequency; // rounded up to the tick
             if(nanoseconds > (UInt128)(long.MaxValue - referenceTime))
             {
                 return; // beyond the end of virtual time
@@ -183,54 +163,22 @@ namespace Pelvito.Renode.Time
             pending = clock.Schedule(referenceTime + (long)nanoseconds, OnLimit);
         }
 
-        private ulong TicksToLimit()
-        {
-            if(direction == Direction.Ascending)
-            {
-                return limit > startValue ? limit - startValue : 0;
-            }
-            return startValue;
-        }
-
         private ulong CurrentValue()
         {
-            if(frequency == 0)
+            if(frequency == 0 || startValue >= limit)
             {
                 return startValue;
             }
-            var elapsed = (ulong)(clock.NowNanoseconds - referenceTime);
-            var ticks128 = (UInt128)elapsed * frequency / ((UInt128)divider * NanosecondsPerSecond) - baseTicks;
-            if(direction == Direction.Ascending)
-            {
-                if(startValue >= limit)
-                {
-                    return startValue;
-                }
-                var room = limit - startValue;
-                return ticks128 >= room ? limit : startValue + (ulong)ticks128;
-            }
-            return ticks128 >= startValue ? 0 : startValue - (ulong)ticks128;
+            var ticks = (UInt128)(ulong)(clock.NowNanoseconds - referenceTime) * frequency / NanosecondsPerSecond;
+            return ticks >= limit - startValue ? limit : startValue + (ulong)ticks;
         }
 
         private void OnLimit()
         {
             pending = null;
-            if(workMode == WorkMode.OneShot)
-            {
-                startValue = direction == Direction.Ascending ? limit : 0UL;
-                enabled = false;
-            }
-            else
-            {
-                // wraps without moving the reference point, so the periods do not drift
-                baseTicks += TicksToLimit();
-                startValue = direction == Direction.Ascending ? 0UL : limit;
-                ScheduleLimit();
-            }
-            if(eventEnabled)
-            {
-                LimitReached?.Invoke();
-            }
+            startValue = limit;
+            enabled = false;
+            LimitReached?.Invoke();
         }
 
         private void Cancel()
@@ -247,17 +195,11 @@ namespace Pelvito.Renode.Time
         private ulong limit;
         private ulong startValue;
         private long referenceTime;
-        private UInt128 baseTicks; // ticks from referenceTime to the point where the count was startValue
         private VirtualClock.ScheduledEvent pending;
 
         private readonly VirtualClock clock;
-        private readonly Direction direction;
-        private readonly WorkMode workMode;
-        private readonly bool eventEnabled;
-        private readonly uint divider;
         private readonly ulong initialFrequency;
         private readonly ulong initialLimit;
-        private readonly bool initialEnabled;
 
         private const ulong NanosecondsPerSecond = 1_000_000_000;
     }

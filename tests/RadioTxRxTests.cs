@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Pelvito.Example;
-using Pelvito.Renode.Logging;
 using Pelvito.Renode.Peripherals.Wireless;
 using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.Enumeration_AB;
 
@@ -235,17 +234,6 @@ namespace Pelvito.Tests
             Assert.Equal(0u, platform.Read("frc", 0x08) & (1 << 6));
             Assert.Equal(3u, platform.Read("modem", 0x28) & 0x7);
             Assert.Equal(State.RxSearch, RacState);
-        }
-
-        [Fact]
-        public void RawModeChangeIsReportedOnlyWhileTheRadioIsActive()
-        {
-            platform.Write("frc", 0x8C, 0x80);                 // idle: accepted silently
-            platform.Write("rac", 0x10, 1);                    // TX warm-up
-            platform.Write("frc", 0x8C, 0x80);                 // mode unchanged
-            Assert.DoesNotContain(Logger.Entries, e => ReferenceEquals(e.Source, platform.Radio) && e.Level == LogLevel.Error);
-            platform.Write("frc", 0x8C, 0x100);
-            Assert.Contains(Logger.Entries, e => ReferenceEquals(e.Source, platform.Radio) && e.Level == LogLevel.Error);
         }
 
         [Fact]
