@@ -32,7 +32,8 @@ namespace Pelvito.Renode.Core.Structure.Registers
         T RegistersCollection { get; }
     }
 
-    // Register pipeline: host-api.md §4.
+    // Register pipeline: a write stores each field by its mode, then calls the fields' write and change callbacks and the
+    // register's; a read returns the stored bits through each field's value provider.
     public abstract class PeripheralRegister
     {
         private protected PeripheralRegister(IPeripheral parent, ulong resetValue, bool softResettable, int width)

@@ -5,7 +5,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public interface IRadio : IPeripheral
     {
-        int Channel { get; set; }
         event Action<IRadio, byte[]> FrameSent;
         void ReceiveFrame(byte[] frame, IRadio sender);
     }

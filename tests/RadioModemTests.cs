@@ -18,6 +18,7 @@ namespace Pelvito.Tests
             Assert.Equal(0x25u, p.Read("agc", 0x48));             // RSSIVALID, CCA, RSSIDONE
             Assert.Equal(0x25u, p.Read("agc", 0xC0));
             Assert.Equal(0x400u, p.Read("agc", 0x08) & 0x400);    // channel busy
+            Assert.Equal(0x8000u, p.Read("modem", 0x2C) & 0x8000); // MODEM STATUS2 CCA detected
             Assert.True(p.Radio.AutomaticGainControlIRQ.IsSet);
 
             p.Write("agc", 0x2048, 0xFFFFFFFF);
@@ -26,6 +27,7 @@ namespace Pelvito.Tests
             Assert.Equal(0xA600u, p.Read("agc", 0x18));
             Assert.Equal(0x1021u, p.Read("agc", 0x48));           // RSSIVALID, RSSIDONE, CCANODET
             Assert.Equal(0u, p.Read("agc", 0x08) & 0x400);
+            Assert.Equal(0u, p.Read("modem", 0x2C) & 0x8000);
             Assert.False(p.Radio.AutomaticGainControlIRQ.IsSet);
         }
 

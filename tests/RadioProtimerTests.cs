@@ -7,7 +7,7 @@ using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.Enumeration_A
 
 namespace Pelvito.Tests
 {
-    // Protocol timer of the xG301 radio (radio.md §4.1, J2-J10); 38.4 MHz clock, PRECNTTOP 0x00256666 = 1 us ticks
+    // Protocol timer of the xG301 radio; 38.4 MHz clock, PRECNTTOP 0x00256666 = 1 us ticks
     public class RadioProtimerTests
     {
         private const long Ctrl = 0x08, Cmd = 0x0C, Status = 0x14, BaseCnt = 0x1C, WrapCnt = 0x20;
@@ -151,6 +151,7 @@ namespace Pelvito.Tests
             platform.Write("protimer", Cmd, 0x81);             // START + TOUT0START
             Assert.Equal(0x10u, platform.Read("protimer", Status) & 0x10);
             platform.Advance(48.9);
+            Assert.Equal(0x00330000u, platform.Read("protimer", 0x40));     // TOUT0CNT: 48 steps taken
             Assert.Equal(0u, platform.Read("protimer", ChannelIf));
             platform.Advance(0.2);
             Assert.Equal(1u << 27, platform.Read("protimer", ChannelIf));

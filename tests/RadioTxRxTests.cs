@@ -6,7 +6,7 @@ using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.Enumeration_A
 
 namespace Pelvito.Tests
 {
-    // RAC state machine and FRC framing of the xG301 radio (radio.md J11-J16, J19-J22)
+    // RAC state machine and FRC framing of the xG301 radio
     public class RadioTxRxTests
     {
         private static readonly byte[] RxFrame = Convert.FromHexString("07418801AABB1234");
@@ -257,11 +257,16 @@ namespace Pelvito.Tests
         [Fact]
         public void ReadyAndDoneHandshakesComplete()
         {
+            Assert.Equal(0u, platform.Read("rac", 0x8C) & (1 << 17));
+            Assert.Equal(0u, platform.Read("rac", 0xC4) & (1 << 2));
             platform.Write("rac", 0x8C, 1);
             platform.Write("rac", 0xC4, 1);
 
             Assert.Equal(1u << 17, platform.Read("rac", 0x8C) & (1 << 17));
             Assert.Equal(1u << 2, platform.Read("rac", 0xC4) & (1 << 2));
+
+            platform.Radio.Reset();
+            Assert.Equal(0u, platform.Read("rac", 0x8C) & (1 << 17));
         }
     }
 }

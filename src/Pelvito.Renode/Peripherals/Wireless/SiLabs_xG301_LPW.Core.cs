@@ -7,10 +7,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW : IDoubleWordPeripheral, IKnownSize
     {
-        public SiLabs_xG301_LPW(Machine machine, ulong protimerClockFrequency = 38_400_000)
+        public SiLabs_xG301_LPW(Machine machine)
         {
             this.machine = machine;
-            this.protimerClockFrequency = protimerClockFrequency;
 
             ProtocolTimerIRQ = new GPIO();
             ProtocolTimerSeqIRQ = new GPIO();
@@ -89,19 +88,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             UpdateInterrupts();
         }
 
-        public uint ReadRegister(RadioBlock block, long offset)
-        {
-            return ReadDoubleWord((long)block * BlockSize + offset);
-        }
-
-        public void WriteRegister(RadioBlock block, long offset, uint value)
-        {
-            WriteDoubleWord((long)block * BlockSize + offset, value);
-        }
-
         public long Size => 11 * BlockSize;
-
-        public int Channel { get; set; }
 
         public event Action<IRadio, byte[]> FrameSent;
 
@@ -177,7 +164,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         private readonly Machine machine;
-        private readonly ulong protimerClockFrequency;
         private readonly DoubleWordRegisterCollection[] registersCollections;
     }
 }

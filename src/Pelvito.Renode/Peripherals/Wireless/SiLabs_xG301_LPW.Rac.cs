@@ -6,7 +6,7 @@ using Pelvito.Renode.Time;
 
 namespace Pelvito.Renode.Peripherals.Wireless
 {
-    // RAC (radio controller): the radio state machine, TX/RX sequencing and IRadio.ReceiveFrame (radio.md §4.2, §5)
+    // RAC (radio controller): the radio state machine, TX/RX sequencing and IRadio.ReceiveFrame
     public partial class SiLabs_xG301_LPW
     {
         public void ReceiveFrame(byte[] frame, IRadio sender)
@@ -53,6 +53,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
             racState = racPreviousState1 = racPreviousState2 = racPreviousState3 = Enumeration_AB.Off;
             txEnable = false;
             rxCal = false;
+            racStart8CRequested = false;
+            racStartC4Requested = false;
         }
 
         private void RAC_RequestTx()
@@ -375,15 +377,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void eaf(bool oldValue, bool newValue)
         {
-            if(newValue)
-            {
-                this.Log(LogLevel.Debug, "RAC 0x8C start requested");
-            }
+            racStart8CRequested |= newValue;
         }
 
+        // done once the start bit has been written 1
         private bool eag(bool value)
         {
-            return true;
+            return racStart8CRequested;
         }
 
         private void eah(uint oldValue, uint newValue)
@@ -439,15 +439,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void ebe(bool oldValue, bool newValue)
         {
-            if(newValue)
-            {
-                this.Log(LogLevel.Debug, "RAC 0xC4 start requested");
-            }
+            racStartC4Requested |= newValue;
         }
 
+        // done once the start bit has been written 1
         private bool ebf(bool value)
         {
-            return true;
+            return racStartC4Requested;
         }
 
         private const double RAC_WarmUpMicroseconds = 100;
@@ -469,6 +467,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private bool rxCal;
         private bool txEnable;
+        private bool racStart8CRequested, racStartC4Requested;
         private Enumeration_AB racState, racPreviousState1, racPreviousState2, racPreviousState3;
         private LimitTimer racTimer;
         private Action racPendingAction;

@@ -408,7 +408,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             return value;
         }
 
-        // Reg4…7 carry no channel index (P:483-492): the stored value passes through
+        // Reg4…7 carry no channel index: the stored value passes through
         private void CaptureCompareChannelReg4Write(ulong oldValue, ulong newValue)
         {
         }
@@ -504,13 +504,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
             var ticks = ProtimerTakeTicks();
             if(ticks != 0 && ticks >= protimerDueTicks)
             {
-                ProtimerAdvance(ticks - 1);
+                ProtimerAdvanceCounters(ticks - 1, ref protimerBase, ref protimerWrap);
                 protimerDueTicks = ulong.MaxValue;
                 ProtimerTick();
             }
             else
             {
-                ProtimerAdvance(ticks);
+                ProtimerAdvanceCounters(ticks, ref protimerBase, ref protimerWrap);
                 protimerDueTicks = protimerDueTicks == ulong.MaxValue ? ulong.MaxValue : protimerDueTicks - ticks;
             }
         }
@@ -527,53 +527,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
             baseValue = protimerBase;
             wrap = protimerWrap;
-            ProtimerAdvanceCounters(ticks, ref baseValue, ref wrap, out _, out _);
+            ProtimerAdvanceCounters(ticks, ref baseValue, ref wrap);
             pre = (ulong)(phase / ProtimerCycle) & 0xFFFF;
         }
 
-        // Advances by `ticks` precounter overflows none of which sets a flag or raises an event
-        private void ProtimerAdvance(ulong ticks)
+        // Advances the base and wrap counters by `ticks` precounter overflows, setting no flag and raising no event
+        private void ProtimerAdvanceCounters(ulong ticks, ref ulong baseValue, ref ulong wrap)
         {
-            if(ticks == 0)
-            {
-                return;
-            }
-            ProtimerAdvanceCounters(ticks, ref protimerBase, ref protimerWrap, out var baseOverflows, out var wrapOverflows);
-            foreach(var timeout in PROTIMER_timeoutCounter)
-            {
-                if(!timeout.Field_376.Value || !timeout.Field_400.Value)
-                {
-                    continue;
-                }
-                var steps = ProtimerSourceCount(timeout.Field_398.Value, ticks, baseOverflows, wrapOverflows);
-                var left = ProtimerTimeoutLinear(timeout);
-                steps = (ulong)UInt128.Min(steps, left);
-                if(steps == 0)
-                {
-                    continue;
-                }
-                if(timeout.Field_300.Value >= steps)
-                {
-                    timeout.Field_300.Value -= steps;
-                }
-                else
-                {
-                    left -= steps;
-                    var radix = (UInt128)timeout.Field_302.Value + 1;
-                    timeout.Field_52.Value = (ulong)(left / radix);
-                    timeout.Field_300.Value = (ulong)(left % radix);
-                }
-            }
-        }
-
-        private void ProtimerAdvanceCounters(ulong ticks, ref ulong baseValue, ref ulong wrap, out ulong baseOverflows, out ulong wrapOverflows)
-        {
-            baseOverflows = 0;
+            var baseOverflows = 0UL;
             if(protimerBaseSource == Enumeration_P.PreCounterOverflow)
             {
                 baseOverflows = ProtimerCount(ref baseValue, protimerBaseTop, ticks);
             }
-            wrapOverflows = ProtimerCount(ref wrap, protimerWrapTop, ProtimerWrapInput(ticks, baseOverflows));
+            ProtimerCount(ref wrap, protimerWrapTop, ProtimerWrapInput(ticks, baseOverflows));
         }
 
         private ulong ProtimerWrapInput(ulong ticks, ulong baseOverflows)
@@ -584,21 +550,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 return ticks;
             case Enumeration_Y.BaseCounterOverflow:
                 return baseOverflows;
-            default:
-                return 0;
-            }
-        }
-
-        private static ulong ProtimerSourceCount(Enumeration_W source, ulong ticks, ulong baseOverflows, ulong wrapOverflows)
-        {
-            switch(source)
-            {
-            case Enumeration_W.PreCounterOverflow:
-                return ticks;
-            case Enumeration_W.BaseCounterOverflow:
-                return baseOverflows;
-            case Enumeration_W.WrapCounterOverflow:
-                return wrapOverflows;
             default:
                 return 0;
             }
@@ -736,12 +687,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        // Source events left until the counter reaches 0 (CNT and PCNT count down as one mixed-radix number)
-        private static UInt128 ProtimerTimeoutLinear(PROTIMER_TimeoutCounter timeout)
-        {
-            return (UInt128)timeout.Field_52.Value * ((UInt128)timeout.Field_302.Value + 1) + timeout.Field_300.Value;
-        }
-
         private static bool ProtimerInputSelected(Enumeration_R input, PROTIMER_Event ev)
         {
             return (input == Enumeration_R.TxDone && ev == PROTIMER_Event.TxDone)
@@ -840,7 +785,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             protimerBaseTop = field_239.Value;
             protimerWrapTop = field_298.Value;
             protimerPeriod = (((UInt128)field_266.Value + 1) * 65536 + field_265.Value) * ProtimerNanosecondsPerSecond;
-            protimerCounting = protimerRunning && field_264.Value == Enumeration_U.Clock && protimerClockFrequency != 0;
+            protimerCounting = protimerRunning && field_264.Value == Enumeration_U.Clock;
             if(!protimerCounting)
             {
                 return;
@@ -877,22 +822,11 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
             foreach(var timeout in PROTIMER_timeoutCounter)
             {
-                if(!timeout.Field_376.Value || !timeout.Field_400.Value)
+                // each source event steps the count, so TOUTxCNT reads the current count and a write to it takes effect
+                if(timeout.Field_376.Value && timeout.Field_400.Value)
                 {
-                    continue;
+                    next = Math.Min(next, ProtimerTicksToSourceEvents(timeout.Field_398.Value, 1));
                 }
-                // the underflow, or the match if it comes first
-                var left = ProtimerTimeoutLinear(timeout);
-                var steps = left + 1;
-                if(timeout.Field_301.Value <= timeout.Field_302.Value)
-                {
-                    var match = (UInt128)timeout.Field_53.Value * ((UInt128)timeout.Field_302.Value + 1) + timeout.Field_301.Value;
-                    if(match < left)
-                    {
-                        steps = left - match;
-                    }
-                }
-                next = Math.Min(next, ProtimerTicksToSourceEvents(timeout.Field_398.Value, (ulong)UInt128.Min(steps, ulong.MaxValue)));
             }
             for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
             {
@@ -986,7 +920,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // Time inside a precounter period is kept exactly in units of 1/(65536 * 10^9) PROTIMER clock cycles
-        private UInt128 ProtimerRate => (UInt128)protimerClockFrequency * 65536;   // units per nanosecond
+        private static UInt128 ProtimerRate => (UInt128)ProtimerClockFrequency * 65536;   // units per nanosecond
         private static UInt128 ProtimerCycle => (UInt128)65536 * ProtimerNanosecondsPerSecond;
 
         private LimitTimer protimerTimer;
@@ -1008,6 +942,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private ushort protimerRandom;
 
         private const ulong ProtimerNanosecondsPerSecond = 1_000_000_000;
+        private const ulong ProtimerClockFrequency = 38_400_000;
 
         private IFlagRegisterField field_236, field_237, field_243, field_245, field_246, field_248, field_249, field_250,
             field_251, field_253, field_254, field_255, field_257, field_258, field_259, field_260, field_261, field_262,

@@ -4,7 +4,7 @@ using Pelvito.Renode.Logging;
 
 namespace Pelvito.Renode.Peripherals.Wireless
 {
-    // FRC (frame controller): packet buffer, TX frame assembly with CRC, RX storage (radio.md §4.4, §4.5)
+    // FRC (frame controller): packet buffer, TX frame assembly with CRC, RX storage
     public partial class SiLabs_xG301_LPW
     {
         private void ResetFrc()
