@@ -22,7 +22,7 @@ namespace Pelvito.Example
             {
                 Logger.EntryLogged += (element, level, message) =>
                 {
-                    if(element is IBusPeripheral peripheral && names.TryGetValue(peripheral, out var name))
+                    if(names.TryGetValue(element, out var name))
                     {
                         Print($"{name}: {message}");
                     }
@@ -178,7 +178,7 @@ namespace Pelvito.Example
         partial void AddRadio();
 
         private readonly Dictionary<string, ulong> addresses = new Dictionary<string, ulong>();
-        private readonly Dictionary<IBusPeripheral, string> names = new Dictionary<IBusPeripheral, string>();
+        private readonly Dictionary<IEmulationElement, string> names = new Dictionary<IEmulationElement, string>();
         private readonly Dictionary<string, GPIO> gpios = new Dictionary<string, GPIO>();
         private readonly Dictionary<string, (string Usage, Action<string[]> Handler)> commands = new Dictionary<string, (string, Action<string[]>)>();
     }

@@ -818,14 +818,14 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
             if(ProtimerEventMatters(PROTIMER_Event.WrapCounterOverflow, field_295, field_291))
             {
-                next = Math.Min(next, ProtimerTicksToWrapOverflows(1));
+                next = Math.Min(next, ProtimerTicksToWrapOverflow());
             }
             foreach(var timeout in PROTIMER_timeoutCounter)
             {
                 // each source event steps the count, so TOUTxCNT reads the current count and a write to it takes effect
                 if(timeout.Field_376.Value && timeout.Field_400.Value)
                 {
-                    next = Math.Min(next, ProtimerTicksToSourceEvents(timeout.Field_398.Value, 1));
+                    next = Math.Min(next, ProtimerTicksToSourceEvent(timeout.Field_398.Value));
                 }
             }
             for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
@@ -839,16 +839,17 @@ namespace Pelvito.Renode.Peripherals.Wireless
             return next;
         }
 
-        private ulong ProtimerTicksToSourceEvents(Enumeration_W source, ulong count)
+        // Precounter overflows until the next event of a timeout counter's source
+        private ulong ProtimerTicksToSourceEvent(Enumeration_W source)
         {
             switch(source)
             {
             case Enumeration_W.PreCounterOverflow:
-                return count;
+                return 1;
             case Enumeration_W.BaseCounterOverflow:
-                return ProtimerTicksToBaseOverflows(count);
+                return ProtimerTicksToBaseOverflows(1);
             case Enumeration_W.WrapCounterOverflow:
-                return ProtimerTicksToWrapOverflows(count);
+                return ProtimerTicksToWrapOverflow();
             default:
                 return ulong.MaxValue;
             }
@@ -864,10 +865,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
             return (ulong)UInt128.Min(ticks, ulong.MaxValue);
         }
 
-        private ulong ProtimerTicksToWrapOverflows(ulong count)
+        private ulong ProtimerTicksToWrapOverflow()
         {
-            var steps = ProtimerStepsToOverflow(protimerWrap, protimerWrapTop) + (UInt128)(count - 1) * (protimerWrapTop + 1);
-            return ProtimerTicksToWrapSteps((ulong)UInt128.Min(steps, ulong.MaxValue));
+            return ProtimerTicksToWrapSteps(ProtimerStepsToOverflow(protimerWrap, protimerWrapTop));
         }
 
         // Precounter overflows until the wrap counter has counted `steps` times
