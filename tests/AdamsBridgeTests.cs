@@ -166,11 +166,21 @@ namespace Pelvito.Tests
             Assert.True(p.Adams.ErrorInterrupt.IsSet);
         }
 
-        [Fact]
-        public void ZeroizeAfterTheCommandClearsOutputsButKeepsTheSeed()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ZeroizeAfterTheCommandClearsOutputsAndTheSeed(bool fromKeyVault)
         {
             var p = new Platform();
-            WriteBytes(p, Seed, SeedBytes);
+            if(fromKeyVault)
+            {
+                Assert.True(p.Execute("keyvault 3 MldsaSeed 0x1C1D1E1F 0x18191A1B 0x14151617 0x10111213 0x0C0D0E0F 0x08090A0B 0x04050607 0x00010203"));
+                p.Write(Adams, KvReadCtrl, (3 << 1) | 1);
+            }
+            else
+            {
+                WriteBytes(p, Seed, SeedBytes);
+            }
             p.Write(Adams, Ctrl, 0x8 | 1);
 
             Assert.Equal(0x1u, p.Read(Adams, Status));
@@ -178,7 +188,25 @@ namespace Pelvito.Tests
             Assert.All(ReadWords(p, PrivKeyOut, Sk.Length / 4), w => Assert.Equal(0u, w));
 
             p.Write(Adams, Ctrl, 1);
-            Assert.Equal(Pk, ReadBytes(p, PubKey, Pk.Length));
+            Assert.Equal(MLDsaPrivateKeyParameters.FromSeed(MLDsaParameters.ml_dsa_87, new byte[32]).GetPublicKeyEncoded(), ReadBytes(p, PubKey, Pk.Length));
+        }
+
+        // KeygenAndSign with PCR_SIGN (not modelled) and Sign with EXTERNAL_MU (not supported) fail: ERROR, one error
+        // interrupt and no command-done notification.
+        [Theory]
+        [InlineData(4 | 0x10)]
+        [InlineData(2 | 0x20)]
+        public void UnsupportedSigningModeReportsAnErrorInsteadOfSigning(uint ctrl)
+        {
+            var p = new Platform();
+            WriteBytes(p, Seed, SeedBytes);
+            WriteBytes(p, PrivKeyIn, Sk);
+            WriteBytes(p, Msg, Message);
+            p.Write(Adams, Ctrl, ctrl);
+
+            Assert.Equal(0xBu, p.Read(Adams, Status));
+            Assert.Equal(1u, p.Read(Adams, ErrorCount));
+            Assert.Equal(0u, p.Read(Adams, NotifCount));
         }
 
         [Fact]

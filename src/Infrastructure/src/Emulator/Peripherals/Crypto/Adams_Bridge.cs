@@ -32,6 +32,7 @@ namespace Pelvito.Renode.Peripherals.Crypto
             Array.Clear(signature);
             Array.Clear(privKeyOut);
             Array.Clear(privKeyIn);
+            Array.Clear(mldsaSeed);
             streamedMessage.Clear();
 
             pendingCommand = MldsaCommand.None;
@@ -327,7 +328,7 @@ namespace Pelvito.Renode.Peripherals.Crypto
             if (platformConfigurationRegistersSign.Value)
             {
                 this.ErrorLog("PCR signing is not yet implemented");
-                TriggerErrorInterrupt();
+                mldsaError.Value = true;
                 return;
             }
 
@@ -466,7 +467,7 @@ namespace Pelvito.Renode.Peripherals.Crypto
         private void InjectExternalMu(MLDsaSigner signer, byte[] _)
         {
             this.Log(LogLevel.Error, "External MU mode is not currently supported");
-            TriggerErrorInterrupt();
+            mldsaError.Value = true;
         }
 
         private void HandleKvSeedRead()
