@@ -158,17 +158,20 @@ namespace Pelvito.Tests
             Assert.Equal(expected, EthosStream.Dump(platform, 0x1200, 2));
         }
 
-        // IFM 01 FE 03 64: MAX 2x2 = 100; AVERAGE 2x2 = 102 * 1 >> 2 = 25.5 -> 26; REDUCE_SUM over the 4 channels = 102
+        // IFM 01 FE 03 64: MAX 2x2 = 100; AVERAGE 2x2 = 102 * 1 >> 2 = 25.5 -> 26; REDUCE_SUM over the 4 channels = 102;
+        // with per-channel scaling (OFM precision bit 8 clear) REDUCE_SUM takes the stream's bias 1 and shift 1: 103 >> 1 -> 52
         [Theory]
-        [InlineData(0, 2, 2, 1, 2, 0, "64")]
-        [InlineData(1, 2, 2, 1, 2, 2, "1A")]
-        [InlineData(2, 1, 1, 4, 1, 0, "66")]
-        public void PoolingReducesTheInput(int mode, int width, int height, int depth, int kernel, int shift, string expected)
+        [InlineData(0, 2, 2, 1, 2, 0, 0x0101, "64")]
+        [InlineData(1, 2, 2, 1, 2, 2, 0x0101, "1A")]
+        [InlineData(2, 1, 1, 4, 1, 0, 0x0101, "66")]
+        [InlineData(2, 1, 1, 4, 1, 0, 0x0001, "34")]
+        public void PoolingReducesTheInput(int mode, int width, int height, int depth, int kernel, int shift, int ofmPrecision, string expected)
         {
             var platform = new Platform();
             EthosStream.Load(platform, 0x1000, "01FE0364");
-            var stream = new EthosStream().FeatureMaps(true, width, height, depth, 1, 1, 1, shift)
-                .Cmd0(0x114, 0x0101).Cmd0(0x120, kernel - 1).Cmd0(0x121, kernel - 1).Cmd0(0x005, mode).Cmd0(0x000, 1);
+            EthosStream.Load(platform, 0x2400, "01000000000100000001");   // bias 1 (40 bits), scale 1 (32 bits), shift 1
+            var stream = new EthosStream().FeatureMaps(true, width, height, depth, 1, 1, 1, shift).Cmd1(0x022, 0x2400).Cmd1(0x023, 10)
+                .Cmd0(0x114, ofmPrecision).Cmd0(0x120, kernel - 1).Cmd0(0x121, kernel - 1).Cmd0(0x005, mode).Cmd0(0x000, 1);
             Assert.Equal(0x00010022u, stream.Run(platform, Npu));
             Assert.Equal(expected, EthosStream.Dump(platform, 0x1200, 1));
         }

@@ -1448,7 +1448,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 PoolMode.ReduceSum => RescaleMode.ShiftOnly,
                 _ => throw new UnreachableException()
             };
-            if(rescaleMode == RescaleMode.Normal && (commandRegisters.OfmPrecision & 0x100) == 0 && !TryUpdateBiasScaleShiftStream())
+            if((rescaleMode == RescaleMode.Normal || rescaleMode == RescaleMode.ShiftOnly) && (commandRegisters.OfmPrecision & 0x100) == 0 && !TryUpdateBiasScaleShiftStream())
             {
                 return false;
             }
