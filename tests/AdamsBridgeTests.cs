@@ -199,7 +199,6 @@ namespace Pelvito.Tests
         public void UnsupportedSigningModeReportsAnErrorInsteadOfSigning(uint ctrl)
         {
             var p = new Platform();
-            WriteBytes(p, Seed, SeedBytes);
             WriteBytes(p, PrivKeyIn, Sk);
             WriteBytes(p, Msg, Message);
             p.Write(Adams, Ctrl, ctrl);
