@@ -475,7 +475,7 @@ namespace Pelvito.Renode.Peripherals.Crypto
             this.Log(LogLevel.Debug, "Key Vault seed read triggered from entry {0}", keyvaultReadEntry.Value);
             if (keyVault.TryGetKey((uint)keyvaultReadEntry.Value, out var key, Caliptra_KeyVault.DestinationCode.MldsaSeed))
             {
-                for (int i = 0; i < 8; ++i)
+                for (int i = 0; i < MLDSA_SEED_SIZE_WORDS; ++i)
                 {
                     mldsaSeed[mldsaSeed.Length - i - 1] = key[i];
                 }
@@ -528,7 +528,7 @@ namespace Pelvito.Renode.Peripherals.Crypto
         private readonly uint[] privKeyOut = new uint[PrivKeyWords];
         private readonly uint[] privKeyIn = new uint[PrivKeyWords];
         private readonly uint[] verifyResult = new uint[16];
-        private readonly uint[] mldsaSeed = new uint[8];
+        private readonly uint[] mldsaSeed = new uint[MLDSA_SEED_SIZE_WORDS];
 
         private readonly List<byte> streamedMessage = new ();
         
