@@ -193,7 +193,7 @@ namespace Pelvito.Renode.Peripherals.Crypto
             Registers.ErrorInternalInterruptCount.Define(this).WithValueField(0, 32, out errorCount, name: "cnt"); // Read & Write
             Registers.NotifCmdDoneInterruptCount.Define(this).WithValueField(0, 32, out notificationCount, name: "cnt"); // Read & Write
             Registers.ErrorInternalInterruptCountIncrement.Define(this).WithTag("pulse", 0, 32); // Write
-            Registers.NotificationCmdDoneIntrruptCountIncrement.Define(this).WithTag("pulse", 0, 32); // Write
+            Registers.NotificationCmdDoneInterruptCountIncrement.Define(this).WithTag("pulse", 0, 32); // Write
 
             // MLKEM Control / Status (only the READY bit)
 
@@ -668,7 +668,7 @@ namespace Pelvito.Renode.Peripherals.Crypto
             ErrorInternalInterruptCount = 0x8200,
             NotifCmdDoneInterruptCount = 0x8280,
             ErrorInternalInterruptCountIncrement = 0x8300,
-            NotificationCmdDoneIntrruptCountIncrement = 0x8304,
+            NotificationCmdDoneInterruptCountIncrement = 0x8304,
             // MLKEM Control Interface
             MlkemName = 0x9000,
             MlkemVersion = 0x9008,
