@@ -271,7 +271,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             new DoubleWordRegister(this, 0x00000000)
             .WithFlag(0, out en_en_bit, FieldMode.Read | FieldMode.Write, name: "En",
                 readCallback: (_, __) => { },
-                writeCallback: (a, b) => En_En_Write(a, b),
+                writeCallback: (oldValue, newValue) => En_En_Write(oldValue, newValue),
                 valueProviderCallback: _ => en_en_bit.Value
             )
             .WithFlag(1, out en_disabling_bit, FieldMode.Read, name: "Disabling",
@@ -351,17 +351,17 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             )
             .WithReservedBits(31, 1)
             .WithReadCallback((_, __) => { })
-            .WithWriteCallback((a, __) => Cfg_Write_WithHook(a, __))
+            .WithWriteCallback((oldValue, newValue) => Cfg_Write_WithHook(oldValue, newValue))
             ;
 
         protected DoubleWordRegister GenerateCmdRegister() =>
             new DoubleWordRegister(this, 0x00000000)
             .WithEnumField<DoubleWordRegister, CMD_CLEAR>(0, 1, out cmd_clear_bit, FieldMode.Write, name: "Clear",
-                writeCallback: (a, __) => Cmd_Clear_Write(a, __)
+                writeCallback: (oldValue, newValue) => Cmd_Clear_Write(oldValue, newValue)
             )
             .WithReservedBits(1, 31)
             .WithReadCallback((_, __) => { })
-            .WithWriteCallback((a, __) => Cmd_Write_WithHook(a, __))
+            .WithWriteCallback((oldValue, newValue) => Cmd_Write_WithHook(oldValue, newValue))
             ;
 
         protected DoubleWordRegister GenerateStatusRegister() =>
@@ -404,7 +404,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             )
             .WithReservedBits(5, 27)
             .WithReadCallback((_, __) => { })
-            .WithWriteCallback((a, __) => If_Write(a, __))
+            .WithWriteCallback((oldValue, newValue) => If_Write(oldValue, newValue))
             ;
 
         protected DoubleWordRegister GenerateIenRegister() =>
@@ -436,13 +436,13 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             )
             .WithReservedBits(5, 27)
             .WithReadCallback((_, __) => { })
-            .WithWriteCallback((a, __) => Ien_Write(a, __))
+            .WithWriteCallback((oldValue, newValue) => Ien_Write(oldValue, newValue))
             ;
 
         protected DoubleWordRegister GenerateLockRegister() =>
             new DoubleWordRegister(this, UnlockKey)
             .WithValueField(0, 16, out lock_lockkey_field, FieldMode.Write, name: "Lockkey",
-                writeCallback: (a, __) => Lock_Lockkey_Write(a, __)
+                writeCallback: (oldValue, newValue) => Lock_Lockkey_Write(oldValue, newValue)
             )
             .WithReservedBits(16, 16)
             .WithReadCallback((_, __) => { })
@@ -460,22 +460,22 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             .WithWriteCallback((_, __) => { })
             ;
 
-        private void En_En_Write(bool a, bool b)
+        private void En_En_Write(bool oldValue, bool newValue)
         {
-            if(status_lock_bit.Value == STATUS_LOCK.LOCKED && a != b)
+            if(status_lock_bit.Value == STATUS_LOCK.LOCKED && oldValue != newValue)
             {
                 this.Log(LogLevel.Warning, "WDOG{0}: write to EN ignored, register is locked", instance);
-                en_en_bit.Value = a;
+                en_en_bit.Value = oldValue;
                 return;
             }
 
-            if(!a && b)
+            if(!oldValue && newValue)
             {
                 Logger.DebugLog(this, "WDOG{0} enabled", instance);
                 InitializeEnergyModeHooks();
                 ScheduleNextEvent();
             }
-            else if(a && !b)
+            else if(oldValue && !newValue)
             {
                 Logger.DebugLog(this, "WDOG{0} disabled", instance);
                 timer.Enabled = false;
@@ -487,7 +487,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             }
         }
 
-        protected void Cfg_Write_WithHook(uint a, uint b)
+        protected void Cfg_Write_WithHook(uint oldValue, uint newValue)
         {
             if(status_lock_bit.Value == STATUS_LOCK.LOCKED)
             {
@@ -495,9 +495,9 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             }
         }
 
-        private void Cmd_Clear_Write(CMD_CLEAR a, CMD_CLEAR b)
+        private void Cmd_Clear_Write(CMD_CLEAR oldValue, CMD_CLEAR newValue)
         {
-            if(b != CMD_CLEAR.CLEARED)
+            if(newValue != CMD_CLEAR.CLEARED)
             {
                 return;
             }
@@ -529,7 +529,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             ScheduleNextEvent();
         }
 
-        protected void Cmd_Write_WithHook(uint a, uint b)
+        protected void Cmd_Write_WithHook(uint oldValue, uint newValue)
         {
             if(status_lock_bit.Value == STATUS_LOCK.LOCKED)
             {
@@ -537,25 +537,25 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             }
         }
 
-        private void If_Write(uint a, uint b)
+        private void If_Write(uint oldValue, uint newValue)
         {
-            if(a != b)
+            if(oldValue != newValue)
             {
                 UpdateInterrupts();
             }
         }
 
-        private void Ien_Write(uint a, uint b)
+        private void Ien_Write(uint oldValue, uint newValue)
         {
-            if(a != b)
+            if(oldValue != newValue)
             {
                 UpdateInterrupts();
             }
         }
 
-        private void Lock_Lockkey_Write(ulong a, ulong b)
+        private void Lock_Lockkey_Write(ulong oldValue, ulong newValue)
         {
-            status_lock_bit.Value = b == UnlockKey ? STATUS_LOCK.UNLOCKED : STATUS_LOCK.LOCKED;
+            status_lock_bit.Value = newValue == UnlockKey ? STATUS_LOCK.UNLOCKED : STATUS_LOCK.LOCKED;
         }
 
         private void WDOG_Reset()
