@@ -351,7 +351,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             )
             .WithReservedBits(31, 1)
             .WithReadCallback((_, __) => { })
-            .WithWriteCallback((oldValue, newValue) => Cfg_Write_WithHook(oldValue, newValue))
+            .WithWriteCallback((oldValue, newValue) => Cfg_Write(oldValue, newValue))
             ;
 
         protected DoubleWordRegister GenerateCmdRegister() =>
@@ -361,7 +361,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             )
             .WithReservedBits(1, 31)
             .WithReadCallback((_, __) => { })
-            .WithWriteCallback((oldValue, newValue) => Cmd_Write_WithHook(oldValue, newValue))
+            .WithWriteCallback((oldValue, newValue) => Cmd_Write(oldValue, newValue))
             ;
 
         protected DoubleWordRegister GenerateStatusRegister() =>
@@ -487,7 +487,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             }
         }
 
-        protected void Cfg_Write_WithHook(uint oldValue, uint newValue)
+        protected void Cfg_Write(uint oldValue, uint newValue)
         {
             if(status_lock_bit.Value == STATUS_LOCK.LOCKED)
             {
@@ -529,7 +529,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             ScheduleNextEvent();
         }
 
-        protected void Cmd_Write_WithHook(uint oldValue, uint newValue)
+        protected void Cmd_Write(uint oldValue, uint newValue)
         {
             if(status_lock_bit.Value == STATUS_LOCK.LOCKED)
             {
