@@ -184,8 +184,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
 
         private ulong GetTimeoutCycles()
         {
-            uint selector = (uint)cfg_persel_field.Value;
-            return ((1UL << (3 + (int)selector)) + 1);
+            return (1UL << (3 + (int)cfg_persel_field.Value)) + 1;
         }
 
         private ulong GetWarnCycles()
@@ -196,8 +195,7 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
                 return 0;
             }
 
-            uint selector = (uint)cfg_persel_field.Value;
-            return ((ulong)((1L << (3 + (int)selector)) * (uint)warnsel) / 4 + 1);
+            return (1UL << (3 + (int)cfg_persel_field.Value)) * (ulong)warnsel / 4 + 1;
         }
 
         private ulong GetWindowCycles()
@@ -208,14 +206,13 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
                 return 0;
             }
 
-            uint selector = (uint)cfg_persel_field.Value;
-            return ((ulong)((1L << (3 + (int)selector)) * (uint)winsel) / 8 + 1);
+            return (1UL << (3 + (int)cfg_persel_field.Value)) * (ulong)winsel / 8 + 1;
         }
 
         private bool RefreshClockFrequency()
         {
             // the instance's clock is 32.768kHz by default and may be redirected through the CMU
-            ulong newFrequency = (ulong)(Cmu != null ? (long)Cmu.WdogClockFrequency(instance) : (long)WdogDefaultFrequency);
+            ulong newFrequency = Cmu != null ? Cmu.WdogClockFrequency(instance) : WdogDefaultFrequency;
             // 0 Hz reads as a stopped clock (WDOG{i}CLKCTRL.CLKSEL=DISABLED); there is no meaningful timer period to apply,
             // so the timer keeps its current frequency and the caller decides whether to keep the watchdog enabled
             if(newFrequency == 0)
@@ -253,9 +250,8 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             WDOG_Reset();
         }
 
-        protected DoubleWordRegister GenerateIpversionRegister()
-        {
-            var register = new DoubleWordRegister(this, 0x00000001)
+        protected DoubleWordRegister GenerateIpversionRegister() =>
+            new DoubleWordRegister(this, 0x00000001)
             .WithValueField(0, 32, out ipversion_ipversion_field, FieldMode.Read, name: "Ipversion",
                 readCallback: (_, __) => { },
                 valueProviderCallback: _ => ipversion_ipversion_field.Value
@@ -263,9 +259,6 @@ namespace Pelvito.Renode.Peripherals.Miscellaneous.SiLabs
             .WithReadCallback((_, __) => { })
             .WithWriteCallback((_, __) => { })
             ;
-
-            return register;
-        }
 
         protected DoubleWordRegister GenerateEnRegister() =>
             new DoubleWordRegister(this, 0x00000000)
