@@ -19,7 +19,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW: IBusPeripheral, IRadio, INetworkInterface, ISiLabs_ProtocolTimer, ISiLabs_PacketTraceSniffer
     {
-        private Pelvito.Renode.Core.Structure.Registers.DoubleWordRegisterCollection BuildLpw0PortalRegistersCollection()
+        private DoubleWordRegisterCollection BuildLpw0PortalRegistersCollection()
         {
             var registersMap = new Dictionary<long, DoubleWordRegister>
             {
