@@ -18,7 +18,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
             RFREME_REG_J_6 = 0x14,
         }
 
-        // spelled "Fsm" by the FSW mailbox builder
         private enum FsmMailboxRegisters : long
         {
             REG_J_1 = 0x00,
