@@ -16,14 +16,14 @@ namespace Pelvito.Renode.Peripherals.Wireless
             Mode0PortalF3 = 0x08,
             Mode0PortalF4 = 0x0C,
             Mode0PortalF5 = 0x10,
-            Mode0PortalF6 = 0x14,
-            Mode0PortalF7 = 0x18,
-            Mode0PortalF8 = 0x1C,
-            Mode0PortalF9 = 0x20,
-            Mode0PortalF10 = 0x24,
-            Mode0PortalF11 = 0x28,
-            Mode0PortalF12 = 0x2C,
-            Mode0PortalF13 = 0x30,
+            Value0 = 0x14,
+            Value1 = 0x18,
+            Value2 = 0x1C,
+            Value3 = 0x20,
+            Value4 = 0x24,
+            Value5 = 0x28,
+            Value6 = 0x2C,
+            Value7 = 0x30,
         }
     }
 }

@@ -31,28 +31,28 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithReservedBits(1, 31)
                     .WithFlag(0, FieldMode.Read, valueProviderCallback: _ => LPW0PORTAL_PowerUpAck, name: "REG_F_3_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF6, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value0, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[0], FieldMode.Read | FieldMode.Write, name: "REG_F_6_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF7, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value1, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[1], FieldMode.Read | FieldMode.Write, name: "REG_F_7_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF8, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value2, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[2], FieldMode.Read | FieldMode.Write, name: "REG_F_8_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF9, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value3, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[3], FieldMode.Read | FieldMode.Write, name: "REG_F_9_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF10, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value4, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[4], FieldMode.Read | FieldMode.Write, name: "REG_F_10_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF11, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value5, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[5], FieldMode.Read | FieldMode.Write, name: "REG_F_11_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF12, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value6, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[6], FieldMode.Read | FieldMode.Write, name: "REG_F_12_FIELD_1")
                 },
-                {(long)LPW0PORTAL_Registers.Mode0PortalF13, new DoubleWordRegister(this)
+                {(long)LPW0PORTAL_Registers.Value7, new DoubleWordRegister(this)
                     .WithValueField(0, 32, out LPW0PORTAL_ValueFields[7], FieldMode.Read | FieldMode.Write, name: "REG_F_13_FIELD_1")
                 },
                 {(long)LPW0PORTAL_Registers.Mode0PortalF4, new DoubleWordRegister(this)
