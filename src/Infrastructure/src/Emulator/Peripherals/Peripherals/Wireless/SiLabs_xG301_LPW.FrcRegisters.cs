@@ -178,8 +178,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(29, FieldMode.Read | FieldMode.Write, name: "REG_C_27_FIELD_30")
                     .WithFlag(30, FieldMode.Read | FieldMode.Write, name: "REG_C_27_FIELD_31")
                     .WithFlag(31, FieldMode.Read | FieldMode.Write, name: "REG_C_27_FIELD_32")
-                    .WithChangeCallback((_, __) => {  CleanupAndResetModem();
-            })},
+                    .WithChangeCallback((_, __) => CleanupAndResetModem())
+                },
                 {0x6C, new DoubleWordRegister(this, 0x0)
                     .WithFlag(0, out regC28Field1, FieldMode.Read | FieldMode.Write, name: "REG_C_28_FIELD_1")
                     .WithFlag(1, out regC28Field2, FieldMode.Read | FieldMode.Write, name: "REG_C_28_FIELD_2")
@@ -213,8 +213,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(29, FieldMode.Read | FieldMode.Write, name: "REG_C_28_FIELD_30")
                     .WithFlag(30, FieldMode.Read | FieldMode.Write, name: "REG_C_28_FIELD_31")
                     .WithFlag(31, FieldMode.Read | FieldMode.Write, name: "REG_C_28_FIELD_32")
-                    .WithChangeCallback((_, __) => {  CleanupAndResetModem();
-            })},
+                    .WithChangeCallback((_, __) => CleanupAndResetModem())
+                },
                 {0xB4, new DoubleWordRegister(this, 0x0)
                     .WithFlag(0, out regC42Field1, name: "REG_C_42_FIELD_1")
                     .WithFlag(1, out regC42Field2, name: "REG_C_42_FIELD_2")
@@ -248,9 +248,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(29, FieldMode.Read | FieldMode.Write, name: "REG_C_42_FIELD_30")
                     .WithFlag(30, FieldMode.Read | FieldMode.Write, name: "REG_C_42_FIELD_31")
                     .WithFlag(31, FieldMode.Read | FieldMode.Write, name: "REG_C_42_FIELD_32")
-                    .WithChangeCallback((_, __) => {  UpdateInternalDemodForProtocol();
-        ZeroFrameDetectTimeoutCounter();
-            })},
+                    .WithChangeCallback((_, __) =>
+                    {
+                        UpdateInternalDemodForProtocol();
+                        ZeroFrameDetectTimeoutCounter();
+                    })
+                },
                 {0xB8, new DoubleWordRegister(this, 0x0)
                     .WithFlag(0, out regC43Field1, name: "REG_C_43_FIELD_1")
                     .WithFlag(1, out regC43Field2, name: "REG_C_43_FIELD_2")
@@ -284,29 +287,31 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(29, FieldMode.Read | FieldMode.Write, name: "REG_C_43_FIELD_30")
                     .WithFlag(30, FieldMode.Read | FieldMode.Write, name: "REG_C_43_FIELD_31")
                     .WithFlag(31, FieldMode.Read | FieldMode.Write, name: "REG_C_43_FIELD_32")
-                    .WithChangeCallback((_, __) => {  UpdateInternalDemodForProtocol();
-        ZeroFrameDetectTimeoutCounter();
-            })},
+                    .WithChangeCallback((_, __) =>
+                    {
+                        UpdateInternalDemodForProtocol();
+                        ZeroFrameDetectTimeoutCounter();
+                    })
+                },
                 {0x8C, new DoubleWordRegister(this, 0x0)
                     .WithValueField(0, 2, FieldMode.Read | FieldMode.Write, name: "REG_C_33_FIELD_1")
-                    .WithEnumField<DoubleWordRegister, Enumeration_I>(2, 3, out regC33Field2, FieldMode.Read | FieldMode.Write, writeCallback: (_, val) => {  if(val == Enumeration_I.Exclusive && (WCnt[(int)Mode.RX] == 1)) { Panic("REG_C_33_FIELD_3 should be in READ_ONLY mode when packetTrace is enabled"); }}, name: "REG_C_33_FIELD_2")
+                    .WithEnumField<DoubleWordRegister, Enumeration_I>(2, 3, out regC33Field2, FieldMode.Read | FieldMode.Write, writeCallback: (_, val) => { if(val == Enumeration_I.Exclusive && (WCnt[(int)Mode.RX] == 1)) { Panic("REG_C_33_FIELD_3 should be in READ_ONLY mode when packetTrace is enabled"); }}, name: "REG_C_33_FIELD_2")
                     .WithFlag(5, out regC33Field3, FieldMode.Read | FieldMode.Write, name: "REG_C_33_FIELD_3")
                     .WithReservedBits(6, 1)
-                    .WithEnumField<DoubleWordRegister, Enumeration_J>(7, 2, out regC33Field4, FieldMode.Read | FieldMode.Write, writeCallback: (o, n) => {  if(n != o && (BcMode == Mode.RX || BcMode == Mode.TX)) { Panic($"{FRC_RegName} register cannot be changed during {BcMode.ToString()} mode"); }}, name: "REG_C_33_FIELD_4")
+                    .WithEnumField<DoubleWordRegister, Enumeration_J>(7, 2, out regC33Field4, FieldMode.Read | FieldMode.Write, writeCallback: (o, n) => { if(n != o && (BcMode == Mode.RX || BcMode == Mode.TX)) { Panic($"{FRC_RegName} register cannot be changed during {BcMode} mode"); }}, name: "REG_C_33_FIELD_4")
                     .WithReservedBits(9, 4)
                     .WithFlag(13, FieldMode.Read | FieldMode.Write, name: "REG_C_33_FIELD_5")
                     .WithReservedBits(14, 32 - 14)
                     .WithChangeCallback((_, __) => UpdateInterrupts())
                 },
                 {0x90, new DoubleWordRegister(this, 0x0)
-                    .WithValueField(0, 32, FieldMode.Read, valueProviderCallback: _ => {  return (ulong)FrameLength;
-            }, name: "REG_C_34_FIELD_1")
+                    .WithValueField(0, 32, FieldMode.Read, valueProviderCallback: _ => (ulong)FrameLength, name: "REG_C_34_FIELD_1")
                 },
                 {0xD0, new DoubleWordRegister(this, 0x0)
                     .WithValueField(0, 12, out regC49Field1, name: "REG_C_49_FIELD_1")
-                    .WithValueField(12, 6, out regC49Field2, FieldMode.Read | FieldMode.Write, writeCallback: (_, val) => {  DSSS1_UPDATE();}, name: "REG_C_49_FIELD_2")
+                    .WithValueField(12, 6, out regC49Field2, FieldMode.Read | FieldMode.Write, writeCallback: (_, __) => DSSS1_UPDATE(), name: "REG_C_49_FIELD_2")
                     .WithReservedBits(18, 6)
-                    .WithFlag(24, out regC49Field3, writeCallback: (_, val) => {  if(val) {DSSS1_PREAMBLE();} }, name: "REG_C_49_FIELD_3")
+                    .WithFlag(24, out regC49Field3, writeCallback: (_, val) => { if(val) {DSSS1_PREAMBLE();} }, name: "REG_C_49_FIELD_3")
                     .WithFlag(25, out regC49Field4, FieldMode.Write, name: "REG_C_49_FIELD_4")
                     .WithReservedBits(26, 6)
                 },
@@ -333,14 +338,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithChangeCallback((_, __) => ConfigureIrCalibration())
                 },
                 {0x88, new DoubleWordRegister(this, 0x0)
-                    .WithValueField(0, 9, writeCallback: (_, val) => {  AGC_IRQ();}, name: "REG_C_32_FIELD_1")
+                    .WithValueField(0, 9, writeCallback: (_, __) => AGC_IRQ(), name: "REG_C_32_FIELD_1")
                     .WithReservedBits(9, 32 - 9)
                     .WithChangeCallback((_, __) => UpdateInterrupts())
                 },
             };
 
-            for(var packetInfoIndex = 0; packetInfoIndex < 4; packetInfoIndex++) {
-                var currentIndex = packetInfoIndex;
+            for(var currentIndex = 0; currentIndex < FRC_frameDescriptor.Length; currentIndex++) {
                 registersMap.Add(0x110 + 0x4 * currentIndex,
                     new DoubleWordRegister(this, 0x0)
                     .WithValueField(0, 8, out FRC_frameDescriptor[currentIndex].C32Field2, FieldMode.Read | FieldMode.Write, name: "REG_C_32_FIELD_2")
