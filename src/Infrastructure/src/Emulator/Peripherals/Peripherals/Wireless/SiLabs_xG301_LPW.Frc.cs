@@ -11,17 +11,17 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             Array.Clear(packetBuffer);
             Array.Clear(WCnt);
-            BcMode = Mode.Idle;
+            BcMode = FRC_RadioMode.Idle;
             FrameLength = 0;
         }
 
         private void FRC_OnRacStateChanged(Enumeration_AB state)
         {
-            BcMode = RAC_IsTxState(state) ? Mode.TX : RAC_IsRxState(state) ? Mode.RX : Mode.Idle;
+            BcMode = RAC_IsTxState(state) ? FRC_RadioMode.TX : RAC_IsRxState(state) ? FRC_RadioMode.RX : FRC_RadioMode.Idle;
             regC3Field2.Value = state == Enumeration_AB.Tx;
             if(state != Enumeration_AB.Tx)
             {
-                WCnt[(int)Mode.TX] = 0;
+                WCnt[(int)FRC_RadioMode.TX] = 0;
             }
         }
 
@@ -80,14 +80,14 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
             FrameLength = total;
             regC8Field1.Value = (ulong)total;
-            WCnt[(int)Mode.TX] = total;
+            WCnt[(int)FRC_RadioMode.TX] = total;
             return frame;
         }
 
         private void FRC_StoreRxFrame(byte[] frame)
         {
             regC3Field3.Value = true;
-            WCnt[(int)Mode.RX] = frame.Length;
+            WCnt[(int)FRC_RadioMode.RX] = frame.Length;
             if(!regC49Field4.Value)
             {
                 var start = Math.Min((int)regC49Field1.Value, frame.Length);
@@ -105,7 +105,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private void FRC_EndRxFrame()
         {
             regC3Field3.Value = false;
-            WCnt[(int)Mode.RX] = 0;
+            WCnt[(int)FRC_RadioMode.RX] = 0;
         }
 
         private void FRC_CheckPacketBufferThreshold()
@@ -249,7 +249,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private readonly FrcFrameDescriptor[] FRC_frameDescriptor =
             { new FrcFrameDescriptor(), new FrcFrameDescriptor(), new FrcFrameDescriptor(), new FrcFrameDescriptor() };
 
-        private Mode BcMode;
+        private FRC_RadioMode BcMode;
         private readonly int[] WCnt = new int[3];
         private const string FRC_RegName = "RAWCTRL";
         private int FrameLength;
@@ -261,7 +261,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             public IFlagRegisterField C32Field4, C32Field5, C32Field7, C32Field8, C32Field9;
         }
 
-        private enum Mode
+        private enum FRC_RadioMode
         {
             Idle = 0,
             RX = 1,

@@ -295,10 +295,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 },
                 {0x8C, new DoubleWordRegister(this, 0x0)
                     .WithValueField(0, 2, FieldMode.Read | FieldMode.Write, name: "REG_C_33_FIELD_1")
-                    .WithEnumField<DoubleWordRegister, Enumeration_I>(2, 3, out regC33Field2, FieldMode.Read | FieldMode.Write, writeCallback: (_, val) => { if(val == Enumeration_I.Exclusive && (WCnt[(int)Mode.RX] == 1)) { Panic("REG_C_33_FIELD_3 should be in READ_ONLY mode when packetTrace is enabled"); }}, name: "REG_C_33_FIELD_2")
+                    .WithEnumField<DoubleWordRegister, Enumeration_I>(2, 3, out regC33Field2, FieldMode.Read | FieldMode.Write, writeCallback: (_, val) => { if(val == Enumeration_I.Exclusive && (WCnt[(int)FRC_RadioMode.RX] == 1)) { Panic("REG_C_33_FIELD_3 should be in READ_ONLY mode when packetTrace is enabled"); }}, name: "REG_C_33_FIELD_2")
                     .WithFlag(5, out regC33Field3, FieldMode.Read | FieldMode.Write, name: "REG_C_33_FIELD_3")
                     .WithReservedBits(6, 1)
-                    .WithEnumField<DoubleWordRegister, Enumeration_J>(7, 2, out regC33Field4, FieldMode.Read | FieldMode.Write, writeCallback: (o, n) => { if(n != o && (BcMode == Mode.RX || BcMode == Mode.TX)) { Panic($"{FRC_RegName} register cannot be changed during {BcMode} mode"); }}, name: "REG_C_33_FIELD_4")
+                    .WithEnumField<DoubleWordRegister, Enumeration_J>(7, 2, out regC33Field4, FieldMode.Read | FieldMode.Write, writeCallback: (o, n) => { if(n != o && (BcMode == FRC_RadioMode.RX || BcMode == FRC_RadioMode.TX)) { Panic($"{FRC_RegName} register cannot be changed during {BcMode} mode"); }}, name: "REG_C_33_FIELD_4")
                     .WithReservedBits(9, 4)
                     .WithFlag(13, FieldMode.Read | FieldMode.Write, name: "REG_C_33_FIELD_5")
                     .WithReservedBits(14, 32 - 14)
