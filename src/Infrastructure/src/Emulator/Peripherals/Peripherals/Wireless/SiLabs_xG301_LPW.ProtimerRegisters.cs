@@ -433,20 +433,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 .WithFlag(24, out field_251, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_3")
                 .WithReservedBits(25, 0x7)
                 );
-            var i0 = 0x100U;
-            var i1 = i0 - 0x100;
-            var i2 = 0x104U - 0x100;
-            var i3 = 0x108U - 0x100;
-            var i4 = 0x10CU - 0x100;
-            var i5 = 0x110U - 0x100;
-            var i6 = 0x114U - 0x100;
-            var i7 = 0x118U - 0x100;
-            var i8 = 0x11CU - 0x100;
-            var i9 = 0x20U;
-            for (int i = 0; i < 12; i++)
+            for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
             {
                 var index = i;
-                tmp.Add(((uint)i0 + i9 * i + (uint)i1), new DoubleWordRegister(this, 0x0U)
+                tmp.Add(0x100U + 0x20U * i, new DoubleWordRegister(this, 0x0U)
                     .WithFlag(0, out PROTIMER_captureCompareChannel[i].Field_56, FieldMode.Read | FieldMode.Write, name: "REG_H_27_FIELD_4")
                     .WithEnumField<DoubleWordRegister, Enumeration_Q>(1, 0x2, out PROTIMER_captureCompareChannel[i].Field_232, FieldMode.Read | FieldMode.Write, name: "REG_H_27_FIELD_5")
                     .WithFlag(3, out PROTIMER_captureCompareChannel[i].Field_303, FieldMode.Read | FieldMode.Write, name: "REG_H_27_FIELD_6")
@@ -463,32 +453,32 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithValueField(25, 0x2, FieldMode.Read | FieldMode.Write, name: "REG_H_27_FIELD_16")
                     .WithReservedBits(27, 0x5)
                     .WithWriteCallback((oldValue, newValue) => CaptureCompareChannelReg0Written(index, oldValue, newValue)));
-                tmp.Add(((uint)i0 + i9 * i + (uint)i2), new DoubleWordRegister(this, 0x0u)
+                tmp.Add(0x104U + 0x20U * i, new DoubleWordRegister(this, 0x0u)
                     .WithValueField(0, 0x10, out PROTIMER_captureCompareChannel[i].Field_304, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_17",
                         writeCallback: (oldValue, newValue) => CaptureCompareChannelReg1Write(index, oldValue, newValue),
                         valueProviderCallback: value => CaptureCompareChannelReg1Value(index, value))
                     .WithReservedBits(16, 0x10)
                     );
-                tmp.Add(((uint)i0 + i9 * i + (uint)i3), new DoubleWordRegister(this, 0x0U)
+                tmp.Add(0x108U + 0x20U * i, new DoubleWordRegister(this, 0x0U)
                     .WithValueField(0, 0x20, out PROTIMER_captureCompareChannel[i].Field_44, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_18",
                         writeCallback: (oldValue, newValue) => CaptureCompareChannelReg2Write(index, oldValue, newValue),
                         valueProviderCallback: value => CaptureCompareChannelReg2Value(index, value))
                     );
-                tmp.Add(((uint)i0 + i9 * i + (uint)i4), new DoubleWordRegister(this, 0x0U)
+                tmp.Add(0x10CU + 0x20U * i, new DoubleWordRegister(this, 0x0U)
                     .WithValueField(0, 0x20, out PROTIMER_captureCompareChannel[i].Field_407, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_19",
                         writeCallback: (oldValue, newValue) => CaptureCompareChannelReg3Write(index, oldValue, newValue),
                         valueProviderCallback: value => CaptureCompareChannelReg3Value(index, value))
                     );
-                tmp.Add(((uint)i0 + i9 * i + (uint)i5), new DoubleWordRegister(this, 0x0U)
+                tmp.Add(0x110U + 0x20U * i, new DoubleWordRegister(this, 0x0U)
                     .WithValueField(0, 0x20, out PROTIMER_captureCompareChannel[i].Field_405, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_20", writeCallback: CaptureCompareChannelReg4Write, valueProviderCallback: CaptureCompareChannelReg4Value)
                     );
-                tmp.Add(((uint)i0 + i9 * i + (uint)i6), new DoubleWordRegister(this, 0x0U)
+                tmp.Add(0x114U + 0x20U * i, new DoubleWordRegister(this, 0x0U)
                     .WithValueField(0, 0x20, out PROTIMER_captureCompareChannel[i].Field_404, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_21", writeCallback: CaptureCompareChannelReg5Write, valueProviderCallback: CaptureCompareChannelReg5Value)
                     );
-                tmp.Add(((uint)i0 + i9 * i + (uint)i7), new DoubleWordRegister(this, 0x0U)
+                tmp.Add(0x118U + 0x20U * i, new DoubleWordRegister(this, 0x0U)
                     .WithValueField(0, 0x20, out PROTIMER_captureCompareChannel[i].Field_42, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_22", writeCallback: CaptureCompareChannelReg6Write, valueProviderCallback: CaptureCompareChannelReg6Value)
                     );
-                tmp.Add(((uint)i0 + i9 * i + (uint)i8), new DoubleWordRegister(this, 0x0U)
+                tmp.Add(0x11CU + 0x20U * i, new DoubleWordRegister(this, 0x0U)
                     .WithValueField(0, 0x20, out PROTIMER_captureCompareChannel[i].Field_41, FieldMode.Write | FieldMode.Read, name: "REG_H_27_FIELD_23", writeCallback: CaptureCompareChannelReg7Write, valueProviderCallback: CaptureCompareChannelReg7Value)
                     );
             }
