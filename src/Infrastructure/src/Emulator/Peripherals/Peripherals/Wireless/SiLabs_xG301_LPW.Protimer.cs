@@ -796,7 +796,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             if(ticks != ulong.MaxValue)
             {
                 protimerDueTicks = ticks;
-                var nanoseconds = ((UInt128)ticks * protimerPeriod - protimerPhase + ProtimerRate - 1) / ProtimerRate;
+                var nanoseconds = (ticks * protimerPeriod - protimerPhase + ProtimerRate - 1) / ProtimerRate;
                 limit = (ulong)UInt128.Clamp(nanoseconds, 1, ulong.MaxValue);
             }
             protimerTimer.Value = 0;
