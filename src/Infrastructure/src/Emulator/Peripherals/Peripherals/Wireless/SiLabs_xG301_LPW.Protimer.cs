@@ -36,19 +36,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
             for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
             {
                 var channel = PROTIMER_captureCompareChannel[i];
-                if(!channel.Field_56.Value || channel.Field_232.Value != Enumeration_Q.Capture || !ProtimerInputSelected(channel.Field_50.Value, ev))
+                if(!channel.Enable.Value || channel.Mode.Value != Enumeration_Q.Capture || !ProtimerInputSelected(channel.InputSelect.Value, ev))
                 {
                     continue;
                 }
-                if(channel.Field_51.Value)
+                if(channel.CaptureValid.Value)
                 {
-                    SetFlags(channel.Field_233, channel.Field_393);
+                    SetFlags(channel.CaptureOverflowFlag, channel.SeqCaptureOverflowFlag);
                 }
-                channel.Field_304.Value = pre;
-                channel.Field_44.Value = protimerBase;
-                channel.Field_407.Value = protimerWrap;
-                channel.Field_51.Value = true;
-                SetFlags(channel.Field_155, channel.Field_390);
+                channel.PreValue.Value = pre;
+                channel.BaseValue.Value = protimerBase;
+                channel.WrapValue.Value = protimerWrap;
+                channel.CaptureValid.Value = true;
+                SetFlags(channel.Flag, channel.SeqFlag);
                 ProtimerMatrixEvent(PROTIMER_Event.CaptureCompare0 + i);
             }
             ProtimerMatrixEvent(ev);
@@ -374,7 +374,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void CaptureCompareChannelReg0Written(int index, uint oldValue, uint newValue)
         {
-            PROTIMER_captureCompareChannel[index].Field_51.Value = false;
+            PROTIMER_captureCompareChannel[index].CaptureValid.Value = false;
             ProtimerReschedule();
         }
 
@@ -462,17 +462,17 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             ProtimerSync();
             var timeout = PROTIMER_timeoutCounter[index];
-            timeout.Field_300.Value = timeout.Field_302.Value;
-            timeout.Field_52.Value = timeout.Field_54.Value;
-            timeout.Field_376.Value = true;
-            timeout.Field_400.Value = timeout.Field_399.Value == Enumeration_W.Disabled;
+            timeout.PrescalerCount.Value = timeout.PrescalerTop.Value;
+            timeout.Count.Value = timeout.CountTop.Value;
+            timeout.Running.Value = true;
+            timeout.Synced.Value = timeout.SyncSource.Value == Enumeration_W.Disabled;
             ProtimerReschedule();
         }
 
         private void ProtimerTimeoutStop(int index)
         {
             ProtimerSync();
-            PROTIMER_timeoutCounter[index].Field_376.Value = false;
+            PROTIMER_timeoutCounter[index].Running.Value = false;
             ProtimerReschedule();
         }
 
@@ -610,11 +610,11 @@ namespace Pelvito.Renode.Peripherals.Wireless
             {
                 var channel = PROTIMER_captureCompareChannel[i];
                 if(ProtimerCompareArmed(channel)
-                    && (!channel.Field_303.Value || channel.Field_304.Value == 0)
-                    && (!channel.Field_43.Value || channel.Field_44.Value == protimerBase)
-                    && (!channel.Field_406.Value || channel.Field_407.Value == protimerWrap))
+                    && (!channel.PreMatchEnable.Value || channel.PreValue.Value == 0)
+                    && (!channel.BaseMatchEnable.Value || channel.BaseValue.Value == protimerBase)
+                    && (!channel.WrapMatchEnable.Value || channel.WrapValue.Value == protimerWrap))
                 {
-                    SetFlags(channel.Field_155, channel.Field_390);
+                    SetFlags(channel.Flag, channel.SeqFlag);
                     ProtimerMatrixEvent(PROTIMER_Event.CaptureCompare0 + i);
                 }
             }
@@ -635,20 +635,20 @@ namespace Pelvito.Renode.Peripherals.Wireless
             for(var i = 0; i < PROTIMER_timeoutCounter.Length; i++)
             {
                 var timeout = PROTIMER_timeoutCounter[i];
-                if(!timeout.Field_376.Value)
+                if(!timeout.Running.Value)
                 {
                     continue;
                 }
-                if(timeout.Field_400.Value)
+                if(timeout.Synced.Value)
                 {
-                    if(timeout.Field_398.Value == source)
+                    if(timeout.Source.Value == source)
                     {
                         ProtimerTimeoutStep(i);
                     }
                 }
-                else if(timeout.Field_399.Value == source)
+                else if(timeout.SyncSource.Value == source)
                 {
-                    timeout.Field_400.Value = true;
+                    timeout.Synced.Value = true;
                 }
             }
             ProtimerMatrixEvent(ev);
@@ -657,32 +657,32 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private void ProtimerTimeoutStep(int index)
         {
             var timeout = PROTIMER_timeoutCounter[index];
-            if(timeout.Field_300.Value > 0)
+            if(timeout.PrescalerCount.Value > 0)
             {
-                timeout.Field_300.Value--;
+                timeout.PrescalerCount.Value--;
             }
             else
             {
-                timeout.Field_300.Value = timeout.Field_302.Value;
-                if(timeout.Field_52.Value > 0)
+                timeout.PrescalerCount.Value = timeout.PrescalerTop.Value;
+                if(timeout.Count.Value > 0)
                 {
-                    timeout.Field_52.Value--;
+                    timeout.Count.Value--;
                 }
                 else
                 {
-                    SetFlags(timeout.Field_401, timeout.Field_395);
+                    SetFlags(timeout.UnderflowFlag, timeout.SeqUnderflowFlag);
                     ProtimerMatrixEvent(PROTIMER_Event.Timeout0Underflow + index);
-                    if(timeout.Field_232.Value == Enumeration_V.OneShot)
+                    if(timeout.Mode.Value == Enumeration_V.OneShot)
                     {
-                        timeout.Field_376.Value = false;
+                        timeout.Running.Value = false;
                         return;
                     }
-                    timeout.Field_52.Value = timeout.Field_54.Value;
+                    timeout.Count.Value = timeout.CountTop.Value;
                 }
             }
-            if(timeout.Field_52.Value == timeout.Field_53.Value && timeout.Field_300.Value == timeout.Field_301.Value)
+            if(timeout.Count.Value == timeout.CountCompare.Value && timeout.PrescalerCount.Value == timeout.PrescalerCompare.Value)
             {
-                SetFlags(timeout.Field_230, timeout.Field_391);
+                SetFlags(timeout.MatchFlag, timeout.SeqMatchFlag);
                 ProtimerMatrixEvent(PROTIMER_Event.Timeout0Match + index);
             }
         }
@@ -696,8 +696,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private static bool ProtimerCompareArmed(PROTIMER_CaptureCompareChannel channel)
         {
-            return channel.Field_56.Value && channel.Field_232.Value == Enumeration_Q.Compare
-                && (channel.Field_303.Value || channel.Field_43.Value || channel.Field_406.Value);
+            return channel.Enable.Value && channel.Mode.Value == Enumeration_Q.Compare
+                && (channel.PreMatchEnable.Value || channel.BaseMatchEnable.Value || channel.WrapMatchEnable.Value);
         }
 
         private void ProtimerMatrixEvent(PROTIMER_Event ev)
@@ -766,7 +766,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             var source = (Enumeration_W)(ev - PROTIMER_Event.PreCounterOverflow + 1);
             foreach(var timeout in PROTIMER_timeoutCounter)
             {
-                if(timeout.Field_376.Value && !timeout.Field_400.Value && timeout.Field_399.Value == source)
+                if(timeout.Running.Value && !timeout.Synced.Value && timeout.SyncSource.Value == source)
                 {
                     return true;
                 }
@@ -823,15 +823,15 @@ namespace Pelvito.Renode.Peripherals.Wireless
             foreach(var timeout in PROTIMER_timeoutCounter)
             {
                 // each source event steps the count, so TOUTxCNT reads the current count and a write to it takes effect
-                if(timeout.Field_376.Value && timeout.Field_400.Value)
+                if(timeout.Running.Value && timeout.Synced.Value)
                 {
-                    next = Math.Min(next, ProtimerTicksToSourceEvent(timeout.Field_398.Value));
+                    next = Math.Min(next, ProtimerTicksToSourceEvent(timeout.Source.Value));
                 }
             }
             for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
             {
                 var channel = PROTIMER_captureCompareChannel[i];
-                if(ProtimerCompareArmed(channel) && ProtimerEventMatters(PROTIMER_Event.CaptureCompare0 + i, channel.Field_155, channel.Field_390))
+                if(ProtimerCompareArmed(channel) && ProtimerEventMatters(PROTIMER_Event.CaptureCompare0 + i, channel.Flag, channel.SeqFlag))
                 {
                     next = Math.Min(next, ProtimerTicksToCompare(channel));
                 }
@@ -888,21 +888,21 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private ulong ProtimerTicksToCompare(PROTIMER_CaptureCompareChannel channel)
         {
             var ticks = 1UL;
-            if(channel.Field_303.Value && channel.Field_304.Value != 0)
+            if(channel.PreMatchEnable.Value && channel.PreValue.Value != 0)
             {
                 return ulong.MaxValue;
             }
-            if(channel.Field_43.Value)
+            if(channel.BaseMatchEnable.Value)
             {
-                var target = channel.Field_44.Value;
+                var target = channel.BaseValue.Value;
                 var baseTicks = protimerBaseSource == Enumeration_P.PreCounterOverflow
                     ? ProtimerStepsTo(protimerBase, target, protimerBaseTop)
                     : (protimerBase == target ? 1 : ulong.MaxValue);
                 ticks = Math.Max(ticks, baseTicks);
             }
-            if(channel.Field_406.Value)
+            if(channel.WrapMatchEnable.Value)
             {
-                var target = channel.Field_407.Value;
+                var target = channel.WrapValue.Value;
                 ulong wrapTicks;
                 if(protimerWrapSource == Enumeration_Y.Disabled
                     || (protimerWrap == target && ProtimerTicksToWrapSteps(1) > 1))
@@ -1050,20 +1050,21 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private class PROTIMER_TimeoutCounter
         {
-            public IEnumRegisterField<Enumeration_W> Field_398, Field_399;
-            public IEnumRegisterField<Enumeration_V> Field_232;
-            public IFlagRegisterField Field_376, Field_400, Field_401, Field_402, Field_230, Field_231,
-                Field_395, Field_396, Field_391, Field_392;
-            public IValueRegisterField Field_300, Field_52, Field_302, Field_54, Field_301, Field_53;
+            public IEnumRegisterField<Enumeration_W> Source, SyncSource;
+            public IEnumRegisterField<Enumeration_V> Mode;
+            public IFlagRegisterField Running, Synced, UnderflowFlag, UnderflowInterruptEnable, MatchFlag, MatchInterruptEnable,
+                SeqUnderflowFlag, SeqUnderflowInterruptEnable, SeqMatchFlag, SeqMatchInterruptEnable;
+            public IValueRegisterField PrescalerCount, Count, PrescalerTop, CountTop, PrescalerCompare, CountCompare;
         }
 
         private class PROTIMER_CaptureCompareChannel
         {
-            public IFlagRegisterField Field_56, Field_303, Field_43, Field_406, Field_51, Field_155, Field_154, Field_233,
-                Field_234, Field_390, Field_389, Field_393, Field_394;
-            public IEnumRegisterField<Enumeration_Q> Field_232;
-            public IEnumRegisterField<Enumeration_R> Field_50;
-            public IValueRegisterField Field_304, Field_44, Field_407, Field_405, Field_404, Field_42, Field_41;
+            public IFlagRegisterField Enable, PreMatchEnable, BaseMatchEnable, WrapMatchEnable, CaptureValid, Flag, InterruptEnable,
+                CaptureOverflowFlag, CaptureOverflowInterruptEnable, SeqFlag, SeqInterruptEnable, SeqCaptureOverflowFlag,
+                SeqCaptureOverflowInterruptEnable;
+            public IEnumRegisterField<Enumeration_Q> Mode;
+            public IEnumRegisterField<Enumeration_R> InputSelect;
+            public IValueRegisterField PreValue, BaseValue, WrapValue, Field_405, Field_404, Field_42, Field_41;
         }
     }
 }
