@@ -290,8 +290,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithFlag(31, name: "REG_G_81_FIELD_6")
                 },
             };
-            var registers = new DoubleWordRegisterCollection(this, registersMap);
-            return registers;
+            return new DoubleWordRegisterCollection(this, registersMap);
         }
     }
 }
