@@ -13,9 +13,9 @@ using Pelvito.Renode.Peripherals.Miscellaneous.SiLabs;
 
 namespace Pelvito.Renode.Peripherals.Wireless {
     public partial class SiLabs_xG301_LPW : IBusPeripheral, IRadio, Pelvito.Renode.Peripherals.Network.INetworkInterface, ISiLabs_ProtocolTimer, ISiLabs_PacketTraceSniffer {
-        private Pelvito.Renode.Core.Structure.Registers.DoubleWordRegisterCollection BuildCyclicRedundancyCheckRegistersCollection() {
+        private DoubleWordRegisterCollection BuildCyclicRedundancyCheckRegistersCollection() {
             var registersMap = new Dictionary<long, DoubleWordRegister>();
-            registersMap.Add((long)0x8, new DoubleWordRegister(this, 0x0)
+            registersMap.Add(0x8, new DoubleWordRegister(this, 0x0)
                 .WithFlag(0, FieldMode.Read | FieldMode.Write, name: "REG_B_3_FIELD_1")
                 .WithFlag(1, FieldMode.Read | FieldMode.Write, name: "REG_B_3_FIELD_2")
                 .WithEnumField(2, 2, out field_47, FieldMode.Read | FieldMode.Write, name: "REG_B_3_FIELD_3")

@@ -6,7 +6,7 @@ using Pelvito.Renode.Peripherals.Miscellaneous.SiLabs;
 
 namespace Pelvito.Renode.Peripherals.Wireless
 {
-    public partial class SiLabs_xG301_LPW : Pelvito.Renode.Peripherals.Bus.IBusPeripheral, IPeripheral, Pelvito.Renode.Core.IEmulationElement, Pelvito.Renode.Core.IAnalyzable, IRadio, Pelvito.Renode.Peripherals.Network.INetworkInterface, Pelvito.Renode.Peripherals.Miscellaneous.SiLabs.ISiLabs_ProtocolTimer, Pelvito.Renode.Peripherals.Miscellaneous.SiLabs.ISiLabs_PacketTraceSniffer
+    public partial class SiLabs_xG301_LPW : IBusPeripheral, IPeripheral, IEmulationElement, IAnalyzable, IRadio, Pelvito.Renode.Peripherals.Network.INetworkInterface, ISiLabs_ProtocolTimer, ISiLabs_PacketTraceSniffer
     {
         private DoubleWordRegisterCollection BuildRadioControllerRegistersCollection()
         {
@@ -52,7 +52,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             registersMap.Add(0x98L, new DoubleWordRegister(this, 0x0, true).WithReservedBits(0, 9).WithFlag(9, FieldMode.Read | FieldMode.Write, name: "REG_I_37_FIELD_1").WithReservedBits(10, 10).WithFlag(20, out this.field_370, FieldMode.Read | FieldMode.Write, name: "REG_I_37_FIELD_2").WithReservedBits(21, 11));
             registersMap.Add(0x218L, new DoubleWordRegister(this, 0x80, true).WithFlag(0, FieldMode.Read | FieldMode.Write, name: "REG_I_85_FIELD_1").WithEnumField(1, 1, out this.field_368, FieldMode.Read | FieldMode.Write, name: "REG_I_85_FIELD_2").WithReservedBits(2, 2).WithFlag(4, FieldMode.Read | FieldMode.Write, name: "REG_I_85_FIELD_3").WithEnumField(5, 1, out this.field_369, FieldMode.Read | FieldMode.Write, name: "REG_I_85_FIELD_4").WithValueField(6, 3, FieldMode.Read | FieldMode.Write, name: "REG_I_85_FIELD_5").WithReservedBits(9, 7).WithValueField(16, 3, FieldMode.Read | FieldMode.Write, name: "REG_I_85_FIELD_6").WithReservedBits(19, 13));
             registersMap.Add(0x170L, new DoubleWordRegister(this, 0x3FC0201, true).WithFlag(0, FieldMode.Read | FieldMode.Write, name: "REG_I_60_FIELD_1").WithFlag(1, FieldMode.Read | FieldMode.Write, name: "REG_I_60_FIELD_2").WithValueField(2, 8, FieldMode.Read | FieldMode.Write, name: "REG_I_60_FIELD_3").WithValueField(10, 8, FieldMode.Read | FieldMode.Write, name: "REG_I_60_FIELD_4").WithValueField(18, 8, FieldMode.Read | FieldMode.Write, name: "REG_I_60_FIELD_5").WithReservedBits(26, 5).WithFlag(31, FieldMode.Read | FieldMode.Write, name: "REG_I_60_FIELD_6"));
-            return new Pelvito.Renode.Core.Structure.Registers.DoubleWordRegisterCollection(this, registersMap);
+            return new DoubleWordRegisterCollection(this, registersMap);
         }
     }
 }
