@@ -1613,8 +1613,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             var derivedKernelHeight = (kernelHeight + dilationHeight - 1) / dilationHeight;
             var derivedKernelWidth = (kernelWidth + dilationWidth - 1) / dilationWidth;
             var derivedKernelDepth = isDepthwise ? 1 : inputDepth;
-            var weightsPerOutputChannel = derivedKernelWidth * derivedKernelDepth;
-            var weightsPerBlockRow = derivedKernelHeight * weightsPerOutputChannel;
+            var weightsPerKernelRow = derivedKernelWidth * derivedKernelDepth;
+            var weightsPerOutputChannel = derivedKernelHeight * weightsPerKernelRow;
             long[] decodedInput = null;
             if(upscale == ARM_EthosCommon.IfmUpscaleMode.None)
             {
@@ -1624,28 +1624,28 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
             for(int oc = 0; oc < outputDepth; oc++)
             {
-                var weights = this.weights.AsSpan(oc * weightsPerBlockRow, weightsPerBlockRow);
+                var weights = this.weights.AsSpan(oc * weightsPerOutputChannel, weightsPerOutputChannel);
 
-                for(int col = 0; col < outputHeight; col++)
+                for(int row = 0; row < outputHeight; row++)
                 {
-                    for(int row = 0; row < outputWidth; row++)
+                    for(int column = 0; column < outputWidth; column++)
                     {
                         long acc = 0;
-                        for(int co = 0; co * dilationHeight < kernelHeight; co++)
+                        for(int kernelY = 0; kernelY * dilationHeight < kernelHeight; kernelY++)
                         {
-                            for(int ci = 0; ci * dilationWidth < kernelWidth; ci++)
+                            for(int kernelX = 0; kernelX * dilationWidth < kernelWidth; kernelX++)
                             {
-                                var inputCol = -paddingTop + col * strideY + co * dilationHeight;
-                                var inputRow = -paddingLeft + row * strideX + ci * dilationWidth;
-                                if(inputCol < 0 || inputCol >= inputHeight || inputRow < 0 || inputRow >= inputWidth)
+                                var inputY = -paddingTop + row * strideY + kernelY * dilationHeight;
+                                var inputX = -paddingLeft + column * strideX + kernelX * dilationWidth;
+                                if(inputY < 0 || inputY >= inputHeight || inputX < 0 || inputX >= inputWidth)
                                     continue;
-                                var inputPixelOffset = decodedInput == null ? 0 : (inputCol * inputWidth + inputRow) * inputDepth;
-                                var weightOffset = co * weightsPerOutputChannel + ci * derivedKernelDepth;
+                                var inputPixelOffset = decodedInput == null ? 0 : (inputY * inputWidth + inputX) * inputDepth;
+                                var weightOffset = kernelY * weightsPerKernelRow + kernelX * derivedKernelDepth;
                                 if(isDepthwise)
                                 {
                                     long nextInput = decodedInput != null
                                         ? decodedInput[inputPixelOffset + oc]
-                                        : GetUpscaledFeatureMapValue(input, inputCol, inputRow, oc, upscale);
+                                        : GetUpscaledFeatureMapValue(input, inputY, inputX, oc, upscale);
                                     int nextWeight = weights[weightOffset];
                                     acc += nextInput * nextWeight;
                                 }
@@ -1655,16 +1655,16 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                                     if(decodedInput != null)
                                     {
                                         var inputSlice = decodedInput.AsSpan(inputPixelOffset, inputDepth);
-                                        long nextInput0 = 0, nextInput1 = 0, nextInput2 = 0, nextInput3 = 0;
+                                        long partialSum0 = 0, partialSum1 = 0, partialSum2 = 0, partialSum3 = 0;
                                         int i = 0;
                                         for(; i <= inputSlice.Length - 4; i += 4)
                                         {
-                                            nextInput0 += inputSlice[i + 0] * weightSlice[i + 0];
-                                            nextInput1 += inputSlice[i + 1] * weightSlice[i + 1];
-                                            nextInput2 += inputSlice[i + 2] * weightSlice[i + 2];
-                                            nextInput3 += inputSlice[i + 3] * weightSlice[i + 3];
+                                            partialSum0 += inputSlice[i + 0] * weightSlice[i + 0];
+                                            partialSum1 += inputSlice[i + 1] * weightSlice[i + 1];
+                                            partialSum2 += inputSlice[i + 2] * weightSlice[i + 2];
+                                            partialSum3 += inputSlice[i + 3] * weightSlice[i + 3];
                                         }
-                                        acc = acc + nextInput0 + nextInput1 + nextInput2 + nextInput3;
+                                        acc = acc + partialSum0 + partialSum1 + partialSum2 + partialSum3;
                                         for(; i < inputSlice.Length; i++)
                                         {
                                             acc += inputSlice[i] * weightSlice[i];
@@ -1674,7 +1674,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                                     {
                                         for(int ic = 0; ic < weightSlice.Length; ic++)
                                         {
-                                            long nextInput = GetUpscaledFeatureMapValue(input, inputCol, inputRow, ic, upscale);
+                                            long nextInput = GetUpscaledFeatureMapValue(input, inputY, inputX, ic, upscale);
                                             acc += nextInput * weightSlice[ic];
                                         }
                                     }
@@ -1683,7 +1683,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         }
 
                         acc = Accumulate(0, acc, accumulatorBits);
-                        if(!WriteAccumulator(output, col, row, oc, acc, RescaleMode.Normal, activation))
+                        if(!WriteAccumulator(output, row, column, oc, acc, RescaleMode.Normal, activation))
                         {
                             return false;
                         }
