@@ -1846,7 +1846,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             weightStream = new List<int>();
             var endOfStream = false;
 
-            var currSliceZirc = new List<uint>();
+            var currPalette = new List<uint>();
             uint currPaletteSize = 0;
             uint currDBits = 0;
             uint currPaletteSkew = 0;
@@ -1864,7 +1864,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     }
                     else if(zDiv < 4 || zDiv == 0b110)
                     {
-                        var output_slice_length = encodedStream.ReadAsUInt32(15) + 1;
+                        var sliceLength = encodedStream.ReadAsUInt32(15) + 1;
                         var wDiv = encodedStream.ReadAsByte(3);
                         if(wDiv == 0b110)
                         {
@@ -1883,11 +1883,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
                             currDBits = encodedStream.ReadAsByte(3) + 2u;
 
-                            currSliceZirc.Clear();
+                            currPalette.Clear();
                             for(var i = 0; i < currPaletteSize; i++)
                             {
                                 var paletteValue = encodedStream.ReadAsUInt32(currDBits);
-                                currSliceZirc.Add(paletteValue);
+                                currPalette.Add(paletteValue);
                             }
                         }
                         else if(weightStream.Count == 0)
@@ -1896,10 +1896,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                             return false;
                         }
 
-                        for(var i = 0; i < output_slice_length;)
+                        for(var i = 0; i < sliceLength;)
                         {
                             if(!TryParseWeightChunk(encodedStream, zDiv, wDiv, currPaletteSize,
-                                currDBits, output_slice_length, newPalette, wTruncate, out var nextWeightIndices, out var zRuns))
+                                currDBits, sliceLength, newPalette, wTruncate, out var nextWeightIndices, out var zRuns))
                             {
                                 return false;
                             }
@@ -1930,13 +1930,13 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                                 var val = nextWeightIndices[iteratorIndex];
                                 ulong valueFromLut = 0;
 
-                                if(val < (ulong)currPaletteSize)
+                                if(val < currPaletteSize)
                                 {
-                                    valueFromLut = (ulong)(currSliceZirc[(int)val]);
+                                    valueFromLut = currPalette[(int)val];
                                 }
                                 else
                                 {
-                                    valueFromLut = (ulong)(val - currPaletteSize + currPaletteSkew);
+                                    valueFromLut = val - currPaletteSize + currPaletteSkew;
                                 }
 
                                 var finalValue = (int)((valueFromLut & 0x1) == 1 ? -((long)valueFromLut >> 1) : ((long)valueFromLut >> 1));
@@ -2046,14 +2046,14 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
                     var zeros = encodedStream.ReadAsUInt32(numberOfOnesInZerosBits);
 
-                    var tempVariable = 0;
+                    var zerosBitIndex = 0;
                     for(var zerosIterator = 0; zerosIterator < bitsPerWeightIndex && decodedWeightCount < wCount; zerosIterator++)
                     {
                         var tempPrecedingZeros = 0u;
                         if(((wiField >> zerosIterator) & 0x1) == 1)
                         {
-                            tempPrecedingZeros = 1 + ((zeros >> tempVariable) & 0x1);
-                            tempVariable++;
+                            tempPrecedingZeros = 1 + ((zeros >> zerosBitIndex) & 0x1);
+                            zerosBitIndex++;
                         }
 
                         wq += tempPrecedingZeros;
@@ -2108,22 +2108,22 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             var yStrideIsTwo = BitHelper.GetValue(commandRegisters.KernelStride, 2, 1) == 1;
             var kernelHeightMinus1 = commandRegisters.KernelHeightM1;
             var kernelWidthMinus1 = commandRegisters.KernelWidthM1;
-            var STRIDE_X_MSB = (ushort)BitHelper.GetValue(commandRegisters.KernelStride, 3, 1);
-            var STRIDE_Y_MSB = (ushort)BitHelper.GetValue(commandRegisters.KernelStride, 4, 1);
-            var derivedKernelHeight = kernelHeightMinus1 + (1 << STRIDE_Y_MSB) >> STRIDE_Y_MSB;
-            var derivedKernelWidth = kernelWidthMinus1 + (1 << STRIDE_X_MSB) >> STRIDE_X_MSB;
+            var dilationXShift = BitHelper.GetValue(commandRegisters.KernelStride, 3, 1);
+            var dilationYShift = BitHelper.GetValue(commandRegisters.KernelStride, 4, 1);
+            var derivedKernelHeight = kernelHeightMinus1 + (1 << dilationYShift) >> dilationYShift;
+            var derivedKernelWidth = kernelWidthMinus1 + (1 << dilationXShift) >> dilationXShift;
 
-            int ofmDepthMinus1 = commandRegisters.OfmDepthM1 + 1;
-            var ifmDepthMinus1 = commandRegisters.IfmDepthM1 + 1;
-            var ofmBlockDepthMinus1 = commandRegisters.OfmBlkDepthM1 + 1;
+            int ofmDepth = commandRegisters.OfmDepthM1 + 1;
+            var ifmDepth = commandRegisters.IfmDepthM1 + 1;
+            var ofmBlockDepth = commandRegisters.OfmBlkDepthM1 + 1;
 
-            var ACCUMULATOR_BUFFER_WIDTH = BitHelper.GetValue(commandRegisters.KernelStride, 5, 1) == 1 ? 4 : 8;
-            int denseRepresentationXStride = ACCUMULATOR_BUFFER_WIDTH >> (int)STRIDE_X_MSB;
-            int denseRepresentationYStride = ACCUMULATOR_BUFFER_WIDTH >> (int)STRIDE_Y_MSB;
-            var derivedKernelDepth = isDepthwise ? 1 : ifmDepthMinus1;
+            var accumulatorBufferWidth = BitHelper.GetValue(commandRegisters.KernelStride, 5, 1) == 1 ? 4 : 8;
+            int denseRepresentationXStride = accumulatorBufferWidth >> dilationXShift;
+            int denseRepresentationYStride = accumulatorBufferWidth >> dilationYShift;
+            var derivedKernelDepth = isDepthwise ? 1 : ifmDepth;
 
             weightTensor = new int[
-                checked(ofmDepthMinus1 * derivedKernelHeight * derivedKernelWidth * derivedKernelDepth)
+                checked(ofmDepth * derivedKernelHeight * derivedKernelWidth * derivedKernelDepth)
             ];
 
             var inputPrecision = BitHelper.GetValue(commandRegisters.IfmPrecision, 2, 2);
@@ -2134,12 +2134,12 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
 
             var consideredInputPrecision = inputPrecision == 0 ? 8 : 16;
-            var ifmDepthStride = (int)((yStrideIsTwo || consideredInputPrecision == 16) ? 16 : 32);
+            var ifmDepthStride = (yStrideIsTwo || consideredInputPrecision == 16) ? 16 : 32;
 
             int iter = 0;
-            for(int ofmDZ = 0; ofmDZ < ofmDepthMinus1; ofmDZ += ofmBlockDepthMinus1)
+            for(int ofmDZ = 0; ofmDZ < ofmDepth; ofmDZ += ofmBlockDepth)
             {
-                for(int idZ = 0; idZ < (isDepthwise ? 1 : ifmDepthMinus1); idZ += ifmDepthStride)
+                for(int idZ = 0; idZ < (isDepthwise ? 1 : ifmDepth); idZ += ifmDepthStride)
                 {
                     for(int dRYoff = 0; dRYoff < derivedKernelHeight; dRYoff += denseRepresentationYStride)
                     {
@@ -2164,11 +2164,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                                 cacheLineDerivedKernelWeights = (cacheLineDerivedKernelWeights + 3) / 4 * 4;
                             }
 
-                            int localIdZ = Math.Min(16, ifmDepthMinus1 - idZ);
+                            int localIdZ = Math.Min(16, ifmDepth - idZ);
 
                             for(int dRY = 0; dRY < (yStrideIsTwo && !isDepthwise ? localIdZ : 1); dRY += 8)
                             {
-                                for(int ofmZ = 0; ofmZ < Math.Min(ofmBlockDepthMinus1, ofmDepthMinus1 - ofmDZ); ofmZ += 8)
+                                for(int ofmZ = 0; ofmZ < Math.Min(ofmBlockDepth, ofmDepth - ofmDZ); ofmZ += 8)
                                 {
                                     for(int byteIdx = 0; byteIdx < cacheLineDerivedKernelWeights; byteIdx++)
                                     {
@@ -2185,7 +2185,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                                                     int yIdx = dRYoff + yOffset;
                                                     int ifmZIdx = idZ + yDilatedKernelOffset + ifmZ;
                                                     int ofmZIdx = ofmDZ + ofmZ + ofmZInner;
-                                                    if(yOffset >= innerRepresentationYStride || ifmZIdx >= ifmDepthMinus1 || ofmZIdx >= ofmDepthMinus1)
+                                                    if(yOffset >= innerRepresentationYStride || ifmZIdx >= ifmDepth || ofmZIdx >= ofmDepth)
                                                     {
                                                         if(weightStream[iter++] != 0)
                                                         {
