@@ -304,11 +304,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         queueReadOffset.Value, opcode, parameter);
                     if(opcode >= 0x100)
                     {
-                        if(!SetRegister((CommandOpcode)(ushort)opcode, parameter)) { ParseError($"Unknown CMD0 SET opcode +0x{opcode:X}"); return; }
+                        if(!SetRegister((CommandOpcode)opcode, parameter)) { ParseError($"Unknown CMD0 SET opcode +0x{opcode:X}"); return; }
                         continue;
                     }
 
-                    switch((CommandOpcode)(ushort)opcode)
+                    switch((CommandOpcode)opcode)
                     {
                         case CommandOpcode.OpDmaWait:
                         case CommandOpcode.OpKernelWait:
@@ -351,7 +351,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     var payload = BitConverter.ToUInt32(commandStream.AsSpan((int)queueReadOffset.Value + 4, sizeof(uint)));
                     this.Log(LogLevel.Noisy, "U55 CMD1 at 0x{0:X}: opcode=0x{1:X}, parameter=0x{2:X}, payload=0x{3:X8}",
                         queueReadOffset.Value, opcode, parameter, payload);
-                    if(!SetPayloadRegister((PayloadCommandOpcode)(ushort)opcode, payload, parameter)) { ParseError($"Unknown CMD1 opcode +0x{opcode:X}"); return; }
+                    if(!SetPayloadRegister((PayloadCommandOpcode)opcode, payload, parameter)) { ParseError($"Unknown CMD1 opcode +0x{opcode:X}"); return; }
                 }
             }
             ParseError("Command stream has no NPU_OP_STOP");
@@ -501,7 +501,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
         private int GetElementByteLength(ARM_EthosCommon.FeatureMap map)
         {
-            var length = ARM_EthosCommon.DecodeActivationType(GetPrecision(map), map == ARM_EthosCommon.FeatureMap.Ofm, false).Item2;
+            var length = ARM_EthosCommon.DecodeActivationType(GetPrecision(map), map == ARM_EthosCommon.FeatureMap.Ofm, false).ByteLength;
             return length switch
             {
                 0 => throw new InvalidOperationException($"Invalid {map} precision: 0x{GetPrecision(map):X}"),
@@ -523,14 +523,14 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
         private bool TryGetBaseAddress(ARM_EthosCommon.FeatureMap map, int tile, out ulong address)
         {
-            var (region, base0) = map switch
+            var (region, tileBase) = map switch
             {
                 ARM_EthosCommon.FeatureMap.Ifm => (commandRegisters.IfmRegion, tile switch { 0 => commandRegisters.IfmBase0, 1 => commandRegisters.IfmBase1, 2 => commandRegisters.IfmBase2, _ => commandRegisters.IfmBase3 }),
                 ARM_EthosCommon.FeatureMap.Ifm2 => (commandRegisters.Ifm2Region, tile switch { 0 => commandRegisters.Ifm2Base0, 1 => commandRegisters.Ifm2Base1, 2 => commandRegisters.Ifm2Base2, _ => commandRegisters.Ifm2Base3 }),
                 ARM_EthosCommon.FeatureMap.Ofm => (commandRegisters.OfmRegion, tile switch { 0 => commandRegisters.OfmBase0, 1 => commandRegisters.OfmBase1, 2 => commandRegisters.OfmBase2, _ => commandRegisters.OfmBase3 }),
                 _ => throw new UnreachableException()
             };
-            return TryGetBufferAddress(region, base0, out address, $"{map} tile {tile}");
+            return TryGetBufferAddress(region, tileBase, out address, $"{map} tile {tile}");
         }
 
         private bool TryGetBufferAddress(int region, ulong offset, out ulong address, string description, ulong length = 1)
@@ -965,8 +965,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         private bool ValidateZeroPoint(ARM_EthosCommon.FeatureMap map, int byteLength, bool signed)
         {
             var zeroPoint = GetZeroPoint(map, signed);
-            var (Minimum, Maximum) = GetActivationRange(byteLength, signed);
-            if(zeroPoint < Minimum || zeroPoint > Maximum || (byteLength == 4 && zeroPoint != 0))
+            var (minimum, maximum) = GetActivationRange(byteLength, signed);
+            if(zeroPoint < minimum || zeroPoint > maximum || (byteLength == 4 && zeroPoint != 0))
             {
                 Logger.ErrorLog(this, "Invalid {0} zero point: {1}", map, zeroPoint);
                 return false;
@@ -1029,8 +1029,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             if(!isUnary && scalar)
             {
                 scalarValue = IsSigned(ARM_EthosCommon.FeatureMap.Ifm2) ? (short)commandRegisters.Ifm2Scalar : commandRegisters.Ifm2Scalar;
-                var (Minimum, Maximum) = GetActivationRange(ifmBytes, IsSigned(ARM_EthosCommon.FeatureMap.Ifm2));
-                if(scalarValue < Minimum || scalarValue > Maximum)
+                var (minimum, maximum) = GetActivationRange(ifmBytes, IsSigned(ARM_EthosCommon.FeatureMap.Ifm2));
+                if(scalarValue < minimum || scalarValue > maximum)
                 {
                     Logger.ErrorLog(this, "Invalid IFM2 scalar: {0}", scalarValue);
                     return false;
@@ -1115,33 +1115,33 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         }
 
                         var rescaleMode = add32 ? RescaleMode.ShiftOnly : RescaleMode.Normal;
-                        long mul;
+                        long accumulator;
                         switch(mode)
                         {
-                            case ElementwiseMode.Mul: mul = operandA * operandB; break;
-                            case ElementwiseMode.Add: mul = add32 ? operandA + operandB : ScaleAddSubOperands(operandA, operandB, 1); break;
-                            case ElementwiseMode.Sub: mul = add32 ? operandA - operandB : ScaleAddSubOperands(operandA, operandB, -1); break;
-                            case ElementwiseMode.Min: mul = Math.Min(operandA, operandB); rescaleMode = RescaleMode.None; break;
-                            case ElementwiseMode.Max: mul = Math.Max(operandA, operandB); rescaleMode = RescaleMode.None; break;
+                            case ElementwiseMode.Mul: accumulator = operandA * operandB; break;
+                            case ElementwiseMode.Add: accumulator = add32 ? operandA + operandB : ScaleAddSubOperands(operandA, operandB, 1); break;
+                            case ElementwiseMode.Sub: accumulator = add32 ? operandA - operandB : ScaleAddSubOperands(operandA, operandB, -1); break;
+                            case ElementwiseMode.Min: accumulator = Math.Min(operandA, operandB); rescaleMode = RescaleMode.None; break;
+                            case ElementwiseMode.Max: accumulator = Math.Max(operandA, operandB); rescaleMode = RescaleMode.None; break;
                             case ElementwiseMode.LeakyRelu:
-                                mul = operandA;
-                                if(mul >= 0)
+                                accumulator = operandA;
+                                if(accumulator >= 0)
                                 {
                                     rescaleMode = RescaleMode.None;
                                 }
                                 break;
-                            case ElementwiseMode.Abs: mul = Math.Abs(operandA); break;
-                            case ElementwiseMode.Clz: mul = BitOperations.LeadingZeroCount((uint)operandA); rescaleMode = RescaleMode.None; break;
-                            case ElementwiseMode.Shr: mul = ARM_EthosCommon.RoundedShiftRight(operandA, (int)(operandB & 31), GetRoundingMode(ARM_EthosCommon.FeatureMap.Ofm), 0); rescaleMode = RescaleMode.None; break;
-                            case ElementwiseMode.Shl: mul = (int)operandA << (int)(operandB & 31); rescaleMode = RescaleMode.None; break;
+                            case ElementwiseMode.Abs: accumulator = Math.Abs(operandA); break;
+                            case ElementwiseMode.Clz: accumulator = BitOperations.LeadingZeroCount((uint)operandA); rescaleMode = RescaleMode.None; break;
+                            case ElementwiseMode.Shr: accumulator = ARM_EthosCommon.RoundedShiftRight(operandA, (int)(operandB & 31), GetRoundingMode(ARM_EthosCommon.FeatureMap.Ofm), 0); rescaleMode = RescaleMode.None; break;
+                            case ElementwiseMode.Shl: accumulator = (int)operandA << (int)(operandB & 31); rescaleMode = RescaleMode.None; break;
                             default: throw new UnreachableException();
                         }
-                        if(!TryRescale(mul, rescaleMode, out var accumulator, 0, -1, true))
+                        if(!TryRescale(accumulator, rescaleMode, out var result, 0, -1, true))
                         {
                             return false;
                         }
-                        accumulator = ActivationStage(accumulator, activation);
-                        WriteFeatureMapValue(output, row, column, channel, accumulator);
+                        result = ActivationStage(result, activation);
+                        WriteFeatureMapValue(output, row, column, channel, result);
                     }
                 }
             }
@@ -1248,17 +1248,17 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 Logger.ErrorLog(this, "Lookup table with a 32-bit output requires an 8 or 16-bit activation clip range");
                 return false;
             }
-            var signed8 = activation.InputByteLength == 1;
-            if(!signed8 && outputByteLength == 1)
+            var eightBitIndex = activation.InputByteLength == 1;
+            if(!eightBitIndex && outputByteLength == 1)
             {
                 Logger.ErrorLog(this, "Lookup table with a 16-bit index requires a 16 or 32-bit output");
                 return false;
             }
-            activation.EntryByteLength = signed8 ? outputByteLength : 4;
-            activation.EntryCount = signed8 ? 256 : 512;
-            activation.SignedEntries = signed8 ? outputSigned : true;
-            activation.PreserveInterpolation = !signed8 && outputByteLength == 4;
-            if(!signed8 && !activation.InputSigned)
+            activation.EntryByteLength = eightBitIndex ? outputByteLength : 4;
+            activation.EntryCount = eightBitIndex ? 256 : 512;
+            activation.SignedEntries = eightBitIndex ? outputSigned : true;
+            activation.PreserveInterpolation = !eightBitIndex && outputByteLength == 4;
+            if(!eightBitIndex && !activation.InputSigned)
             {
                 Logger.ErrorLog(this, "Lookup table requires a signed 16-bit index");
                 return false;
@@ -1321,7 +1321,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         {
             var ifmScalingMode = (commandRegisters.IfmPrecision >> 8) & 0x3;
             var roundingMode = GetRoundingMode(ARM_EthosCommon.FeatureMap.Ifm);
-            var notBForward = GetElementByteLength(ARM_EthosCommon.FeatureMap.Ifm) == 1 ? 19 : 14;
+            var unscaledOperandShift = GetElementByteLength(ARM_EthosCommon.FeatureMap.Ifm) == 1 ? 19 : 14;
 
             switch(ifmScalingMode)
             {
@@ -1330,10 +1330,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 case 1:
                     operandA = Math.Clamp(ARM_EthosCommon.RoundedShiftRight(checked(operandA * (uint)commandRegisters.OpaScale),
                         commandRegisters.OpaScaleShift, roundingMode, 0), int.MinValue, int.MaxValue);
-                    operandB <<= notBForward;
+                    operandB <<= unscaledOperandShift;
                     break;
                 case 2:
-                    operandA <<= notBForward;
+                    operandA <<= unscaledOperandShift;
                     operandB = Math.Clamp(ARM_EthosCommon.RoundedShiftRight(checked(operandB * (uint)commandRegisters.OpaScale),
                         commandRegisters.OpaScaleShift, roundingMode, 0), int.MinValue, int.MaxValue);
                     break;
@@ -1359,10 +1359,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
         private (int X, int Y) GetKernelStrides()
         {
-            var xLow = (ushort)BitHelper.GetValue(commandRegisters.KernelStride, 0, 1);
-            var yLow = (ushort)BitHelper.GetValue(commandRegisters.KernelStride, 1, 1);
-            var xHigh = (ushort)BitHelper.GetValue(commandRegisters.KernelStride, 6, 2);
-            var yHigh = (ushort)BitHelper.GetValue(commandRegisters.KernelStride, 9, 2);
+            var xLow = BitHelper.GetValue(commandRegisters.KernelStride, 0, 1);
+            var yLow = BitHelper.GetValue(commandRegisters.KernelStride, 1, 1);
+            var xHigh = BitHelper.GetValue(commandRegisters.KernelStride, 6, 2);
+            var yHigh = BitHelper.GetValue(commandRegisters.KernelStride, 9, 2);
             var strideX = (xHigh << 1 | xLow) + 1;
             var strideY = (yHigh << 1 | yLow) + 1;
             return (strideX, strideY);
@@ -1395,10 +1395,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             {
                 return false;
             }
-            var strideXLSB = BitHelper.GetBits(commandRegisters.KernelStride)[3] ? 2 : 1;
-            var strideYLSB = BitHelper.GetBits(commandRegisters.KernelStride)[4] ? 2 : 1;
-            var kernelWidth = commandRegisters.KernelWidthM1 / strideXLSB + 1;
-            var kernelHeight = commandRegisters.KernelHeightM1 / strideYLSB + 1;
+            var dilationX = BitHelper.GetBits(commandRegisters.KernelStride)[3] ? 2 : 1;
+            var dilationY = BitHelper.GetBits(commandRegisters.KernelStride)[4] ? 2 : 1;
+            var kernelWidth = commandRegisters.KernelWidthM1 / dilationX + 1;
+            var kernelHeight = commandRegisters.KernelHeightM1 / dilationY + 1;
             var (strideX, strideY) = GetKernelStrides();
 
             if(poolMode == PoolMode.ReduceSum)
@@ -1454,7 +1454,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
 
             this.Log(LogLevel.Debug, "POOL configuration: kernel={0}x{1}, stride={2}x{3}, dilation={4}x{5}, output={6}x{7}x{8}, pad={9},{10},{11},{12}, mode={13}",
-                kernelWidth, kernelHeight, strideX, strideY, strideXLSB, strideYLSB, outputWidth, outputHeight, outputDepth,
+                kernelWidth, kernelHeight, strideX, strideY, dilationX, dilationY, outputWidth, outputHeight, outputDepth,
                 paddingTop, paddingLeft, paddingBottom, paddingRight, poolMode);
 
             var decodedInput = poolMode != PoolMode.ReduceSum && upscale == ARM_EthosCommon.IfmUpscaleMode.None && inputDepth == outputDepth
@@ -1484,17 +1484,16 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                             {
                                 for(var kernelX = 0; kernelX < kernelWidth; kernelX++)
                                 {
-                                    var x = -paddingLeft + column * strideX + kernelX * strideXLSB;
-                                    var y = -paddingTop + row * strideY + kernelY * strideYLSB;
-                                    var inputChannel = channel;
+                                    var x = -paddingLeft + column * strideX + kernelX * dilationX;
+                                    var y = -paddingTop + row * strideY + kernelY * dilationY;
                                     if(x < 0 || y < 0 || x >= upscaledWidth || y >= upscaledHeight)
                                     {
                                         continue;
                                     }
                                     validCount++;
                                     var inputValue = decodedInput != null
-                                        ? decodedInput[(y * inputWidth + x) * inputDepth + inputChannel]
-                                        : GetUpscaledFeatureMapValue(input, y, x, inputChannel, upscale);
+                                        ? decodedInput[(y * inputWidth + x) * inputDepth + channel]
+                                        : GetUpscaledFeatureMapValue(input, y, x, channel, upscale);
 
                                     if(poolMode == PoolMode.Max)
                                     {
@@ -1536,10 +1535,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             int dilationHeight = BitHelper.GetValue(commandRegisters.KernelStride, 4, 1) + 1;
             int dilationWidth = BitHelper.GetValue(commandRegisters.KernelStride, 3, 1) + 1;
 
-            var paddingTop = (ushort)BitHelper.GetValue(commandRegisters.IfmPadTop, 0, 7);
-            var paddingLeft = (ushort)BitHelper.GetValue(commandRegisters.IfmPadLeft, 0, 7);
-            var paddingBottom = (ushort)BitHelper.GetValue(commandRegisters.IfmPadBottom, 0, 8);
-            var paddingRight = (ushort)BitHelper.GetValue(commandRegisters.IfmPadRight, 0, 8);
+            var paddingTop = BitHelper.GetValue(commandRegisters.IfmPadTop, 0, 7);
+            var paddingLeft = BitHelper.GetValue(commandRegisters.IfmPadLeft, 0, 7);
+            var paddingBottom = BitHelper.GetValue(commandRegisters.IfmPadBottom, 0, 8);
+            var paddingRight = BitHelper.GetValue(commandRegisters.IfmPadRight, 0, 8);
 
             var paddingVertical = paddingTop + paddingBottom;
             var paddingHorizontal = paddingLeft + paddingRight;
