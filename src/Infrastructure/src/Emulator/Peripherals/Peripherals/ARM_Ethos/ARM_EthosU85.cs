@@ -537,7 +537,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                                 result = BitOperations.LeadingZeroCount((uint)ScaleInput(FeatureMap.Ifm, ifmValue));
                                 break;
                             case ElementwiseMode.Shr:
-                                result = ARM_EthosCommon.RoundedShiftRight(ScaleInput(FeatureMap.Ifm, ifmValue),
+                                result = RoundedShiftRight(ScaleInput(FeatureMap.Ifm, ifmValue),
                                     (int)(ScaleInput(FeatureMap.Ifm2, ifm2Value) & 0x1F), GetOfmRoundingMode(),
                                     commandRegisters.OfmScaleDoubleRound);
                                 rescale = RescaleMode.None;
@@ -866,20 +866,20 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             var doubleRound = map == FeatureMap.Ifm
                 ? commandRegisters.IfmScaleDoubleRound : commandRegisters.Ifm2ScaleDoubleRound;
             var rounding = (map == FeatureMap.Ifm ? commandRegisters.IfmScaleRoundMode : commandRegisters.Ifm2ScaleRoundMode) != 0
-                ? ARM_EthosCommon.RoundingMode.Natural : ARM_EthosCommon.RoundingMode.DoubleSymmetric;
-            return unchecked((int)ARM_EthosCommon.RoundedShiftRight(checked(value * scale), shift, rounding, doubleRound));
+                ? RoundingMode.Natural : RoundingMode.DoubleSymmetric;
+            return unchecked((int)RoundedShiftRight(checked(value * scale), shift, rounding, doubleRound));
         }
         
-        private ARM_EthosCommon.RoundingMode GetOfmRoundingMode()
+        private RoundingMode GetOfmRoundingMode()
         {
             return commandRegisters.OfmScaleRoundMode switch
             {
-                0 => ARM_EthosCommon.RoundingMode.DoubleSymmetric,
-                1 => ARM_EthosCommon.RoundingMode.Natural,
-                2 => ARM_EthosCommon.RoundingMode.DoubleAsymmetric,
-                3 => ARM_EthosCommon.RoundingMode.Symmetric,
-                4 => ARM_EthosCommon.RoundingMode.TruncateToZero,
-                5 => ARM_EthosCommon.RoundingMode.TruncateToLower,
+                0 => RoundingMode.DoubleSymmetric,
+                1 => RoundingMode.Natural,
+                2 => RoundingMode.DoubleAsymmetric,
+                3 => RoundingMode.Symmetric,
+                4 => RoundingMode.TruncateToZero,
+                5 => RoundingMode.TruncateToLower,
                 _ => throw new InvalidOperationException("Reserved OFM rounding mode")
             };
         }
@@ -897,7 +897,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 this.ErrorLog("Elementwise operations require global output scaling");
                 return false;
             }
-            ARM_EthosCommon.RoundingMode rounding;
+            RoundingMode rounding;
             try
             {
                 rounding = GetOfmRoundingMode();
@@ -911,7 +911,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             {
                 var scalableValue = mode == RescaleMode.ShiftOnly ? accumulator
                     : checked(accumulator * commandRegisters.OfmScale);
-                result = ARM_EthosCommon.RoundedShiftRight(scalableValue, commandRegisters.OfmScaleShift, rounding,
+                result = RoundedShiftRight(scalableValue, commandRegisters.OfmScaleShift, rounding,
                     commandRegisters.OfmScaleDoubleRound);
                 return true;
             }
@@ -992,7 +992,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
             var (signed, byteLength) = DecodeActivationType(GetPrecision(map), false, true);
             var bytes = sysbus.ReadBytes(address, byteLength);
-            value = ARM_EthosCommon.ReadValue(bytes, 0, byteLength, signed) - GetZeroPoint(map);
+            value = ReadValue(bytes, 0, byteLength, signed) - GetZeroPoint(map);
             return true;
         }
         
@@ -1013,7 +1013,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
             var byteLength = DecodeActivationType(GetPrecision(map), true, true).Item2;
             var bytes = new byte[byteLength];
-            ARM_EthosCommon.WriteValue(bytes, 0, value, byteLength);
+            WriteValue(bytes, 0, value, byteLength);
             sysbus.WriteBytes(bytes, address);
             return true;
         }
