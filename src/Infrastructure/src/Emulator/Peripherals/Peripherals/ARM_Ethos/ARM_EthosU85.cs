@@ -23,7 +23,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 throw new ConstructionException("Ethos-U85 supports 128, 256, 512, 1024, or 2048 MACs per cycle");
             }
             
-            configs = config;
+            this.config = config;
             this.macsPerCycle = macsPerCycle;
             IRQ = new GPIO();
             dmaEngine = new DmaEngine(machine.GetSystemBus(this));
@@ -271,7 +271,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     break;
                 }
                 var descriptor = BitConverter.ToUInt32(commandStream.AsSpan((int)queueReadOffset.Value, 4));
-                var encoding = (uint)BitHelper.GetValue(descriptor, 10, 6);
+                var encoding = BitHelper.GetValue(descriptor, 10, 6);
                 if(encoding != Cmd0Encoding && encoding != Cmd1Encoding)
                 {
                     ParseError($"Invalid command encoding: 0x{encoding:X}");
@@ -285,7 +285,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     return;
                 }
                 activeCommandBytes = commandBytes;
-                var commandValue = (uint)BitHelper.GetValue(descriptor, 0, 10);
+                var commandValue = BitHelper.GetValue(descriptor, 0, 10);
                 var parameter = (ushort)BitHelper.GetValue(descriptor, 16, 16);
                 
                 if(cmd0)
@@ -342,7 +342,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 var payload = BitConverter.ToUInt32(commandStream.AsSpan((int)queueReadOffset.Value + 4, 4));
                 this.NoisyLog("U85 CMD1 at +0x{0:X}: opcode=0x{1:X}, parameter=0x{2:X}, payload=0x{3:X8}",
                     queueReadOffset.Value, commandValue, parameter, payload);
-                if((ushort)commandValue == 0x100)
+                if((PayloadCommandOpcode)commandValue == PayloadCommandOpcode.OpBranch)
                 {
                     if(!ExecuteBranch(parameter, payload, out var branched))
                     {
@@ -442,7 +442,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 this.ErrorLog("Both elementwise inputs cannot use scalar broadcast");
                 return false;
             }
-            bool ifmUsesScalarValue = isUnary || ifm2Scalar;
+            bool noIfm2FeatureMap = isUnary || ifm2Scalar;
             if(!TryGetIfmUpscale(out var ifmUpscale))
             {
                 return false;
@@ -464,7 +464,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             var (outputWidth, outputHeight, outputDepth) = GetOfmStripeDimensions();
             var (ifmSigned, ifmByteLength) = DecodeActivationType(commandRegisters.IfmPrecision, false, true);
             if(!ifmScalar && !ValidateZeroPoint(FeatureMap.Ifm, ifmByteLength, ifmSigned)
-                || !ifmUsesScalarValue && !ValidateZeroPoint(FeatureMap.Ifm2, ifmByteLength, ifmSigned)
+                || !noIfm2FeatureMap && !ValidateZeroPoint(FeatureMap.Ifm2, ifmByteLength, ifmSigned)
                 || !ValidateOutputZeroPoint(FeatureMap.Ofm, activation))
             {
                 return false;
@@ -813,13 +813,13 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         
         private long GetZeroPoint(FeatureMap map, bool? signed = null)
         {
-            var value = (ushort)(map switch
+            var value = map switch
             {
                 FeatureMap.Ifm => commandRegisters.IfmZeroPoint,
                 FeatureMap.Ifm2 => commandRegisters.Ifm2ZeroPoint,
                 FeatureMap.Ofm => commandRegisters.OfmZeroPoint,
                 _ => throw new UnreachableException()
-            });
+            };
             return (signed ?? IsSigned(map)) ? unchecked((short)value) : value;
         }
         
@@ -1011,7 +1011,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             {
                 return false;
             }
-            var byteLength = DecodeActivationType(GetPrecision(map), true, true).Item2;
+            var byteLength = DecodeActivationType(GetPrecision(map), true, true).ByteLength;
             var bytes = new byte[byteLength];
             WriteValue(bytes, 0, value, byteLength);
             sysbus.WriteBytes(bytes, address);
@@ -1022,7 +1022,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         {
             address = 0;
             var precision = GetPrecision(map);
-            var elementSize = DecodeActivationType(precision, map == FeatureMap.Ofm, true).Item2;
+            var elementSize = DecodeActivationType(precision, map == FeatureMap.Ofm, true).ByteLength;
             var storageMode = (precision >> 14) & 0x3;
             var (tileWidth, tileHeight, _) = GetTensorDimensions(map);
             var tileHeight1 = GetTileHeight1(map);
@@ -1035,10 +1035,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         column -= tileWidth;
                         tile += 1;
                     }
-                    var tileHeight0 = tile == 1 ? tileHeight1 : tileHeight;
-                    if(row >= tileHeight0)
+                    var topTileHeight = tile == 1 ? tileHeight1 : tileHeight;
+                    if(row >= topTileHeight)
                     {
-                        row -= tileHeight0;
+                        row -= topTileHeight;
                         tile += 2;
                     }
                     break;
@@ -1103,7 +1103,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         
         private bool TryGetBaseAddress(FeatureMap map, int tile, out ulong address)
         {
-            var (regionIndex, region) = map switch
+            var (region, tileBase) = map switch
             {
                 FeatureMap.Ifm => (commandRegisters.IfmRegion, tile switch
                     {
@@ -1128,7 +1128,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     }),
                 _ => throw new UnreachableException()
             };
-            return TryGetBufferAddress(regionIndex, region, out address, $"{map} tile {tile}");
+            return TryGetBufferAddress(region, tileBase, out address, $"{map} tile {tile}");
         }
         
         private bool TryGetBufferAddress(int region, ulong offset, out ulong address, string description)
@@ -1264,15 +1264,15 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 .WithEnumField(1, 1, out activeSecurityLevel, FieldMode.Read, name: "active_CSL")
                 .WithEnumField(0, 1, out activePrivilegeLevel, FieldMode.Read, name: "active_CPL");
             Registers.Config.Define(this)
-                .WithValueField(28, 4, FieldMode.Read, valueProviderCallback: _ => 2, name: "product")
+                .WithValueField(28, 4, FieldMode.Read, valueProviderCallback: _ => ProductConfiguration, name: "product")
                 .WithFlag(27, FieldMode.Read, valueProviderCallback: _ => false, name: "custom_dma")
                 .WithReservedBits(14, 13)
-                .WithValueField(12, 2, FieldMode.Read, valueProviderCallback: _ => configs.NumWdLog2, name: "num_wd")
+                .WithValueField(12, 2, FieldMode.Read, valueProviderCallback: _ => config.NumWdLog2, name: "num_wd")
                 .WithReservedBits(11, 1)
-                .WithValueField(10, 1, FieldMode.Read, valueProviderCallback: _ => configs.AxiExtLog2, name: "num_axi_ext")
-                .WithValueField(8, 2, FieldMode.Read, valueProviderCallback: _ => configs.AxiSramLog2, name: "num_axi_sram")
-                .WithValueField(4, 4, FieldMode.Read, valueProviderCallback: _ => 1, name: "cmd_stream_version")
-                .WithValueField(0, 4, FieldMode.Read, valueProviderCallback: _ => configs.MacsLog2, name: "macs_per_cc");
+                .WithValueField(10, 1, FieldMode.Read, valueProviderCallback: _ => config.AxiExtLog2, name: "num_axi_ext")
+                .WithValueField(8, 2, FieldMode.Read, valueProviderCallback: _ => config.AxiSramLog2, name: "num_axi_sram")
+                .WithValueField(4, 4, FieldMode.Read, valueProviderCallback: _ => CommandStreamVersion, name: "cmd_stream_version")
+                .WithValueField(0, 4, FieldMode.Read, valueProviderCallback: _ => config.MacsLog2, name: "macs_per_cc");
             Registers.ConditionStatus.Define(this)
                 .WithReservedBits(1, 31)
                 .WithFlag(0, out conditionResultFlag, FieldMode.Read, name: "result_flag");
@@ -1381,7 +1381,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         private readonly ulong configSramHash0Pins;
         private readonly ulong configSramHash1Pins;
         private readonly ulong configExtHash0Pins;
-        private readonly U85Config configs;
+        private readonly U85Config config;
         private readonly DmaEngine dmaEngine;
         private const uint MaximumCommandBytes = 16 * 1024 * 1024;
         private const ulong MaximumExecutedCommands = 10_000_000;
