@@ -779,25 +779,25 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 return false;
             }
 
-            var rowBytes = tiles.Depth * elementBytes;
-            var imageBytes = tiles.Width * rowBytes;
-            if(tiles.Buffers[0] is not byte[] buffer || buffer.Length != tiles.Height * imageBytes)
+            var pixelBytes = tiles.Depth * elementBytes;
+            var rowBytes = tiles.Width * pixelBytes;
+            if(tiles.Buffers[0] is not byte[] buffer || buffer.Length != tiles.Height * rowBytes)
             {
                 return false;
             }
-            var (rowStride, imageStride, sliceStride) = GetTensorStrides(tiles.Map);
+            var (xStride, yStride, zStride) = GetTensorStrides(tiles.Map);
             if(IsNHCWB16Layout(tiles.Map))
             {
-                if(tiles.Depth % 16 != 0 || (tiles.Depth > 16 && sliceStride != tiles.Width * 16 * elementBytes))
+                if(tiles.Depth % 16 != 0 || (tiles.Depth > 16 && zStride != tiles.Width * 16 * elementBytes))
                 {
                     return false;
                 }
             }
-            else if(tiles.Width > 1 && rowStride != rowBytes)
+            else if(tiles.Width > 1 && xStride != pixelBytes)
             {
                 return false;
             }
-            if(tiles.Height > 1 && imageStride != imageBytes)
+            if(tiles.Height > 1 && yStride != rowBytes)
             {
                 return false;
             }
