@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Pelvito.Example;
 using Pelvito.Renode.Peripherals.Wireless;
 using Event = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.PROTIMER_Event;
-using Input = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.Enumeration_R;
+using Input = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.PROTIMER_CaptureInput;
 using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.Enumeration_AB;
 
 namespace Pelvito.Tests

@@ -33,10 +33,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             ProtimerSync();
             var pre = (ulong)(protimerPhase / ProtimerCycle);
-            for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
+            for(var i = 0; i < protimerCaptureCompareChannels.Length; i++)
             {
-                var channel = PROTIMER_captureCompareChannel[i];
-                if(!channel.Enable.Value || channel.Mode.Value != Enumeration_Q.Capture || !ProtimerInputSelected(channel.InputSelect.Value, ev))
+                var channel = protimerCaptureCompareChannels[i];
+                if(!channel.Enable.Value || channel.Mode.Value != PROTIMER_CaptureCompareMode.Capture || !ProtimerInputSelected(channel.InputSelect.Value, ev))
                 {
                     continue;
                 }
@@ -56,23 +56,23 @@ namespace Pelvito.Renode.Peripherals.Wireless
             UpdateInterrupts();
         }
 
-        private void Reg3Field5Changed(Enumeration_U oldValue, Enumeration_U newValue)
+        private void PROTIMER_PreCounterSourceChanged(PROTIMER_PreCounterSource oldValue, PROTIMER_PreCounterSource newValue)
         {
             ProtimerReschedule();
         }
 
-        private void Reg3Field6Changed(Enumeration_P oldValue, Enumeration_P newValue)
+        private void PROTIMER_BaseCounterSourceChanged(PROTIMER_BaseCounterSource oldValue, PROTIMER_BaseCounterSource newValue)
         {
             ProtimerReschedule();
         }
 
-        private void Reg3Field7Changed(Enumeration_Y oldValue, Enumeration_Y newValue)
+        private void PROTIMER_WrapCounterSourceChanged(PROTIMER_WrapCounterSource oldValue, PROTIMER_WrapCounterSource newValue)
         {
             ProtimerReschedule();
         }
 
         // START
-        private void Reg4Field1Write(bool oldValue, bool newValue)
+        private void PROTIMER_StartWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -81,17 +81,17 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // RTC-synchronised START
-        private void Reg4Field2Write(bool oldValue, bool newValue)
+        private void PROTIMER_RtcSyncStartWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
                 ProtimerStart();
-                SetFlags(field_270, field_289);
+                SetFlags(protimerRtcSyncFlag, protimerSeqRtcSyncFlag);
             }
         }
 
         // STOP
-        private void Reg4Field3Write(bool oldValue, bool newValue)
+        private void PROTIMER_StopWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -102,7 +102,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // PRECNT clear
-        private void Reg4Field4Write(bool oldValue, bool newValue)
+        private void PROTIMER_PreCounterClearWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -113,7 +113,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // BASECNT clear
-        private void Reg4Field5Write(bool oldValue, bool newValue)
+        private void PROTIMER_BaseCounterClearWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -124,7 +124,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // WRAPCNT clear
-        private void Reg4Field6Write(bool oldValue, bool newValue)
+        private void PROTIMER_WrapCounterClearWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -134,7 +134,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private void Reg4Field7Write(bool oldValue, bool newValue)
+        private void PROTIMER_Timeout0StartWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -142,7 +142,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private void Reg4Field8Write(bool oldValue, bool newValue)
+        private void PROTIMER_Timeout0StopWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -150,7 +150,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private void Reg4Field9Write(bool oldValue, bool newValue)
+        private void PROTIMER_Timeout1StartWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -158,7 +158,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private void Reg4Field10Write(bool oldValue, bool newValue)
+        private void PROTIMER_Timeout1StopWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -167,17 +167,17 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // LBT start: the channel is always clear
-        private void Reg4Field11Write(bool oldValue, bool newValue)
+        private void PROTIMER_LbtStartWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
-                SetFlags(field_257, field_283);
+                SetFlags(protimerLbtSuccessFlag, protimerSeqLbtSuccessFlag);
                 ProtimerMatrixEvent(PROTIMER_Event.LbtSuccess);
                 ProtimerReschedule();
             }
         }
 
-        private void Reg4Field13Write(bool oldValue, bool newValue)
+        private void PROTIMER_Timeout2StartWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -185,7 +185,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private void Reg4Field14Write(bool oldValue, bool newValue)
+        private void PROTIMER_Timeout2StopWrite(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -194,112 +194,112 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // LBT stop: nothing is running
-        private void Reg4Field15Write(bool oldValue, bool newValue)
+        private void PROTIMER_LbtStopWrite(bool oldValue, bool newValue)
         {
         }
 
-        private void Reg4Written(uint oldValue, uint newValue)
+        private void PROTIMER_CommandWritten(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private bool Reg6Field1Value(bool value)
+        private bool PROTIMER_RunningValue(bool value)
         {
             return protimerRunning;
         }
 
-        private ulong Reg7Field1Value(ulong value)
+        private ulong PROTIMER_PreCounterValue(ulong value)
         {
             ProtimerPeek(out var pre, out _, out _);
             return pre;
         }
 
-        private void Reg8Field1Write(ulong oldValue, ulong newValue)
+        private void PROTIMER_BaseCounterWrite(ulong oldValue, ulong newValue)
         {
             ProtimerSync();
             protimerBase = newValue;
         }
 
-        private ulong Reg8Field1Value(ulong value)
+        private ulong PROTIMER_BaseCounterValue(ulong value)
         {
             ProtimerPeek(out _, out var baseValue, out _);
             return baseValue;
         }
 
-        private void Reg8Written(uint oldValue, uint newValue)
+        private void PROTIMER_BaseCounterWritten(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
         }
 
-        private void Reg9Field1Write(ulong oldValue, ulong newValue)
+        private void PROTIMER_WrapCounterWrite(ulong oldValue, ulong newValue)
         {
             ProtimerSync();
             protimerWrap = newValue;
         }
 
-        private ulong Reg9Field1Value(ulong value)
+        private ulong PROTIMER_WrapCounterValue(ulong value)
         {
             ProtimerPeek(out _, out _, out var wrap);
             return wrap;
         }
 
-        private void Reg9Written(uint oldValue, uint newValue)
+        private void PROTIMER_WrapCounterWritten(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
         }
 
         private ulong Reg10Field1Value(ulong value)
         {
-            return Reg7Field1Value(value);
+            return PROTIMER_PreCounterValue(value);
         }
 
         private ulong Reg11Field1Value(ulong value)
         {
-            return Reg8Field1Value(value);
+            return PROTIMER_BaseCounterValue(value);
         }
 
         private ulong Reg12Field1Value(ulong value)
         {
-            return Reg9Field1Value(value);
+            return PROTIMER_WrapCounterValue(value);
         }
 
         private ulong Reg48Field1Value(ulong value)
         {
-            return Reg7Field1Value(value);
+            return PROTIMER_PreCounterValue(value);
         }
 
         private ulong Reg49Field1Value(ulong value)
         {
-            return Reg8Field1Value(value);
+            return PROTIMER_BaseCounterValue(value);
         }
 
         private ulong Reg50Field1Value(ulong value)
         {
-            return Reg9Field1Value(value);
+            return PROTIMER_WrapCounterValue(value);
         }
 
-        private void Reg14Written(uint oldValue, uint newValue)
+        private void PROTIMER_PreCounterTopWritten(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
         }
 
-        private void Reg15Written(uint oldValue, uint newValue)
+        private void PROTIMER_BaseCounterTopWritten(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
         }
 
-        private void Reg16Written(uint oldValue, uint newValue)
+        private void PROTIMER_WrapCounterTopWritten(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
         }
 
-        private void Reg29Field1Write(ulong oldValue, ulong newValue)
+        private void PROTIMER_RandomWrite(ulong oldValue, ulong newValue)
         {
             protimerRandom = newValue == 0 ? (ushort)1 : (ushort)newValue;
         }
 
         // 16-bit Galois LFSR, taps 0xB400: every read gives the next value
-        private ulong Reg29Field1Value(ulong value)
+        private ulong PROTIMER_RandomValue(ulong value)
         {
             var feedback = (protimerRandom & 1) != 0;
             protimerRandom >>= 1;
@@ -311,30 +311,30 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // A cleared flag makes the next event that sets it due again
-        private void Reg30Changed(uint oldValue, uint newValue)
+        private void PROTIMER_InterruptFlagsChanged(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
             UpdateInterrupts();
         }
 
-        private void Reg31Changed(uint oldValue, uint newValue)
+        private void PROTIMER_InterruptEnablesChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void Reg32Changed(uint oldValue, uint newValue)
+        private void PROTIMER_ChannelInterruptFlagsChanged(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
             UpdateInterrupts();
         }
 
-        private void Reg33Changed(uint oldValue, uint newValue)
+        private void PROTIMER_ChannelInterruptEnablesChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
         // RXCTRL: a new configuration starts disarmed; Always holds at the moment of the write
-        private void Reg34Changed(uint oldValue, uint newValue)
+        private void PROTIMER_RxControlChanged(uint oldValue, uint newValue)
         {
             protimerRxArmed = false;
             protimerRxClearArmed = false;
@@ -343,67 +343,67 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // TXCTRL
-        private void Reg35Changed(uint oldValue, uint newValue)
+        private void PROTIMER_TxControlChanged(uint oldValue, uint newValue)
         {
             protimerTxArmed = false;
             ProtimerTxMatrix(PROTIMER_Event.Always);
             ProtimerReschedule();
         }
 
-        private void Reg41Changed(uint oldValue, uint newValue)
+        private void PROTIMER_SeqInterruptFlagsChanged(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
             UpdateInterrupts();
         }
 
-        private void Reg42Changed(uint oldValue, uint newValue)
+        private void PROTIMER_SeqInterruptEnablesChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void Reg43Changed(uint oldValue, uint newValue)
+        private void PROTIMER_SeqChannelInterruptFlagsChanged(uint oldValue, uint newValue)
         {
             ProtimerReschedule();
             UpdateInterrupts();
         }
 
-        private void Reg44Changed(uint oldValue, uint newValue)
+        private void PROTIMER_SeqChannelInterruptEnablesChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void CaptureCompareChannelReg0Written(int index, uint oldValue, uint newValue)
+        private void PROTIMER_ChannelControlWritten(int index, uint oldValue, uint newValue)
         {
-            PROTIMER_captureCompareChannel[index].CaptureValid.Value = false;
+            protimerCaptureCompareChannels[index].CaptureValid.Value = false;
             ProtimerReschedule();
         }
 
-        private void CaptureCompareChannelReg1Write(int index, ulong oldValue, ulong newValue)
+        private void PROTIMER_ChannelPreWrite(int index, ulong oldValue, ulong newValue)
         {
             ProtimerReschedule();
         }
 
-        private ulong CaptureCompareChannelReg1Value(int index, ulong value)
+        private ulong PROTIMER_ChannelPreValue(int index, ulong value)
         {
             return value;
         }
 
-        private void CaptureCompareChannelReg2Write(int index, ulong oldValue, ulong newValue)
+        private void PROTIMER_ChannelBaseWrite(int index, ulong oldValue, ulong newValue)
         {
             ProtimerReschedule();
         }
 
-        private ulong CaptureCompareChannelReg2Value(int index, ulong value)
+        private ulong PROTIMER_ChannelBaseValue(int index, ulong value)
         {
             return value;
         }
 
-        private void CaptureCompareChannelReg3Write(int index, ulong oldValue, ulong newValue)
+        private void PROTIMER_ChannelWrapWrite(int index, ulong oldValue, ulong newValue)
         {
             ProtimerReschedule();
         }
 
-        private ulong CaptureCompareChannelReg3Value(int index, ulong value)
+        private ulong PROTIMER_ChannelWrapValue(int index, ulong value)
         {
             return value;
         }
@@ -448,7 +448,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private void ProtimerStart()
         {
             ProtimerSync();
-            if(field_299.Value)
+            if(protimerZeroOnStart.Value)
             {
                 protimerPhase = 0;
                 protimerBase = 0;
@@ -461,18 +461,18 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private void ProtimerTimeoutStart(int index)
         {
             ProtimerSync();
-            var timeout = PROTIMER_timeoutCounter[index];
+            var timeout = protimerTimeoutCounters[index];
             timeout.PrescalerCount.Value = timeout.PrescalerTop.Value;
             timeout.Count.Value = timeout.CountTop.Value;
             timeout.Running.Value = true;
-            timeout.Synced.Value = timeout.SyncSource.Value == Enumeration_W.Disabled;
+            timeout.Synced.Value = timeout.SyncSource.Value == PROTIMER_TimeoutCounterSource.Disabled;
             ProtimerReschedule();
         }
 
         private void ProtimerTimeoutStop(int index)
         {
             ProtimerSync();
-            PROTIMER_timeoutCounter[index].Running.Value = false;
+            protimerTimeoutCounters[index].Running.Value = false;
             ProtimerReschedule();
         }
 
@@ -535,7 +535,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private void ProtimerAdvanceCounters(ulong ticks, ref ulong baseValue, ref ulong wrap)
         {
             var baseOverflows = 0UL;
-            if(protimerBaseSource == Enumeration_P.PreCounterOverflow)
+            if(protimerBaseSource == PROTIMER_BaseCounterSource.PreCounterOverflow)
             {
                 baseOverflows = ProtimerCount(ref baseValue, protimerBaseTop, ticks);
             }
@@ -546,9 +546,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             switch(protimerWrapSource)
             {
-            case Enumeration_Y.PreCounterOverflow:
+            case PROTIMER_WrapCounterSource.PreCounterOverflow:
                 return ticks;
-            case Enumeration_Y.BaseCounterOverflow:
+            case PROTIMER_WrapCounterSource.BaseCounterOverflow:
                 return baseOverflows;
             default:
                 return 0;
@@ -589,7 +589,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             var baseOverflow = false;
             var wrapOverflow = false;
-            if(protimerBaseSource == Enumeration_P.PreCounterOverflow)
+            if(protimerBaseSource == PROTIMER_BaseCounterSource.PreCounterOverflow)
             {
                 baseOverflow = ProtimerCount(ref protimerBase, protimerBaseTop, 1) != 0;
             }
@@ -597,18 +597,18 @@ namespace Pelvito.Renode.Peripherals.Wireless
             {
                 wrapOverflow = ProtimerCount(ref protimerWrap, protimerWrapTop, 1) != 0;
             }
-            SetFlags(field_262, field_287);
+            SetFlags(protimerPreCounterOverflowFlag, protimerSeqPreCounterOverflowFlag);
             if(baseOverflow)
             {
-                SetFlags(field_236, field_277);
+                SetFlags(protimerBaseCounterOverflowFlag, protimerSeqBaseCounterOverflowFlag);
             }
             if(wrapOverflow)
             {
-                SetFlags(field_295, field_291);
+                SetFlags(protimerWrapCounterOverflowFlag, protimerSeqWrapCounterOverflowFlag);
             }
-            for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
+            for(var i = 0; i < protimerCaptureCompareChannels.Length; i++)
             {
-                var channel = PROTIMER_captureCompareChannel[i];
+                var channel = protimerCaptureCompareChannels[i];
                 if(ProtimerCompareArmed(channel)
                     && (!channel.PreMatchEnable.Value || channel.PreValue.Value == 0)
                     && (!channel.BaseMatchEnable.Value || channel.BaseValue.Value == protimerBase)
@@ -631,10 +631,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void ProtimerCounterEvent(PROTIMER_Event ev)
         {
-            var source = (Enumeration_W)(ev - PROTIMER_Event.PreCounterOverflow + 1);
-            for(var i = 0; i < PROTIMER_timeoutCounter.Length; i++)
+            var source = (PROTIMER_TimeoutCounterSource)(ev - PROTIMER_Event.PreCounterOverflow + 1);
+            for(var i = 0; i < protimerTimeoutCounters.Length; i++)
             {
-                var timeout = PROTIMER_timeoutCounter[i];
+                var timeout = protimerTimeoutCounters[i];
                 if(!timeout.Running.Value)
                 {
                     continue;
@@ -656,7 +656,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void ProtimerTimeoutStep(int index)
         {
-            var timeout = PROTIMER_timeoutCounter[index];
+            var timeout = protimerTimeoutCounters[index];
             if(timeout.PrescalerCount.Value > 0)
             {
                 timeout.PrescalerCount.Value--;
@@ -672,7 +672,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                 {
                     SetFlags(timeout.UnderflowFlag, timeout.SeqUnderflowFlag);
                     ProtimerMatrixEvent(PROTIMER_Event.Timeout0Underflow + index);
-                    if(timeout.Mode.Value == Enumeration_V.OneShot)
+                    if(timeout.Mode.Value == PROTIMER_TimeoutMode.OneShot)
                     {
                         timeout.Running.Value = false;
                         return;
@@ -687,16 +687,16 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private static bool ProtimerInputSelected(Enumeration_R input, PROTIMER_Event ev)
+        private static bool ProtimerInputSelected(PROTIMER_CaptureInput input, PROTIMER_Event ev)
         {
-            return (input == Enumeration_R.TxDone && ev == PROTIMER_Event.TxDone)
-                || (input == Enumeration_R.RxDone && ev == PROTIMER_Event.RxDone)
-                || (input == Enumeration_R.TxOrRxDone && ev == PROTIMER_Event.TxOrRxDone);
+            return (input == PROTIMER_CaptureInput.TxDone && ev == PROTIMER_Event.TxDone)
+                || (input == PROTIMER_CaptureInput.RxDone && ev == PROTIMER_Event.RxDone)
+                || (input == PROTIMER_CaptureInput.TxOrRxDone && ev == PROTIMER_Event.TxOrRxDone);
         }
 
         private static bool ProtimerCompareArmed(PROTIMER_CaptureCompareChannel channel)
         {
-            return channel.Enable.Value && channel.Mode.Value == Enumeration_Q.Compare
+            return channel.Enable.Value && channel.Mode.Value == PROTIMER_CaptureCompareMode.Compare
                 && (channel.PreMatchEnable.Value || channel.BaseMatchEnable.Value || channel.WrapMatchEnable.Value);
         }
 
@@ -708,11 +708,11 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void ProtimerTxMatrix(PROTIMER_Event ev)
         {
-            if(field_293.Value == ev)
+            if(protimerTxArmEvent.Value == ev)
             {
                 protimerTxArmed = true;
             }
-            if(protimerTxArmed && field_294.Value == ev)
+            if(protimerTxArmed && protimerTxEvent.Value == ev)
             {
                 protimerTxArmed = false;
                 RAC_RequestTx();
@@ -722,20 +722,20 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private void ProtimerRxMatrix(PROTIMER_Event ev)
         {
             var request = protimerRxRequest;
-            if(field_275.Value == ev)
+            if(protimerRxSetArmEvent.Value == ev)
             {
                 protimerRxArmed = true;
             }
-            if(protimerRxArmed && field_276.Value == ev)
+            if(protimerRxArmed && protimerRxSetEvent.Value == ev)
             {
                 protimerRxArmed = false;
                 request = true;
             }
-            if(field_273.Value == ev)
+            if(protimerRxClearArmEvent.Value == ev)
             {
                 protimerRxClearArmed = true;
             }
-            if(protimerRxClearArmed && field_274.Value == ev)
+            if(protimerRxClearArmed && protimerRxClearEvent.Value == ev)
             {
                 protimerRxClearArmed = false;
                 request = false;
@@ -749,8 +749,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private bool ProtimerEventUsed(PROTIMER_Event ev)
         {
-            return field_293.Value == ev || field_294.Value == ev || field_273.Value == ev || field_274.Value == ev
-                || field_275.Value == ev || field_276.Value == ev;
+            return protimerTxArmEvent.Value == ev || protimerTxEvent.Value == ev || protimerRxClearArmEvent.Value == ev || protimerRxClearEvent.Value == ev
+                || protimerRxSetArmEvent.Value == ev || protimerRxSetEvent.Value == ev;
         }
 
         private bool ProtimerEventMatters(PROTIMER_Event ev, IFlagRegisterField flag, IFlagRegisterField seqFlag)
@@ -763,8 +763,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
             {
                 return false;
             }
-            var source = (Enumeration_W)(ev - PROTIMER_Event.PreCounterOverflow + 1);
-            foreach(var timeout in PROTIMER_timeoutCounter)
+            var source = (PROTIMER_TimeoutCounterSource)(ev - PROTIMER_Event.PreCounterOverflow + 1);
+            foreach(var timeout in protimerTimeoutCounters)
             {
                 if(timeout.Running.Value && !timeout.Synced.Value && timeout.SyncSource.Value == source)
                 {
@@ -780,12 +780,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
             ProtimerSync();
             protimerTimer.Enabled = false;
             protimerDueTicks = ulong.MaxValue;
-            protimerBaseSource = field_238.Value;
-            protimerWrapSource = field_297.Value;
-            protimerBaseTop = field_239.Value;
-            protimerWrapTop = field_298.Value;
-            protimerPeriod = (((UInt128)field_266.Value + 1) * 65536 + field_265.Value) * ProtimerNanosecondsPerSecond;
-            protimerCounting = protimerRunning && field_264.Value == Enumeration_U.Clock;
+            protimerBaseSource = protimerBaseCounterSource.Value;
+            protimerWrapSource = protimerWrapCounterSource.Value;
+            protimerBaseTop = protimerBaseCounterTop.Value;
+            protimerWrapTop = protimerWrapCounterTop.Value;
+            protimerPeriod = (((UInt128)protimerPreCounterTopInteger.Value + 1) * 65536 + protimerPreCounterTopFraction.Value) * ProtimerNanosecondsPerSecond;
+            protimerCounting = protimerRunning && protimerPreCounterSource.Value == PROTIMER_PreCounterSource.Clock;
             if(!protimerCounting)
             {
                 return;
@@ -808,19 +808,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private ulong ProtimerTicksToNextEvent()
         {
             var next = ulong.MaxValue;
-            if(ProtimerEventMatters(PROTIMER_Event.PreCounterOverflow, field_262, field_287))
+            if(ProtimerEventMatters(PROTIMER_Event.PreCounterOverflow, protimerPreCounterOverflowFlag, protimerSeqPreCounterOverflowFlag))
             {
                 return 1;
             }
-            if(ProtimerEventMatters(PROTIMER_Event.BaseCounterOverflow, field_236, field_277))
+            if(ProtimerEventMatters(PROTIMER_Event.BaseCounterOverflow, protimerBaseCounterOverflowFlag, protimerSeqBaseCounterOverflowFlag))
             {
                 next = Math.Min(next, ProtimerTicksToBaseOverflows(1));
             }
-            if(ProtimerEventMatters(PROTIMER_Event.WrapCounterOverflow, field_295, field_291))
+            if(ProtimerEventMatters(PROTIMER_Event.WrapCounterOverflow, protimerWrapCounterOverflowFlag, protimerSeqWrapCounterOverflowFlag))
             {
                 next = Math.Min(next, ProtimerTicksToWrapOverflow());
             }
-            foreach(var timeout in PROTIMER_timeoutCounter)
+            foreach(var timeout in protimerTimeoutCounters)
             {
                 // each source event steps the count, so TOUTxCNT reads the current count and a write to it takes effect
                 if(timeout.Running.Value && timeout.Synced.Value)
@@ -828,9 +828,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     next = Math.Min(next, ProtimerTicksToSourceEvent(timeout.Source.Value));
                 }
             }
-            for(var i = 0; i < PROTIMER_captureCompareChannel.Length; i++)
+            for(var i = 0; i < protimerCaptureCompareChannels.Length; i++)
             {
-                var channel = PROTIMER_captureCompareChannel[i];
+                var channel = protimerCaptureCompareChannels[i];
                 if(ProtimerCompareArmed(channel) && ProtimerEventMatters(PROTIMER_Event.CaptureCompare0 + i, channel.Flag, channel.SeqFlag))
                 {
                     next = Math.Min(next, ProtimerTicksToCompare(channel));
@@ -840,15 +840,15 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // Precounter overflows until the next event of a timeout counter's source
-        private ulong ProtimerTicksToSourceEvent(Enumeration_W source)
+        private ulong ProtimerTicksToSourceEvent(PROTIMER_TimeoutCounterSource source)
         {
             switch(source)
             {
-            case Enumeration_W.PreCounterOverflow:
+            case PROTIMER_TimeoutCounterSource.PreCounterOverflow:
                 return 1;
-            case Enumeration_W.BaseCounterOverflow:
+            case PROTIMER_TimeoutCounterSource.BaseCounterOverflow:
                 return ProtimerTicksToBaseOverflows(1);
-            case Enumeration_W.WrapCounterOverflow:
+            case PROTIMER_TimeoutCounterSource.WrapCounterOverflow:
                 return ProtimerTicksToWrapOverflow();
             default:
                 return ulong.MaxValue;
@@ -857,7 +857,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private ulong ProtimerTicksToBaseOverflows(ulong count)
         {
-            if(protimerBaseSource != Enumeration_P.PreCounterOverflow || count == ulong.MaxValue)
+            if(protimerBaseSource != PROTIMER_BaseCounterSource.PreCounterOverflow || count == ulong.MaxValue)
             {
                 return ulong.MaxValue;
             }
@@ -875,9 +875,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             switch(protimerWrapSource)
             {
-            case Enumeration_Y.PreCounterOverflow:
+            case PROTIMER_WrapCounterSource.PreCounterOverflow:
                 return steps;
-            case Enumeration_Y.BaseCounterOverflow:
+            case PROTIMER_WrapCounterSource.BaseCounterOverflow:
                 return ProtimerTicksToBaseOverflows(steps);
             default:
                 return ulong.MaxValue;
@@ -895,7 +895,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             if(channel.BaseMatchEnable.Value)
             {
                 var target = channel.BaseValue.Value;
-                var baseTicks = protimerBaseSource == Enumeration_P.PreCounterOverflow
+                var baseTicks = protimerBaseSource == PROTIMER_BaseCounterSource.PreCounterOverflow
                     ? ProtimerStepsTo(protimerBase, target, protimerBaseTop)
                     : (protimerBase == target ? 1 : ulong.MaxValue);
                 ticks = Math.Max(ticks, baseTicks);
@@ -904,7 +904,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             {
                 var target = channel.WrapValue.Value;
                 ulong wrapTicks;
-                if(protimerWrapSource == Enumeration_Y.Disabled
+                if(protimerWrapSource == PROTIMER_WrapCounterSource.Disabled
                     || (protimerWrap == target && ProtimerTicksToWrapSteps(1) > 1))
                 {
                     wrapTicks = protimerWrap == target ? 1 : ulong.MaxValue;
@@ -933,8 +933,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private ulong protimerWrap;
         private ulong protimerBaseTop;
         private ulong protimerWrapTop;
-        private Enumeration_P protimerBaseSource;
-        private Enumeration_Y protimerWrapSource;
+        private PROTIMER_BaseCounterSource protimerBaseSource;
+        private PROTIMER_WrapCounterSource protimerWrapSource;
         private bool protimerTxArmed;
         private bool protimerRxArmed;
         private bool protimerRxClearArmed;
@@ -944,23 +944,23 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private const ulong ProtimerNanosecondsPerSecond = 1_000_000_000;
         private const ulong ProtimerClockFrequency = 38_400_000;
 
-        private IFlagRegisterField field_236, field_237, field_243, field_245, field_246, field_248, field_249, field_250,
-            field_251, field_253, field_254, field_255, field_257, field_258, field_259, field_260, field_261, field_262,
-            field_263, field_270, field_271, field_272, field_277, field_278, field_279, field_280, field_281, field_282,
-            field_283, field_284, field_285, field_286, field_287, field_288, field_289, field_290, field_291, field_292,
-            field_295, field_296, field_299;
-        private IValueRegisterField field_239, field_240, field_241, field_242, field_244, field_247, field_252, field_256,
-            field_265, field_266, field_267, field_268, field_269, field_298;
-        private IEnumRegisterField<Enumeration_P> field_238;
-        private IEnumRegisterField<Enumeration_U> field_264;
-        private IEnumRegisterField<Enumeration_Y> field_297;
-        private IEnumRegisterField<PROTIMER_Event> field_273, field_274, field_275, field_276, field_293, field_294;
+        private IFlagRegisterField protimerBaseCounterOverflowFlag, protimerBaseCounterOverflowInterruptEnable, field_243, field_245, field_246, field_248, field_249, field_250,
+            field_251, field_253, field_254, field_255, protimerLbtSuccessFlag, protimerLbtSuccessInterruptEnable, field_259, field_260, field_261, protimerPreCounterOverflowFlag,
+            protimerPreCounterOverflowInterruptEnable, protimerRtcSyncFlag, protimerRtcSyncInterruptEnable, field_272, protimerSeqBaseCounterOverflowFlag, protimerSeqBaseCounterOverflowInterruptEnable, field_279, field_280, field_281, field_282,
+            protimerSeqLbtSuccessFlag, protimerSeqLbtSuccessInterruptEnable, field_285, field_286, protimerSeqPreCounterOverflowFlag, protimerSeqPreCounterOverflowInterruptEnable, protimerSeqRtcSyncFlag, protimerSeqRtcSyncInterruptEnable, protimerSeqWrapCounterOverflowFlag, protimerSeqWrapCounterOverflowInterruptEnable,
+            protimerWrapCounterOverflowFlag, protimerWrapCounterOverflowInterruptEnable, protimerZeroOnStart;
+        private IValueRegisterField protimerBaseCounterTop, field_240, field_241, field_242, field_244, field_247, field_252, field_256,
+            protimerPreCounterTopFraction, protimerPreCounterTopInteger, field_267, field_268, field_269, protimerWrapCounterTop;
+        private IEnumRegisterField<PROTIMER_BaseCounterSource> protimerBaseCounterSource;
+        private IEnumRegisterField<PROTIMER_PreCounterSource> protimerPreCounterSource;
+        private IEnumRegisterField<PROTIMER_WrapCounterSource> protimerWrapCounterSource;
+        private IEnumRegisterField<PROTIMER_Event> protimerRxClearArmEvent, protimerRxClearEvent, protimerRxSetArmEvent, protimerRxSetEvent, protimerTxArmEvent, protimerTxEvent;
         private readonly IValueRegisterField[] field_235 = new IValueRegisterField[8];
-        private readonly PROTIMER_TimeoutCounter[] PROTIMER_timeoutCounter =
+        private readonly PROTIMER_TimeoutCounter[] protimerTimeoutCounters =
         {
             new PROTIMER_TimeoutCounter(), new PROTIMER_TimeoutCounter(), new PROTIMER_TimeoutCounter()
         };
-        private readonly PROTIMER_CaptureCompareChannel[] PROTIMER_captureCompareChannel =
+        private readonly PROTIMER_CaptureCompareChannel[] protimerCaptureCompareChannels =
         {
             new PROTIMER_CaptureCompareChannel(), new PROTIMER_CaptureCompareChannel(), new PROTIMER_CaptureCompareChannel(),
             new PROTIMER_CaptureCompareChannel(), new PROTIMER_CaptureCompareChannel(), new PROTIMER_CaptureCompareChannel(),
@@ -1001,7 +1001,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             LbtFailure = 28,
         }
 
-        public enum Enumeration_R
+        public enum PROTIMER_CaptureInput
         {
             Prs = 0,
             TxDone = 1,
@@ -1009,26 +1009,26 @@ namespace Pelvito.Renode.Peripherals.Wireless
             TxOrRxDone = 3,
         }
 
-        private enum Enumeration_U
+        private enum PROTIMER_PreCounterSource
         {
             Disabled = 0,
             Clock = 1,
         }
 
-        private enum Enumeration_P
+        private enum PROTIMER_BaseCounterSource
         {
             Disabled = 0,
             PreCounterOverflow = 1,
         }
 
-        private enum Enumeration_Y
+        private enum PROTIMER_WrapCounterSource
         {
             Disabled = 0,
             PreCounterOverflow = 1,
             BaseCounterOverflow = 2,
         }
 
-        private enum Enumeration_W
+        private enum PROTIMER_TimeoutCounterSource
         {
             Disabled = 0,
             PreCounterOverflow = 1,
@@ -1036,13 +1036,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
             WrapCounterOverflow = 3,
         }
 
-        private enum Enumeration_V
+        private enum PROTIMER_TimeoutMode
         {
             Free = 0,
             OneShot = 1,
         }
 
-        private enum Enumeration_Q
+        private enum PROTIMER_CaptureCompareMode
         {
             Compare = 0,
             Capture = 1,
@@ -1050,8 +1050,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private class PROTIMER_TimeoutCounter
         {
-            public IEnumRegisterField<Enumeration_W> Source, SyncSource;
-            public IEnumRegisterField<Enumeration_V> Mode;
+            public IEnumRegisterField<PROTIMER_TimeoutCounterSource> Source, SyncSource;
+            public IEnumRegisterField<PROTIMER_TimeoutMode> Mode;
             public IFlagRegisterField Running, Synced, UnderflowFlag, UnderflowInterruptEnable, MatchFlag, MatchInterruptEnable,
                 SeqUnderflowFlag, SeqUnderflowInterruptEnable, SeqMatchFlag, SeqMatchInterruptEnable;
             public IValueRegisterField PrescalerCount, Count, PrescalerTop, CountTop, PrescalerCompare, CountCompare;
@@ -1062,8 +1062,8 @@ namespace Pelvito.Renode.Peripherals.Wireless
             public IFlagRegisterField Enable, PreMatchEnable, BaseMatchEnable, WrapMatchEnable, CaptureValid, Flag, InterruptEnable,
                 CaptureOverflowFlag, CaptureOverflowInterruptEnable, SeqFlag, SeqInterruptEnable, SeqCaptureOverflowFlag,
                 SeqCaptureOverflowInterruptEnable;
-            public IEnumRegisterField<Enumeration_Q> Mode;
-            public IEnumRegisterField<Enumeration_R> InputSelect;
+            public IEnumRegisterField<PROTIMER_CaptureCompareMode> Mode;
+            public IEnumRegisterField<PROTIMER_CaptureInput> InputSelect;
             public IValueRegisterField PreValue, BaseValue, WrapValue, Field_405, Field_404, Field_42, Field_41;
         }
     }
