@@ -3,7 +3,7 @@ using Pelvito.Example;
 using Pelvito.Renode.Peripherals.Wireless;
 using Event = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.PROTIMER_Event;
 using Input = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.PROTIMER_CaptureInput;
-using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.Enumeration_AB;
+using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.RAC_State;
 
 namespace Pelvito.Tests
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Pelvito.Example;
 using Pelvito.Renode.Peripherals.Wireless;
-using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.Enumeration_AB;
+using State = Pelvito.Renode.Peripherals.Wireless.SiLabs_xG301_LPW.RAC_State;
 
 namespace Pelvito.Tests
 {

@@ -56,7 +56,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             {
                 collection.Reset();
             }
-            SYNTH_state = Enumeration_AF.EnumerationAFValue0;
+            synthState = SYNTH_State.Stopped;
             HOSTPORTAL_PowerUpRequest = false;
             LPW0PORTAL_PowerUpRequest = false;
 

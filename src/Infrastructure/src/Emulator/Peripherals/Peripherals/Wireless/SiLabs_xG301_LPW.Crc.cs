@@ -4,12 +4,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW
     {
-        // CRC CTRL: configuration only, read by the FRC when it appends the CRC (CRC length = field_47 + 1 bytes)
+        // CRC CTRL: configuration only, read by the FRC when it appends the CRC (CRC length = crcWidth + 1 bytes)
         private IValueRegisterField field_46;
-        private IEnumRegisterField<Enumeration_D> field_47;
-        private IFlagRegisterField field_48;
+        private IEnumRegisterField<CRC_Width> crcWidth;
+        private IFlagRegisterField crcByteReverse;
 
-        public enum Enumeration_D
+        public enum CRC_Width
         {
             Width8 = 0,
             Width16 = 1,

@@ -15,11 +15,11 @@ namespace Pelvito.Renode.Peripherals.Wireless
             FrameLength = 0;
         }
 
-        private void FRC_OnRacStateChanged(Enumeration_AB state)
+        private void FRC_OnRacStateChanged(RAC_State state)
         {
             BcMode = RAC_IsTxState(state) ? FRC_RadioMode.TX : RAC_IsRxState(state) ? FRC_RadioMode.RX : FRC_RadioMode.Idle;
-            regC3Field2.Value = state == Enumeration_AB.Tx;
-            if(state != Enumeration_AB.Tx)
+            regC3Field2.Value = state == RAC_State.Tx;
+            if(state != RAC_State.Tx)
             {
                 WCnt[(int)FRC_RadioMode.TX] = 0;
             }
@@ -28,7 +28,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         // Returns the frame to send (data + CRC), or null after raising TXUF when the configured length does not fit
         private byte[] FRC_AssembleTxFrame()
         {
-            var crcLength = (int)field_47.Value + 1;
+            var crcLength = (int)crcWidth.Value + 1;
             var location = (int)regC10Field1.Value;
             int total;
             switch(regC4Field1.Value)
@@ -75,7 +75,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             var crc = FRC_ComputeCrc(frame, dataLength, crcLength);
             for(var i = 0; i < crcLength; i++)
             {
-                var shift = 8 * (field_48.Value ? crcLength - 1 - i : i);
+                var shift = 8 * (crcByteReverse.Value ? crcLength - 1 - i : i);
                 frame[dataLength + i] = (byte)(crc >> shift);
             }
             FrameLength = total;

@@ -11,12 +11,12 @@ namespace Pelvito.Renode.Peripherals.Wireless
     {
         public void ReceiveFrame(byte[] frame, IRadio sender)
         {
-            if(racState != Enumeration_AB.RxSearch)
+            if(racState != RAC_State.RxSearch)
             {
                 this.Log(LogLevel.Debug, "Frame of {0} bytes dropped: the receiver is not searching (state {1})", frame.Length, racState);
                 return;
             }
-            RAC_ChangeState(Enumeration_AB.RxFrame);
+            RAC_ChangeState(RAC_State.RxFrame);
             MODEM_OnFrameReceived();
             FRC_StoreRxFrame(frame);
             AGC_OnFrameReceived();
@@ -24,17 +24,17 @@ namespace Pelvito.Renode.Peripherals.Wireless
             PROTIMER_OnRadioEvent(PROTIMER_Event.RxDone);
             PROTIMER_OnRadioEvent(PROTIMER_Event.TxOrRxDone);
             FRC_EndRxFrame();
-            if(racState == Enumeration_AB.RxFrame)
+            if(racState == RAC_State.RxFrame)
             {
                 if(RAC_RxEnabled)
                 {
-                    RAC_ChangeState(Enumeration_AB.Rx2Rx);
-                    RAC_ChangeState(Enumeration_AB.RxSearch);
+                    RAC_ChangeState(RAC_State.Rx2Rx);
+                    RAC_ChangeState(RAC_State.RxSearch);
                 }
                 else
                 {
-                    RAC_ChangeState(Enumeration_AB.RxPowerDown);
-                    RAC_ChangeState(Enumeration_AB.Off);
+                    RAC_ChangeState(RAC_State.RxPowerDown);
+                    RAC_ChangeState(RAC_State.Off);
                 }
             }
             UpdateInterrupts();
@@ -50,7 +50,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             RAC_Cancel();
             racTimer.Reset();
-            racState = racPreviousState1 = racPreviousState2 = racPreviousState3 = Enumeration_AB.Off;
+            racState = racPreviousState1 = racPreviousState2 = racPreviousState3 = RAC_State.Off;
             txEnable = false;
             rxCal = false;
             racStart8CRequested = false;
@@ -59,29 +59,29 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void RAC_RequestTx()
         {
-            if(field_306.Value || RAC_TxInProgress)
+            if(racForceDisable.Value || RAC_TxInProgress)
             {
-                this.Log(LogLevel.Debug, "TX request ignored (force-disabled: {0}, state {1})", field_306.Value, racState);
+                this.Log(LogLevel.Debug, "TX request ignored (force-disabled: {0}, state {1})", racForceDisable.Value, racState);
                 return;
             }
             RAC_Cancel();
             txEnable = true;
-            RAC_ChangeState(Enumeration_AB.TxWarm);
+            RAC_ChangeState(RAC_State.TxWarm);
             RAC_Schedule(RAC_WarmUpMicroseconds, RAC_StartTx);
         }
 
         private void RAC_UpdateRx()
         {
-            if(field_306.Value || RAC_TxInProgress || racState == Enumeration_AB.RxFrame)
+            if(racForceDisable.Value || RAC_TxInProgress || racState == RAC_State.RxFrame)
             {
                 return;
             }
             if(RAC_RxEnabled)
             {
-                if(racState == Enumeration_AB.Off)
+                if(racState == RAC_State.Off)
                 {
-                    RAC_ChangeState(Enumeration_AB.RxWarm);
-                    RAC_Schedule(RAC_WarmUpMicroseconds, () => RAC_ChangeState(Enumeration_AB.RxSearch));
+                    RAC_ChangeState(RAC_State.RxWarm);
+                    RAC_Schedule(RAC_WarmUpMicroseconds, () => RAC_ChangeState(RAC_State.RxSearch));
                 }
             }
             else if(RAC_IsRxState(racState))
@@ -92,7 +92,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void RAC_StartTx()
         {
-            RAC_ChangeState(Enumeration_AB.Tx);
+            RAC_ChangeState(RAC_State.Tx);
             var frame = FRC_AssembleTxFrame();
             if(frame == null)
             {
@@ -125,19 +125,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             RAC_Cancel();
             txEnable = false;
-            RAC_ChangeState(Enumeration_AB.TxPowerDown);
-            RAC_ChangeState(RAC_RxEnabled ? Enumeration_AB.RxSearch : Enumeration_AB.Off);
+            RAC_ChangeState(RAC_State.TxPowerDown);
+            RAC_ChangeState(RAC_RxEnabled ? RAC_State.RxSearch : RAC_State.Off);
         }
 
         private void RAC_LeaveRx()
         {
             RAC_Cancel();
-            RAC_ChangeState(Enumeration_AB.RxPowerDown);
-            RAC_ChangeState(Enumeration_AB.Off);
+            RAC_ChangeState(RAC_State.RxPowerDown);
+            RAC_ChangeState(RAC_State.Off);
         }
 
         // Cancels pending actions and TX, then moves to `state` unless already there
-        private void RAC_ForceState(Enumeration_AB state)
+        private void RAC_ForceState(RAC_State state)
         {
             RAC_Cancel();
             txEnable = false;
@@ -147,13 +147,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private void RAC_ChangeState(Enumeration_AB state)
+        private void RAC_ChangeState(RAC_State state)
         {
             racPreviousState3 = racPreviousState2;
             racPreviousState2 = racPreviousState1;
             racPreviousState1 = racState;
             racState = state;
-            SetFlags(field_312, field_320);
+            SetFlags(racStateChangedFlag, racStateChangedSeqFlag);
             FRC_OnRacStateChanged(state);
             MODEM_OnStateChanged(RAC_IsRxState(state));
             UpdateInterrupts();
@@ -183,9 +183,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private void RAC_ApplyForceDisable()
         {
-            if(field_306.Value)
+            if(racForceDisable.Value)
             {
-                RAC_ForceState(Enumeration_AB.Off);
+                RAC_ForceState(RAC_State.Off);
             }
             else
             {
@@ -193,78 +193,78 @@ namespace Pelvito.Renode.Peripherals.Wireless
             }
         }
 
-        private static bool RAC_IsRxState(Enumeration_AB state)
+        private static bool RAC_IsRxState(RAC_State state)
         {
-            return state >= Enumeration_AB.RxWarm && state <= Enumeration_AB.Rx2Tx;
+            return state >= RAC_State.RxWarm && state <= RAC_State.Rx2Tx;
         }
 
-        private static bool RAC_IsTxState(Enumeration_AB state)
+        private static bool RAC_IsTxState(RAC_State state)
         {
-            return state >= Enumeration_AB.TxWarm && state <= Enumeration_AB.Tx2Tx;
+            return state >= RAC_State.TxWarm && state <= RAC_State.Tx2Tx;
         }
 
-        private bool RAC_TxInProgress => racState == Enumeration_AB.TxWarm || racState == Enumeration_AB.Tx;
+        private bool RAC_TxInProgress => racState == RAC_State.TxWarm || racState == RAC_State.Tx;
 
-        private bool RAC_RxEnabled => field_365.Value != 0 || rxCal || protimerRxRequest;
+        private bool RAC_RxEnabled => racRxEnableSource.Value != 0 || rxCal || protimerRxRequest;
 
         // RXENSRCEN written
-        private void dzk(uint oldValue, uint newValue)
+        private void RAC_OnRxEnableSourceWritten(uint oldValue, uint newValue)
         {
             RAC_UpdateRx();
         }
 
-        private ulong dzl(ulong value)
+        private ulong RAC_GetRxEnableSource(ulong value)
         {
-            return field_365.Value;
+            return racRxEnableSource.Value;
         }
 
-        private Enumeration_AB dzm(Enumeration_AB value)
+        private RAC_State RAC_GetState(RAC_State value)
         {
             return racState;
         }
 
-        private bool dzn(bool value)
+        private bool RAC_GetTxEnabled(bool value)
         {
             return txEnable;
         }
 
-        private bool dzo(bool value)
+        private bool RAC_GetRxEnabled(bool value)
         {
             return RAC_RxEnabled;
         }
 
-        private ulong dzp(ulong value)
+        private ulong RAC_GetTxEnableSource(ulong value)
         {
             return txEnable ? 1UL : 0UL;
         }
 
-        private Enumeration_AB dzq(Enumeration_AB value)
+        private RAC_State RAC_GetPreviousState1(RAC_State value)
         {
             return racPreviousState1;
         }
 
-        private Enumeration_AB dzr(Enumeration_AB value)
+        private RAC_State RAC_GetPreviousState2(RAC_State value)
         {
             return racPreviousState2;
         }
 
-        private Enumeration_AB dzs(Enumeration_AB value)
+        private RAC_State RAC_GetPreviousState3(RAC_State value)
         {
             return racPreviousState3;
         }
 
-        private Enumeration_AB dzt(Enumeration_AB value)
+        private RAC_State RAC_GetCurrentState(RAC_State value)
         {
             return racState;
         }
 
         // FORCEDISABLE written
-        private void dzu(bool oldValue, bool newValue)
+        private void RAC_OnForceDisableWritten(bool oldValue, bool newValue)
         {
             RAC_ApplyForceDisable();
         }
 
-        private void dzv(bool oldValue, bool newValue)
+        private void RAC_LogCtrlBit26Written(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -273,13 +273,13 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // CTRL changed
-        private void dzw(uint oldValue, uint newValue)
+        private void RAC_OnCtrlChanged(uint oldValue, uint newValue)
         {
             RAC_ApplyForceDisable();
         }
 
         // TXEN
-        private void dzx(bool oldValue, bool newValue)
+        private void RAC_OnTxEnableCommand(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -288,7 +288,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // FORCETX
-        private void dzy(bool oldValue, bool newValue)
+        private void RAC_OnForceTxCommand(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -297,22 +297,22 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // CLEARTXEN
-        private void dzz(bool oldValue, bool newValue)
+        private void RAC_OnClearTxEnableCommand(bool oldValue, bool newValue)
         {
             if(!newValue)
             {
                 return;
             }
             txEnable = false;
-            if(racState == Enumeration_AB.TxWarm)
+            if(racState == RAC_State.TxWarm)
             {
                 RAC_Cancel();
-                RAC_ChangeState(RAC_RxEnabled ? Enumeration_AB.RxSearch : Enumeration_AB.Off);
+                RAC_ChangeState(RAC_RxEnabled ? RAC_State.RxSearch : RAC_State.Off);
             }
         }
 
         // TXDIS
-        private void eaa(bool oldValue, bool newValue)
+        private void RAC_OnTxDisableCommand(bool oldValue, bool newValue)
         {
             if(newValue && RAC_TxInProgress)
             {
@@ -321,7 +321,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // RXCAL
-        private void eab(bool oldValue, bool newValue)
+        private void RAC_OnRxCalibrationCommand(bool oldValue, bool newValue)
         {
             if(newValue)
             {
@@ -331,7 +331,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // RXDIS
-        private void eac(bool oldValue, bool newValue)
+        private void RAC_OnRxDisableCommand(bool oldValue, bool newValue)
         {
             if(!newValue)
             {
@@ -346,118 +346,118 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // FORCESTATE written
-        private void ead(Enumeration_AB oldValue, Enumeration_AB newValue)
+        private void RAC_OnForceStateWritten(RAC_State oldValue, RAC_State newValue)
         {
-            field_307.Value = true;
+            racForceStateActive.Value = true;
             switch(newValue)
             {
-                case Enumeration_AB.RxWarm:
-                case Enumeration_AB.RxSearch:
-                case Enumeration_AB.RxFrame:
-                case Enumeration_AB.RxPowerDown:
-                case Enumeration_AB.Rx2Rx:
-                case Enumeration_AB.RxOverflow:
-                    RAC_ForceState(Enumeration_AB.RxSearch);
+                case RAC_State.RxWarm:
+                case RAC_State.RxSearch:
+                case RAC_State.RxFrame:
+                case RAC_State.RxPowerDown:
+                case RAC_State.Rx2Rx:
+                case RAC_State.RxOverflow:
+                    RAC_ForceState(RAC_State.RxSearch);
                     break;
-                case Enumeration_AB.TxWarm:
-                case Enumeration_AB.Tx:
+                case RAC_State.TxWarm:
+                case RAC_State.Tx:
                     RAC_RequestTx();
                     break;
                 default:
                     RAC_ForceState(newValue);
                     break;
             }
-            field_307.Value = false;
+            racForceStateActive.Value = false;
         }
 
-        private void eae(uint oldValue, uint newValue)
+        private void RAC_OnForceStateChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void eaf(bool oldValue, bool newValue)
+        private void RAC_OnStart8CWritten(bool oldValue, bool newValue)
         {
             racStart8CRequested |= newValue;
         }
 
         // done once the start bit has been written 1
-        private bool eag(bool value)
+        private bool RAC_GetDone8C(bool value)
         {
             return racStart8CRequested;
         }
 
-        private void eah(uint oldValue, uint newValue)
+        private void RAC_OnInterruptFlagsChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void eai(uint oldValue, uint newValue)
+        private void RAC_OnInterruptEnablesChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void eaj(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eak(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eal(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eam(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void ean(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eao(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eap(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eaq(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit16Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit17Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit18Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit19Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit20Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit21Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit23Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeqFlagBit24Changed(bool oldValue, bool newValue) => UpdateInterrupts();
 
-        private void ear(uint oldValue, uint newValue)
+        private void RAC_OnSeqInterruptFlagsChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void eas(uint oldValue, uint newValue)
+        private void RAC_OnSeqInterruptEnablesChanged(uint oldValue, uint newValue)
         {
             UpdateInterrupts();
         }
 
-        private void eat(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eau(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eav(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eaw(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eax(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eay(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eaz(bool oldValue, bool newValue) => UpdateInterrupts();
-        private void eba(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit16Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit17Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit18Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit19Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit20Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit21Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit23Changed(bool oldValue, bool newValue) => UpdateInterrupts();
+        private void RAC_OnSeq2FlagBit24Changed(bool oldValue, bool newValue) => UpdateInterrupts();
 
-        private void ebb(ulong oldValue, ulong newValue)
+        private void RAC_IgnoreValueWrite(ulong oldValue, ulong newValue)
         {
         }
 
-        private void ebc(bool oldValue, bool newValue)
+        private void RAC_IgnoreFlagWrite(bool oldValue, bool newValue)
         {
         }
 
-        private bool ebd(bool value)
+        private bool RAC_KeepFlagValue(bool value)
         {
             return value;
         }
 
-        private void ebe(bool oldValue, bool newValue)
+        private void RAC_OnStartC4Written(bool oldValue, bool newValue)
         {
             racStartC4Requested |= newValue;
         }
 
         // done once the start bit has been written 1
-        private bool ebf(bool value)
+        private bool RAC_GetDoneC4(bool value)
         {
             return racStartC4Requested;
         }
 
         private const double RAC_WarmUpMicroseconds = 100;
 
-        private IFlagRegisterField field_305, field_306, field_307, field_311, field_312, field_313, field_316, field_317,
-            field_318, field_319, field_320, field_321, field_322, field_323, field_324, field_325, field_326, field_327,
+        private IFlagRegisterField field_305, racForceDisable, racForceStateActive, field_311, racStateChangedFlag, racStateChangedEnable, field_316, field_317,
+            field_318, field_319, racStateChangedSeqFlag, racStateChangedSeqEnable, field_322, field_323, field_324, field_325, field_326, field_327,
             field_328, field_329, field_330, field_331, field_332, field_333, field_334, field_335, field_336, field_337,
             field_338, field_339, field_340, field_341, field_342, field_343, field_344, field_345, field_346, field_347,
             field_348, field_349, field_350, field_351, field_352, field_353, field_354, field_355, field_356, field_357,
             field_358, field_359, field_361, field_362, field_363, field_366, field_367, field_370, field_372;
-        private IValueRegisterField field_309, field_310, field_364, field_365;
-        private IEnumRegisterField<Enumeration_AB> field_308;
+        private IValueRegisterField field_309, field_310, field_364, racRxEnableSource;
+        private IEnumRegisterField<RAC_State> racForceState;
         private IEnumRegisterField<Enumeration_Z> field_314;
         private IEnumRegisterField<Enumeration_AD> field_371;
         private IEnumRegisterField<Enumeration_AA> field_368;
@@ -468,11 +468,11 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private bool rxCal;
         private bool txEnable;
         private bool racStart8CRequested, racStartC4Requested;
-        private Enumeration_AB racState, racPreviousState1, racPreviousState2, racPreviousState3;
+        private RAC_State racState, racPreviousState1, racPreviousState2, racPreviousState3;
         private LimitTimer racTimer;
         private Action racPendingAction;
 
-        public enum Enumeration_AB
+        public enum RAC_State
         {
             Off = 0,
             RxWarm = 1,

@@ -6,35 +6,35 @@ namespace Pelvito.Renode.Peripherals.Wireless
     {
         private void SYNTH_Start()
         {
-            SYNTH_state = Enumeration_AF.EnumerationAFValue1;
+            synthState = SYNTH_State.Started;
         }
 
         private void SYNTH_Stop()
         {
-            SYNTH_state = Enumeration_AF.EnumerationAFValue0;
+            synthState = SYNTH_State.Stopped;
         }
 
         private void SYNTH_EnableIf()
         {
-            field_381.Value = true;
+            synthIfEnabled.Value = true;
         }
 
         private void SYNTH_DisableIf()
         {
-            field_381.Value = false;
+            synthIfEnabled.Value = false;
         }
 
         private void SYNTH_CalibrationStart()
         {
             // calibration completes at once: IF and SEQIF b2
-            SetFlags(field_383, field_387);
+            SetFlags(synthCalibrationDoneFlag, synthCalibrationDoneSeqFlag);
             UpdateInterrupts();
         }
 
-        private IFlagRegisterField field_377, field_378, field_381, field_383, field_384, field_385, field_386, field_387, field_388;
+        private IFlagRegisterField field_377, field_378, synthIfEnabled, synthCalibrationDoneFlag, synthCalibrationDoneEnable, field_385, field_386, synthCalibrationDoneSeqFlag, synthCalibrationDoneSeqEnable;
         private IValueRegisterField field_379, field_380;
         private IEnumRegisterField<Enumeration_AE> field_382;
-        private Enumeration_AF SYNTH_state;
+        private SYNTH_State synthState;
 
         public enum Enumeration_AE
         {
@@ -42,10 +42,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         // synthesizer stopped / started
-        public enum Enumeration_AF
+        public enum SYNTH_State
         {
-            EnumerationAFValue0 = 0,
-            EnumerationAFValue1 = 1,
+            Stopped = 0,
+            Started = 1,
         }
     }
 }
