@@ -60,7 +60,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         // the AGC's last clear-channel decision: the channel was busy
         private bool r_cca_detected()
         {
-            return regA3Field6.Value;
+            return agcCcaBusy.Value;
         }
 
         private IFlagRegisterField g_3_field_1, g_3_field_2, g_3_field_3, g_3_field_5, g_3_field_10, g_3_field_11,

@@ -20,7 +20,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
             MODEM_OnFrameReceived();
             FRC_StoreRxFrame(frame);
             AGC_OnFrameReceived();
-            SetFlags(regC27Field5, regC42Field5);
+            SetFlags(frcRxDoneFlag, frcSeqRxDoneFlag);
             PROTIMER_OnRadioEvent(PROTIMER_Event.RxDone);
             PROTIMER_OnRadioEvent(PROTIMER_Event.TxOrRxDone);
             FRC_EndRxFrame();
@@ -108,7 +108,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             if(sent)
             {
-                SetFlags(regC27Field1, regC42Field1);
+                SetFlags(frcTxDoneFlag, frcSeqTxDoneFlag);
                 SetFlags(regC27Field2, regC42Field2);
                 MODEM_OnTxDone();
             }
