@@ -17,18 +17,18 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW : IBusPeripheral, IRadio, INetworkInterface, ISiLabs_ProtocolTimer, ISiLabs_PacketTraceSniffer
     {
-        private enum Registers_G : long
+        private enum MODEM_Registers : long
         {
             RegG_1 = 0x0,
             RegG_2 = 0x4,
-            RegG_3 = 0x8,
-            RegG_4 = 0xc,
-            RegG_5 = 0x10,
-            RegG_6 = 0x14,
-            RegG_7 = 0x18,
-            RegG_8 = 0x1c,
-            RegG_9 = 0x20,
-            RegG_10 = 0x24,
+            InterruptFlags0 = 0x8,
+            InterruptFlags1 = 0xc,
+            InterruptEnables0 = 0x10,
+            InterruptEnables1 = 0x14,
+            SeqInterruptFlags0 = 0x18,
+            SeqInterruptFlags1 = 0x1c,
+            SeqInterruptEnables0 = 0x20,
+            SeqInterruptEnables1 = 0x24,
             RegG_11 = 0x28,
             RegG_12 = 0x2c,
             RegG_13 = 0x30,
