@@ -145,9 +145,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
             AutomaticGainControlIRQ.Set(IsPending(RadioBlock.Agc, 0x48, 0x4C));
             AutomaticGainControlSeqIRQ.Set(IsPending(RadioBlock.Agc, 0xC0, 0xC4));
             HostPortalIRQ.Set(IsPending(RadioBlock.HostPortal, 0x0C, 0x10));
-            Lpw0PortalIRQ.Set(IsPending(RadioBlock.Lpw0Portal, (long)LPW0PORTAL_Registers.Mode0PortalF4, (long)LPW0PORTAL_Registers.Mode0PortalF5));
-            RfMailboxIRQ.Set(IsPending(RadioBlock.RfMailbox, (long)RfMailboxRegisters.RFREME_REG_J_5, (long)RfMailboxRegisters.RFREME_REG_J_6));
-            FswMailboxIRQ.Set(IsPending(RadioBlock.FswMailbox, (long)FsmMailboxRegisters.REG_J_5, (long)FsmMailboxRegisters.REG_J_6));
+            Lpw0PortalIRQ.Set(IsPending(RadioBlock.Lpw0Portal, (long)LPW0PORTAL_Registers.InterruptFlags, (long)LPW0PORTAL_Registers.InterruptEnables));
+            RfMailboxIRQ.Set(IsPending(RadioBlock.RfMailbox, (long)RfMailboxRegisters.RfInterruptFlags, (long)RfMailboxRegisters.RfInterruptEnables));
+            FswMailboxIRQ.Set(IsPending(RadioBlock.FswMailbox, (long)FswMailboxRegisters.FswInterruptFlags, (long)FswMailboxRegisters.FswInterruptEnables));
         }
 
         private bool IsPending(RadioBlock block, long flagsOffset, long enablesOffset)

@@ -4,7 +4,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW
     {
-        private readonly IFlagRegisterField[] LPW0PORTAL_F4Flags = new IFlagRegisterField[32], LPW0PORTAL_F5Flags = new IFlagRegisterField[32];
+        private readonly IFlagRegisterField[] lpw0PortalInterruptFlags = new IFlagRegisterField[32], lpw0PortalInterruptEnables = new IFlagRegisterField[32];
         private readonly IValueRegisterField[] LPW0PORTAL_ValueFields = new IValueRegisterField[8];
         private bool LPW0PORTAL_PowerUpRequest;
         // the power-up acknowledge follows the request at once
@@ -12,10 +12,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private enum LPW0PORTAL_Registers : long
         {
-            Mode0PortalF2 = 0x04,
-            Mode0PortalF3 = 0x08,
-            Mode0PortalF4 = 0x0C,
-            Mode0PortalF5 = 0x10,
+            PowerUpRequest = 0x04,
+            PowerUpAck = 0x08,
+            InterruptFlags = 0x0C,
+            InterruptEnables = 0x10,
             Value0 = 0x14,
             Value1 = 0x18,
             Value2 = 0x1C,

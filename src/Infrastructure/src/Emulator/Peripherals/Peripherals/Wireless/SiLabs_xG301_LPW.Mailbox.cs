@@ -4,28 +4,28 @@ namespace Pelvito.Renode.Peripherals.Wireless
 {
     public partial class SiLabs_xG301_LPW
     {
-        private readonly IValueRegisterField[] rfmailboxJ1 = new IValueRegisterField[4], fswmailboxJ1 = new IValueRegisterField[4];
-        private readonly IFlagRegisterField[] rfmailboxJ5 = new IFlagRegisterField[4], rfmailboxJ6 = new IFlagRegisterField[4],
-            fswmailboxJ5 = new IFlagRegisterField[4], fswmailboxJ6 = new IFlagRegisterField[4];
+        private readonly IValueRegisterField[] rfMailboxMessages = new IValueRegisterField[4], fswMailboxMessages = new IValueRegisterField[4];
+        private readonly IFlagRegisterField[] rfMailboxInterruptFlags = new IFlagRegisterField[4], rfMailboxInterruptEnables = new IFlagRegisterField[4],
+            fswMailboxInterruptFlags = new IFlagRegisterField[4], fswMailboxInterruptEnables = new IFlagRegisterField[4];
 
         private enum RfMailboxRegisters : long
         {
-            RFREME_REG_J_1 = 0x00,
-            RFREME_REG_J_2 = 0x04,
-            RFREME_REG_J_3 = 0x08,
-            RFREME_REG_J_4 = 0x0C,
-            RFREME_REG_J_5 = 0x10,
-            RFREME_REG_J_6 = 0x14,
+            RfMessage0 = 0x00,
+            RfMessage1 = 0x04,
+            RfMessage2 = 0x08,
+            RfMessage3 = 0x0C,
+            RfInterruptFlags = 0x10,
+            RfInterruptEnables = 0x14,
         }
 
-        private enum FsmMailboxRegisters : long
+        private enum FswMailboxRegisters : long
         {
-            REG_J_1 = 0x00,
-            REG_J_2 = 0x04,
-            REG_J_3 = 0x08,
-            REG_J_4 = 0x0C,
-            REG_J_5 = 0x10,
-            REG_J_6 = 0x14,
+            FswMessage0 = 0x00,
+            FswMessage1 = 0x04,
+            FswMessage2 = 0x08,
+            FswMessage3 = 0x0C,
+            FswInterruptFlags = 0x10,
+            FswInterruptEnables = 0x14,
         }
     }
 }
