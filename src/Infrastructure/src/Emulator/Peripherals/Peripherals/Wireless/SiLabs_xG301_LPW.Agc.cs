@@ -70,9 +70,10 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         private IFlagRegisterField agcCcaBusy, regA18Field1, agcCcaBusyFlag, regA18Field5, regA18Field9, regA18Field10,
-            agcCcaClearFlag, regA19Field1, agcCcaBusyInterruptEnable, regA19Field5, regA19Field9, regA19Field10, agcCcaClearInterruptEnable,
-            regA44Field1, agcSeqCcaBusyFlag, regA44Field5, regA44Field9, regA44Field10, agcSeqCcaClearFlag, regA45Field1, agcSeqCcaBusyInterruptEnable,
-            regA45Field5, regA45Field9, regA45Field10, agcSeqCcaClearInterruptEnable, regA42Field2, regA9Field6, regA15Field4;
+            agcCcaClearFlag, regA19Field1, agcCcaBusyInterruptEnable, regA19Field5, regA19Field9, regA19Field10,
+            agcCcaClearInterruptEnable, regA44Field1, agcSeqCcaBusyFlag, regA44Field5, regA44Field9, regA44Field10,
+            agcSeqCcaClearFlag, regA45Field1, agcSeqCcaBusyInterruptEnable, regA45Field5, regA45Field9, regA45Field10,
+            agcSeqCcaClearInterruptEnable, regA42Field2, regA9Field6, regA15Field4;
         private IValueRegisterField regA42Field1, regA8Field3, agcCcaThreshold, regA9Field2, regA9Field3, regA15Field2,
             regA46Field1, regA46Field2;
         private IEnumRegisterField<Enumeration_C> regA4Field4;

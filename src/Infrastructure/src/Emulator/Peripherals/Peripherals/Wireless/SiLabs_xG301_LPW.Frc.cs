@@ -226,19 +226,23 @@ namespace Pelvito.Renode.Peripherals.Wireless
             return frcPacketBuffer[index];
         }
 
-        private IFlagRegisterField frcTxActive, frcRxActive, regC3Field5, frcLengthIncludesCrc, regC20Field1, regC20Field2,
-            regC20Field5, regC20Field6, regC20Field7, regC22Field1, regC22Field2, regC22Field3, regC22Field4, regC22Field5,
-            regC22Field6, frcTxDoneFlag, regC27Field2, frcTxUnderflowFlag, frcRxDoneFlag, regC27Field6, regC27Field7, regC27Field9,
-            regC27Field15, regC27Field16, frcPacketBufferStoredFlag, frcPacketBufferThresholdFlag, frcTxDoneInterruptEnable, regC28Field2, frcTxUnderflowInterruptEnable,
-            frcRxDoneInterruptEnable, regC28Field6, regC28Field7, regC28Field9, regC28Field15, regC28Field16, frcPacketBufferStoredInterruptEnable,
-            frcPacketBufferThresholdInterruptEnable, frcSeqTxDoneFlag, regC42Field2, frcSeqTxUnderflowFlag, frcSeqRxDoneFlag, regC42Field6, regC42Field7, regC42Field9,
-            regC42Field15, regC42Field16, frcSeqPacketBufferStoredFlag, frcSeqPacketBufferThresholdFlag, frcSeqTxDoneInterruptEnable, regC43Field2, frcSeqTxUnderflowInterruptEnable,
-            frcSeqRxDoneInterruptEnable, regC43Field6, regC43Field7, regC43Field9, regC43Field15, regC43Field16, frcSeqPacketBufferStoredInterruptEnable,
-            frcSeqPacketBufferThresholdInterruptEnable, regC33Field3, frcPacketBufferThresholdEnable, frcRxStoreDisable, regC31Field3, regC31Field4, regC31Field5, regC31Field6,
+        private IFlagRegisterField frcTxActive, frcRxActive, regC3Field5, frcLengthIncludesCrc, regC20Field1,
+            regC20Field2, regC20Field5, regC20Field6, regC20Field7, regC22Field1, regC22Field2, regC22Field3,
+            regC22Field4, regC22Field5, regC22Field6, frcTxDoneFlag, regC27Field2, frcTxUnderflowFlag, frcRxDoneFlag,
+            regC27Field6, regC27Field7, regC27Field9, regC27Field15, regC27Field16, frcPacketBufferStoredFlag,
+            frcPacketBufferThresholdFlag, frcTxDoneInterruptEnable, regC28Field2, frcTxUnderflowInterruptEnable,
+            frcRxDoneInterruptEnable, regC28Field6, regC28Field7, regC28Field9, regC28Field15, regC28Field16,
+            frcPacketBufferStoredInterruptEnable, frcPacketBufferThresholdInterruptEnable, frcSeqTxDoneFlag,
+            regC42Field2, frcSeqTxUnderflowFlag, frcSeqRxDoneFlag, regC42Field6, regC42Field7, regC42Field9,
+            regC42Field15, regC42Field16, frcSeqPacketBufferStoredFlag, frcSeqPacketBufferThresholdFlag,
+            frcSeqTxDoneInterruptEnable, regC43Field2, frcSeqTxUnderflowInterruptEnable, frcSeqRxDoneInterruptEnable,
+            regC43Field6, regC43Field7, regC43Field9, regC43Field15, regC43Field16,
+            frcSeqPacketBufferStoredInterruptEnable, frcSeqPacketBufferThresholdInterruptEnable, regC33Field3,
+            frcPacketBufferThresholdEnable, frcRxStoreDisable, regC31Field3, regC31Field4, regC31Field5, regC31Field6,
             regC31Field7, regC31Field10;
-        private IValueRegisterField regC3Field17, frcLengthShift, frcLengthOffset, frcLengthBits, regC4Field6, regC5Field1,
-            regC5Field2, frcFrameLengthField, frcFixedLength, frcLengthFieldPosition, regC11Field1, regC19Field8, frcRxStoreOffset, frcPacketBufferThreshold,
-            frcPacketBufferCount;
+        private IValueRegisterField regC3Field17, frcLengthShift, frcLengthOffset, frcLengthBits, regC4Field6,
+            regC5Field1, regC5Field2, frcFrameLengthField, frcFixedLength, frcLengthFieldPosition, regC11Field1,
+            regC19Field8, frcRxStoreOffset, frcPacketBufferThreshold, frcPacketBufferCount;
         private IEnumRegisterField<FRC_DynamicLengthMode> frcDynamicLengthMode;
         private IEnumRegisterField<FRC_BitOrder> frcLengthBitOrder;
         private IEnumRegisterField<Enumeration_H> regC19Field5, regC19Field6;

@@ -64,15 +64,17 @@ namespace Pelvito.Renode.Peripherals.Wireless
         }
 
         private IFlagRegisterField modemTxDoneFlag, g_3_field_2, g_3_field_3, g_3_field_5, g_3_field_10, g_3_field_11,
-            g_3_field_12, g_3_field_14, g_3_field_17, modemTxDoneInterruptEnable, g_5_field_2, g_5_field_3, g_5_field_4, g_5_field_5,
-            g_5_field_10, g_5_field_11, g_5_field_12, g_5_field_14, g_5_field_17, modemSeqTxDoneFlag, g_7_field_2, g_7_field_3,
-            g_7_field_5, g_7_field_10, g_7_field_11, g_7_field_12, g_7_field_14, g_7_field_17, modemSeqTxDoneInterruptEnable, g_9_field_2,
-            g_9_field_3, g_9_field_4, g_9_field_5, g_9_field_10, g_9_field_11, g_9_field_12, g_9_field_14, g_9_field_17,
-            g_25_field_3, g_25_field_4, g_217_field_7, g_217_field_8, g_217_field_9, g_218_field_1, g_218_field_2,
-            g_222_field_1, g_56_field_4;
-        private IValueRegisterField g_24_field_7, g_24_field_8, modemSyncWordBits, g_31_field_1, modemPreambleBases, modemPreambleBaseBits,
-            g_213_field_1, g_214_field_1, g_215_field_1, g_216_field_1, g_11_field_3, g_56_field_1, g_56_field_2,
-            g_56_field_3, g_56_field_6, g_57_field_1, g_57_field_2, g_57_field_3, g_57_field_4;
+            g_3_field_12, g_3_field_14, g_3_field_17, modemTxDoneInterruptEnable, g_5_field_2, g_5_field_3,
+            g_5_field_4, g_5_field_5, g_5_field_10, g_5_field_11, g_5_field_12, g_5_field_14, g_5_field_17,
+            modemSeqTxDoneFlag, g_7_field_2, g_7_field_3, g_7_field_5, g_7_field_10, g_7_field_11, g_7_field_12,
+            g_7_field_14, g_7_field_17, modemSeqTxDoneInterruptEnable, g_9_field_2, g_9_field_3, g_9_field_4,
+            g_9_field_5, g_9_field_10, g_9_field_11, g_9_field_12, g_9_field_14, g_9_field_17, g_25_field_3,
+            g_25_field_4, g_217_field_7, g_217_field_8, g_217_field_9, g_218_field_1, g_218_field_2, g_222_field_1,
+            g_56_field_4;
+        private IValueRegisterField g_24_field_7, g_24_field_8, modemSyncWordBits, g_31_field_1, modemPreambleBases,
+            modemPreambleBaseBits, g_213_field_1, g_214_field_1, g_215_field_1, g_216_field_1, g_11_field_3,
+            g_56_field_1, g_56_field_2, g_56_field_3, g_56_field_6, g_57_field_1, g_57_field_2, g_57_field_3,
+            g_57_field_4;
         private IEnumRegisterField<Enumeration_O> g_24_field_3;
         private IEnumRegisterField<Enumeration_M> g_24_field_4;
         private IEnumRegisterField<Enumeration_K> g_24_field_9;

@@ -944,17 +944,25 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private const ulong ProtimerNanosecondsPerSecond = 1_000_000_000;
         private const ulong ProtimerClockFrequency = 38_400_000;
 
-        private IFlagRegisterField protimerBaseCounterOverflowFlag, protimerBaseCounterOverflowInterruptEnable, field_243, field_245, field_246, field_248, field_249, field_250,
-            field_251, field_253, field_254, field_255, protimerLbtSuccessFlag, protimerLbtSuccessInterruptEnable, field_259, field_260, field_261, protimerPreCounterOverflowFlag,
-            protimerPreCounterOverflowInterruptEnable, protimerRtcSyncFlag, protimerRtcSyncInterruptEnable, field_272, protimerSeqBaseCounterOverflowFlag, protimerSeqBaseCounterOverflowInterruptEnable, field_279, field_280, field_281, field_282,
-            protimerSeqLbtSuccessFlag, protimerSeqLbtSuccessInterruptEnable, field_285, field_286, protimerSeqPreCounterOverflowFlag, protimerSeqPreCounterOverflowInterruptEnable, protimerSeqRtcSyncFlag, protimerSeqRtcSyncInterruptEnable, protimerSeqWrapCounterOverflowFlag, protimerSeqWrapCounterOverflowInterruptEnable,
-            protimerWrapCounterOverflowFlag, protimerWrapCounterOverflowInterruptEnable, protimerZeroOnStart;
-        private IValueRegisterField protimerBaseCounterTop, field_240, field_241, field_242, field_244, field_247, field_252, field_256,
-            protimerPreCounterTopFraction, protimerPreCounterTopInteger, field_267, field_268, field_269, protimerWrapCounterTop;
+        private IFlagRegisterField protimerBaseCounterOverflowFlag, protimerBaseCounterOverflowInterruptEnable,
+            field_243, field_245, field_246, field_248, field_249, field_250, field_251, field_253, field_254,
+            field_255, protimerLbtSuccessFlag, protimerLbtSuccessInterruptEnable, field_259, field_260, field_261,
+            protimerPreCounterOverflowFlag, protimerPreCounterOverflowInterruptEnable, protimerRtcSyncFlag,
+            protimerRtcSyncInterruptEnable, field_272, protimerSeqBaseCounterOverflowFlag,
+            protimerSeqBaseCounterOverflowInterruptEnable, field_279, field_280, field_281, field_282,
+            protimerSeqLbtSuccessFlag, protimerSeqLbtSuccessInterruptEnable, field_285, field_286,
+            protimerSeqPreCounterOverflowFlag, protimerSeqPreCounterOverflowInterruptEnable, protimerSeqRtcSyncFlag,
+            protimerSeqRtcSyncInterruptEnable, protimerSeqWrapCounterOverflowFlag,
+            protimerSeqWrapCounterOverflowInterruptEnable, protimerWrapCounterOverflowFlag,
+            protimerWrapCounterOverflowInterruptEnable, protimerZeroOnStart;
+        private IValueRegisterField protimerBaseCounterTop, field_240, field_241, field_242, field_244, field_247,
+            field_252, field_256, protimerPreCounterTopFraction, protimerPreCounterTopInteger, field_267, field_268,
+            field_269, protimerWrapCounterTop;
         private IEnumRegisterField<PROTIMER_BaseCounterSource> protimerBaseCounterSource;
         private IEnumRegisterField<PROTIMER_PreCounterSource> protimerPreCounterSource;
         private IEnumRegisterField<PROTIMER_WrapCounterSource> protimerWrapCounterSource;
-        private IEnumRegisterField<PROTIMER_Event> protimerRxClearArmEvent, protimerRxClearEvent, protimerRxSetArmEvent, protimerRxSetEvent, protimerTxArmEvent, protimerTxEvent;
+        private IEnumRegisterField<PROTIMER_Event> protimerRxClearArmEvent, protimerRxClearEvent,
+            protimerRxSetArmEvent, protimerRxSetEvent, protimerTxArmEvent, protimerTxEvent;
         private readonly IValueRegisterField[] field_235 = new IValueRegisterField[8];
         private readonly PROTIMER_TimeoutCounter[] protimerTimeoutCounters =
         {

@@ -450,12 +450,14 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private const double RAC_WarmUpMicroseconds = 100;
 
-        private IFlagRegisterField field_305, racForceDisable, racForceStateActive, field_311, racStateChangedFlag, racStateChangedEnable, field_316, field_317,
-            field_318, field_319, racStateChangedSeqFlag, racStateChangedSeqEnable, field_322, field_323, field_324, field_325, field_326, field_327,
-            field_328, field_329, field_330, field_331, field_332, field_333, field_334, field_335, field_336, field_337,
-            field_338, field_339, field_340, field_341, field_342, field_343, field_344, field_345, field_346, field_347,
-            field_348, field_349, field_350, field_351, field_352, field_353, field_354, field_355, field_356, field_357,
-            field_358, field_359, field_361, field_362, field_363, field_366, field_367, field_370, field_372;
+        private IFlagRegisterField field_305, racForceDisable, racForceStateActive, field_311, racStateChangedFlag,
+            racStateChangedEnable, field_316, field_317, field_318, field_319, racStateChangedSeqFlag,
+            racStateChangedSeqEnable, field_322, field_323, field_324, field_325, field_326, field_327, field_328,
+            field_329, field_330, field_331, field_332, field_333, field_334, field_335, field_336, field_337,
+            field_338, field_339, field_340, field_341, field_342, field_343, field_344, field_345, field_346,
+            field_347, field_348, field_349, field_350, field_351, field_352, field_353, field_354, field_355,
+            field_356, field_357, field_358, field_359, field_361, field_362, field_363, field_366, field_367,
+            field_370, field_372;
         private IValueRegisterField field_309, field_310, field_364, racRxEnableSource;
         private IEnumRegisterField<RAC_State> racForceState;
         private IEnumRegisterField<Enumeration_Z> field_314;

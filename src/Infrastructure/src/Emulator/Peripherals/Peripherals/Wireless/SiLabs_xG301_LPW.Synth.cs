@@ -31,7 +31,9 @@ namespace Pelvito.Renode.Peripherals.Wireless
             UpdateInterrupts();
         }
 
-        private IFlagRegisterField field_377, field_378, synthIfEnabled, synthCalibrationDoneFlag, synthCalibrationDoneEnable, field_385, field_386, synthCalibrationDoneSeqFlag, synthCalibrationDoneSeqEnable;
+        private IFlagRegisterField field_377, field_378, synthIfEnabled, synthCalibrationDoneFlag,
+            synthCalibrationDoneEnable, field_385, field_386, synthCalibrationDoneSeqFlag,
+            synthCalibrationDoneSeqEnable;
         private IValueRegisterField field_379, field_380;
         private IEnumRegisterField<Enumeration_AE> field_382;
         private SYNTH_State synthState;
