@@ -140,14 +140,16 @@ namespace Pelvito.Renode.Peripherals.Wireless
             SynthesizerSeqIRQ.Set(IsPending(RadioBlock.Synth, 0x10, 0x14));
             FrameControllerIRQ.Set(IsPending(RadioBlock.Frc, 0x68, 0x6C));
             FrameControllerSeqIRQ.Set(IsPending(RadioBlock.Frc, 0xB4, 0xB8));
-            ModemIRQ.Set(IsPending(RadioBlock.Modem, 0x08, 0x10) || IsPending(RadioBlock.Modem, 0x0C, 0x14));
-            ModemSeqIRQ.Set(IsPending(RadioBlock.Modem, 0x18, 0x20) || IsPending(RadioBlock.Modem, 0x1C, 0x24));
+            ModemIRQ.Set(IsPending(RadioBlock.Modem, (long)MODEM_Registers.InterruptFlags0, (long)MODEM_Registers.InterruptEnables0)
+                || IsPending(RadioBlock.Modem, (long)MODEM_Registers.InterruptFlags1, (long)MODEM_Registers.InterruptEnables1));
+            ModemSeqIRQ.Set(IsPending(RadioBlock.Modem, (long)MODEM_Registers.SeqInterruptFlags0, (long)MODEM_Registers.SeqInterruptEnables0)
+                || IsPending(RadioBlock.Modem, (long)MODEM_Registers.SeqInterruptFlags1, (long)MODEM_Registers.SeqInterruptEnables1));
             AutomaticGainControlIRQ.Set(IsPending(RadioBlock.Agc, 0x48, 0x4C));
             AutomaticGainControlSeqIRQ.Set(IsPending(RadioBlock.Agc, 0xC0, 0xC4));
             HostPortalIRQ.Set(IsPending(RadioBlock.HostPortal, 0x0C, 0x10));
             Lpw0PortalIRQ.Set(IsPending(RadioBlock.Lpw0Portal, (long)LPW0PORTAL_Registers.InterruptFlags, (long)LPW0PORTAL_Registers.InterruptEnables));
-            RfMailboxIRQ.Set(IsPending(RadioBlock.RfMailbox, (long)RfMailboxRegisters.RfInterruptFlags, (long)RfMailboxRegisters.RfInterruptEnables));
-            FswMailboxIRQ.Set(IsPending(RadioBlock.FswMailbox, (long)FswMailboxRegisters.FswInterruptFlags, (long)FswMailboxRegisters.FswInterruptEnables));
+            RfMailboxIRQ.Set(IsPending(RadioBlock.RfMailbox, (long)RfMailboxRegisters.InterruptFlags, (long)RfMailboxRegisters.InterruptEnables));
+            FswMailboxIRQ.Set(IsPending(RadioBlock.FswMailbox, (long)FswMailboxRegisters.InterruptFlags, (long)FswMailboxRegisters.InterruptEnables));
         }
 
         private bool IsPending(RadioBlock block, long flagsOffset, long enablesOffset)

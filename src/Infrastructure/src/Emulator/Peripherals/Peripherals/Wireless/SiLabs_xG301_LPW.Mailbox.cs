@@ -10,22 +10,22 @@ namespace Pelvito.Renode.Peripherals.Wireless
 
         private enum RfMailboxRegisters : long
         {
-            RfMessage0 = 0x00,
-            RfMessage1 = 0x04,
-            RfMessage2 = 0x08,
-            RfMessage3 = 0x0C,
-            RfInterruptFlags = 0x10,
-            RfInterruptEnables = 0x14,
+            Message0 = 0x00,
+            Message1 = 0x04,
+            Message2 = 0x08,
+            Message3 = 0x0C,
+            InterruptFlags = 0x10,
+            InterruptEnables = 0x14,
         }
 
         private enum FswMailboxRegisters : long
         {
-            FswMessage0 = 0x00,
-            FswMessage1 = 0x04,
-            FswMessage2 = 0x08,
-            FswMessage3 = 0x0C,
-            FswInterruptFlags = 0x10,
-            FswInterruptEnables = 0x14,
+            Message0 = 0x00,
+            Message1 = 0x04,
+            Message2 = 0x08,
+            Message3 = 0x0C,
+            InterruptFlags = 0x10,
+            InterruptEnables = 0x14,
         }
     }
 }

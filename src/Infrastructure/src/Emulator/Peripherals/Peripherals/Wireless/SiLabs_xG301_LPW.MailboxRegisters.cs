@@ -25,19 +25,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             var registersMap = new Dictionary<long, DoubleWordRegister>()
             {
-                {(long)RfMailboxRegisters.RfMessage0      , new DoubleWordRegister(this)
+                {(long)RfMailboxRegisters.Message0      , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out rfMailboxMessages[0], name: "REG_J_1_FIELD_1")
                 },
-                {(long)RfMailboxRegisters.RfMessage1      , new DoubleWordRegister(this)
+                {(long)RfMailboxRegisters.Message1      , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out rfMailboxMessages[1], name: "REG_J_2_FIELD_1")
                 },
-                {(long)RfMailboxRegisters.RfMessage2      , new DoubleWordRegister(this)
+                {(long)RfMailboxRegisters.Message2      , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out rfMailboxMessages[2], name: "REG_J_3_FIELD_1")
                 },
-                {(long)RfMailboxRegisters.RfMessage3      , new DoubleWordRegister(this)
+                {(long)RfMailboxRegisters.Message3      , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out rfMailboxMessages[3], name: "REG_J_4_FIELD_1")
                 },
-                {(long)RfMailboxRegisters.RfInterruptFlags      , new DoubleWordRegister(this)
+                {(long)RfMailboxRegisters.InterruptFlags      , new DoubleWordRegister(this)
                     .WithFlag       (0, out rfMailboxInterruptFlags[0], name: "REG_J_5_FIELD_1")
                     .WithFlag       (1, out rfMailboxInterruptFlags[1], name: "REG_J_5_FIELD_2")
                     .WithFlag       (2, out rfMailboxInterruptFlags[2], name: "REG_J_5_FIELD_3")
@@ -45,7 +45,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithReservedBits(4, 28)
                     .WithChangeCallback((_, __) => UpdateInterrupts())
                 },
-                {(long)RfMailboxRegisters.RfInterruptEnables      , new DoubleWordRegister(this)
+                {(long)RfMailboxRegisters.InterruptEnables      , new DoubleWordRegister(this)
                     .WithFlag       (0, out rfMailboxInterruptEnables[0], name: "REG_J_6_FIELD_1")
                     .WithFlag       (1, out rfMailboxInterruptEnables[1], name: "REG_J_6_FIELD_2")
                     .WithFlag       (2, out rfMailboxInterruptEnables[2], name: "REG_J_6_FIELD_3")
@@ -62,19 +62,19 @@ namespace Pelvito.Renode.Peripherals.Wireless
         {
             var registersMap = new Dictionary<long, DoubleWordRegister>()
             {
-                {(long)FswMailboxRegisters.FswMessage0  , new DoubleWordRegister(this)
+                {(long)FswMailboxRegisters.Message0  , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out fswMailboxMessages[0], name: "REG_J_1_FIELD_1")
                 },
-                {(long)FswMailboxRegisters.FswMessage1  , new DoubleWordRegister(this)
+                {(long)FswMailboxRegisters.Message1  , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out fswMailboxMessages[1], name: "REG_J_2_FIELD_1")
                 },
-                {(long)FswMailboxRegisters.FswMessage2  , new DoubleWordRegister(this)
+                {(long)FswMailboxRegisters.Message2  , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out fswMailboxMessages[2], name: "REG_J_3_FIELD_1")
                 },
-                {(long)FswMailboxRegisters.FswMessage3  , new DoubleWordRegister(this)
+                {(long)FswMailboxRegisters.Message3  , new DoubleWordRegister(this)
                     .WithValueField(0, 32, out fswMailboxMessages[3], name: "REG_J_4_FIELD_1")
                 },
-                {(long)FswMailboxRegisters.FswInterruptFlags  , new DoubleWordRegister(this)
+                {(long)FswMailboxRegisters.InterruptFlags  , new DoubleWordRegister(this)
                     .WithFlag       (0, out fswMailboxInterruptFlags[0], name: "REG_J_5_FIELD_1")
                     .WithFlag       (1, out fswMailboxInterruptFlags[1], name: "REG_J_5_FIELD_2")
                     .WithFlag       (2, out fswMailboxInterruptFlags[2], name: "REG_J_5_FIELD_3")
@@ -82,7 +82,7 @@ namespace Pelvito.Renode.Peripherals.Wireless
                     .WithReservedBits(4, 28)
                     .WithChangeCallback((_, __) => UpdateInterrupts())
                 },
-                {(long)FswMailboxRegisters.FswInterruptEnables  , new DoubleWordRegister(this)
+                {(long)FswMailboxRegisters.InterruptEnables  , new DoubleWordRegister(this)
                     .WithFlag       (0, out fswMailboxInterruptEnables[0], name: "REG_J_6_FIELD_1")
                     .WithFlag       (1, out fswMailboxInterruptEnables[1], name: "REG_J_6_FIELD_2")
                     .WithFlag       (2, out fswMailboxInterruptEnables[2], name: "REG_J_6_FIELD_3")
