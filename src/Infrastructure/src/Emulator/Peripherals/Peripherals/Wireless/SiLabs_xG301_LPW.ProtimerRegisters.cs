@@ -15,7 +15,6 @@ namespace Pelvito.Renode.Peripherals.Wireless
         private DoubleWordRegisterCollection BuildProtocolTimerRegistersCollection()
         {
             Dictionary<long, DoubleWordRegister> tmp = new Dictionary<long, DoubleWordRegister>();
-            // Creating offset for new register
             tmp.Add(0x8U, new DoubleWordRegister(this, 0x0U)
                 .WithReservedBits(0, 0x1)
                 .WithFlag(1, FieldMode.Write | FieldMode.Read, name: "REG_H_3_FIELD_1")
